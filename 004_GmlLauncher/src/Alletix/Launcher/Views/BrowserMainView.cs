@@ -1,0 +1,26 @@
+using global::Avalonia.Markup.Xaml;
+
+namespace Alletix.Launcher.Views
+{
+
+    /// <summary>
+    /// Class Alletix.Launcher.Views.BrowserMainView.
+    /// </summary>
+    public class BrowserMainView : global::Avalonia.ReactiveUI.ReactiveUserControl<global::Alletix.Launcher.ViewModels.MainWindowViewModel>
+    {
+
+        public BrowserMainView()
+        {
+            // Loads the markup paired by x:Class; without it the view stays empty.
+            InitializeComponent(true);
+        }
+
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+            {
+                AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}
