@@ -2,14 +2,14 @@ using System.Net.Http.Json;
 using Avalonia.Threading;
 using Gml.Client.Interfaces;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace Gml.Launcher.Core.Services;
 
 /// <summary>
 /// Shows the signed-in user's balance, fetched with their bearer token every 15 seconds.
 /// </summary>
-public sealed class AccountBalancePresentation : ReactiveObject, IDisposable
+public sealed partial class AccountBalancePresentation : ReactiveObject, IDisposable
 {
     private readonly ILauncherUser _user;
     private readonly HttpClient _http;
@@ -19,8 +19,8 @@ public sealed class AccountBalancePresentation : ReactiveObject, IDisposable
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(15) };
     private bool _refreshing;
     private bool _disposed;
-    [Reactive] public string Display { get; private set; } = "—";
-    [Reactive] public decimal? Amount { get; private set; }
+    [Reactive] public partial string Display { get; private set; } = "—";
+    [Reactive] public partial decimal? Amount { get; private set; }
 
     public AccountBalancePresentation(ILauncherUser user, HttpClient? http = null, bool refresh = true, IGmlClientManager? manager = null)
     {

@@ -7,12 +7,12 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Gml.Launcher.Core.Constants;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using ReactiveUI;
 
 namespace Gml.Launcher.Core.Services;
 
-public sealed class PlayerIdentityPresentation : ReactiveObject, IDisposable
+public sealed partial class PlayerIdentityPresentation : ReactiveObject, IDisposable
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
     private static readonly HashSet<string> NameColors = new(StringComparer.OrdinalIgnoreCase)
@@ -26,10 +26,10 @@ public sealed class PlayerIdentityPresentation : ReactiveObject, IDisposable
     public sealed record IdentityResponse(string Name, int SubscriptionLevel, string NameColor);
 
     public string UserName { get; }
-    [Reactive] public IBrush NameBrush { get; private set; }
-    [Reactive] public Bitmap? Emblem { get; private set; }
-    [Reactive] public bool HasSubscription { get; private set; }
-    [Reactive] public string SubscriptionLabel { get; private set; }
+    [Reactive] public partial IBrush NameBrush { get; private set; }
+    [Reactive] public partial Bitmap? Emblem { get; private set; }
+    [Reactive] public partial bool HasSubscription { get; private set; }
+    [Reactive] public partial string SubscriptionLabel { get; private set; }
 
     public PlayerIdentityPresentation(string name, bool refresh = true)
     {

@@ -13,7 +13,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
 
@@ -21,7 +21,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio;
 /// Модель экрана входа: показывает первую ошибку входа страницы над полями и отменяет ввод кода 2FA.
 /// Сам вход выполняет страница (<see cref="LoginPageViewModel.LoginCmd"/>).
 /// </summary>
-public sealed class HfLoginModel : ReactiveObject, IHfScreenModel
+public sealed partial class HfLoginModel : ReactiveObject, IHfScreenModel
 {
     public HfLoginModel(LoginPageViewModel page, HfServerInfoModel? info = null)
     {
@@ -42,9 +42,9 @@ public sealed class HfLoginModel : ReactiveObject, IHfScreenModel
     public ReactiveCommand<Unit, Unit> CancelTwoFactorCommand { get; }
 
     /// <summary>Текст текущей ошибки входа; <c>null</c>, когда ошибки нет.</summary>
-    [Reactive] public string? Error { get; private set; }
+    [Reactive] public partial string? Error { get; private set; }
 
-    [Reactive] public bool HasError { get; private set; }
+    [Reactive] public partial bool HasError { get; private set; }
 
     public IDisposable Start()
     {

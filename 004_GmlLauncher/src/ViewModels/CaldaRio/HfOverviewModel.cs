@@ -18,7 +18,7 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Components;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 using Splat;
 
@@ -30,7 +30,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio;
 /// <see cref="OverviewPageViewModel"/>, поэтому модель не дублирует их, а связывает эти свойства с
 /// кнопкой «Играть» и полосой загрузки.
 /// </summary>
-public sealed class HfOverviewModel : ReactiveObject, IHfScreenModel
+public sealed partial class HfOverviewModel : ReactiveObject, IHfScreenModel
 {
     /// <summary>Новостей в ленте главной.</summary>
     public const int NewsInRow = 3;
@@ -66,25 +66,25 @@ public sealed class HfOverviewModel : ReactiveObject, IHfScreenModel
     public HfWelcomeModel Welcome { get; }
 
     /// <summary>Кнопка «Играть» активна: что-то выбрано, а параллельного сценария нет.</summary>
-    [Reactive] public bool CanPlay { get; private set; }
+    [Reactive] public partial bool CanPlay { get; private set; }
 
     /// <summary>Идёт сценарий: кнопка скрыта, на её месте полоса.</summary>
-    [Reactive] public bool IsBusy { get; private set; }
+    [Reactive] public partial bool IsBusy { get; private set; }
 
     /// <summary>Сценария нет: кнопка играть на месте.</summary>
-    [Reactive] public bool IsIdle { get; private set; } = true;
+    [Reactive] public partial bool IsIdle { get; private set; } = true;
 
     /// <summary>Значение общей полосы, 0–100.</summary>
-    [Reactive] public double MeterValue { get; private set; }
+    [Reactive] public partial double MeterValue { get; private set; }
 
     /// <summary>Полоса бегает «вхолостую» — процента нет.</summary>
-    [Reactive] public bool MeterIndeterminate { get; private set; }
+    [Reactive] public partial bool MeterIndeterminate { get; private set; }
 
     /// <summary>Подпись над общей полосой (<see cref="HfPlayProgress"/>).</summary>
-    [Reactive] public string SignLabel { get; private set; } = string.Empty;
+    [Reactive] public partial string SignLabel { get; private set; } = string.Empty;
 
     /// <summary>Строка этапа под полосой.</summary>
-    [Reactive] public string StepLine { get; private set; } = string.Empty;
+    [Reactive] public partial string StepLine { get; private set; } = string.Empty;
 
     public ReactiveCommand<Unit, Unit> GoNewsCommand { get; }
 

@@ -15,7 +15,7 @@ using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 using Splat;
 
@@ -24,7 +24,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio;
 /// <summary>
 /// Модель страницы «Профиль»: ник, изображение скина и выход из аккаунта.
 /// </summary>
-public sealed class HfProfileModel : ReactiveObject, IHfScreenModel
+public sealed partial class HfProfileModel : ReactiveObject, IHfScreenModel
 {
     private readonly ISkinService? _skins;
     private readonly IStorageService? _storage;
@@ -49,10 +49,10 @@ public sealed class HfProfileModel : ReactiveObject, IHfScreenModel
     public string Nick { get; }
 
     /// <summary>Изображение скина пользователя.</summary>
-    [Reactive] public Bitmap? Body { get; private set; }
+    [Reactive] public partial Bitmap? Body { get; private set; }
 
     /// <summary>Скина нет — показан образ по умолчанию.</summary>
-    [Reactive] public bool HasNoSkin { get; private set; }
+    [Reactive] public partial bool HasNoSkin { get; private set; }
 
     public ReactiveCommand<Unit, Unit> LogoutCommand { get; }
 

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Views.CaldaRio.Controls;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Splat;
 
 namespace Gml.Launcher.ViewModels.CaldaRio
@@ -30,7 +30,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio
     /// новостей. <see cref="Clock"/> — источник текущего времени.
     /// </para>
     /// </summary>
-    public sealed class HfServerInfoModel : ReactiveObject
+    public sealed partial class HfServerInfoModel : ReactiveObject
     {
         /// <summary>Шаг опроса новостей.</summary>
         public static readonly TimeSpan NewsEvery = TimeSpan.FromMinutes(2);
@@ -82,48 +82,48 @@ namespace Gml.Launcher.ViewModels.CaldaRio
 
         /// <summary>Строка статуса сервера.</summary>
         [Reactive]
-        public string? StatusLine { get; private set; } = "Проверяем…";
+        public partial string? StatusLine { get; private set; } = "Проверяем…";
 
         /// <summary>Короткая строка онлайна; пустая, если её нет.</summary>
         [Reactive]
-        public string? OnlineLine { get; private set; } = string.Empty;
+        public partial string? OnlineLine { get; private set; } = string.Empty;
 
         /// <summary>Есть ли строка онлайна.</summary>
         [Reactive]
-        public bool HasOnlineLine { get; private set; }
+        public partial bool HasOnlineLine { get; private set; }
 
         /// <summary>Точка статуса по виду снимка.</summary>
         [Reactive]
-        public HfDotState Dot { get; private set; } = HfDotState.Waiting;
+        public partial HfDotState Dot { get; private set; } = HfDotState.Waiting;
 
         /// <summary>Пелена есть только при статусе Online, см. <see cref="HfPelenaView.From"/>.</summary>
         [Reactive]
-        public bool HasPelena { get; private set; }
+        public partial bool HasPelena { get; private set; }
 
         /// <summary>
         /// Pelena title in Russian uppercase; empty when there is no pelena.
         /// </summary>
         [Reactive]
-        public string? PelenaTitle { get; private set; } = string.Empty;
+        public partial string? PelenaTitle { get; private set; } = string.Empty;
 
         /// <summary>
         /// Trend text; when it is null, HasPelenaTrend is false.
         /// </summary>
         [Reactive]
-        public string? PelenaTrend { get; private set; }
+        public partial string? PelenaTrend { get; private set; }
 
         [Reactive]
-        public bool HasPelenaTrend { get; private set; }
+        public partial bool HasPelenaTrend { get; private set; }
 
         [Reactive]
-        public string PelenaShort { get; private set; } = string.Empty;
+        public partial string PelenaShort { get; private set; } = string.Empty;
 
         [Reactive]
-        public bool PelenaShowBar { get; private set; }
+        public partial bool PelenaShowBar { get; private set; }
 
         /// <summary>Доля заполнения полосы, 0..100 — для ProgressBar.Value.</summary>
         [Reactive]
-        public double PelenaPercent { get; private set; }
+        public partial double PelenaPercent { get; private set; }
 
         /// <summary>Состояние точки для вида статуса; неизвестный вид — Unknown.</summary>
         public static HfDotState DotFor(HfStatusKind kind) => kind switch
@@ -175,20 +175,20 @@ namespace Gml.Launcher.ViewModels.CaldaRio
         /// null.
         /// </summary>
         [Reactive]
-        public string? NewsMessage { get; private set; }
+        public partial string? NewsMessage { get; private set; }
 
         [Reactive]
-        public bool HasNewsMessage { get; private set; }
+        public partial bool HasNewsMessage { get; private set; }
 
         [Reactive]
-        public bool HasNews { get; private set; }
+        public partial bool HasNews { get; private set; }
 
         /// <summary>Первая новость из ответа — плитка «последняя новость»; без новостей — null.</summary>
         [Reactive]
-        public HfNewsCard? Latest { get; private set; }
+        public partial HfNewsCard? Latest { get; private set; }
 
         [Reactive]
-        public bool HasLatest { get; private set; }
+        public partial bool HasLatest { get; private set; }
 
         /// <summary>Открыть новость в браузере (строка новости и ссылка плитки).</summary>
         public ReactiveCommand<HfNewsCard, Unit> OpenNewsCommand { get; }

@@ -21,7 +21,7 @@ using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Splat;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
@@ -129,25 +129,25 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
         }
     }
 
-    [Reactive] public string RamText { get; private set; } = string.Empty;
+    [Reactive] public partial string RamText { get; private set; } = string.Empty;
 
-    [Reactive] public bool HasMark { get; private set; }
+    [Reactive] public partial bool HasMark { get; private set; }
 
-    [Reactive] public double MarkFraction { get; private set; }
+    [Reactive] public partial double MarkFraction { get; private set; }
 
-    [Reactive] public bool IsWindowed { get; private set; }
+    [Reactive] public partial bool IsWindowed { get; private set; }
 
-    [Reactive] public ModsPageViewModel? Mods { get; private set; }
+    [Reactive] public partial ModsPageViewModel? Mods { get; private set; }
 
     public ObservableCollection<HfModRow> ModRows { get; } = new();
 
-    [Reactive] public bool HasMods { get; private set; }
+    [Reactive] public partial bool HasMods { get; private set; }
 
-    [Reactive] public bool CanMods { get; private set; }
+    [Reactive] public partial bool CanMods { get; private set; }
 
     public ReactiveCommand<HfModRow, System.Reactive.Unit> ToggleModCommand { get; }
 
-    [Reactive] public bool ShowMore { get; private set; }
+    [Reactive] public partial bool ShowMore { get; private set; }
 
     public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ToggleMoreCommand { get; }
 
@@ -155,7 +155,7 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
 
     public HfConfirmModel Reinstall { get; }
 
-    [Reactive] public bool CanReinstall { get; private set; }
+    [Reactive] public partial bool CanReinstall { get; private set; }
 
     /// <summary>
     /// Clamps the mark to the slider's maximum; for example, a mark of 8192 with MaxRamValue 6144

@@ -14,13 +14,13 @@ using Avalonia.Media.Imaging;
 using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 using Splat;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
 
-public sealed class HfShellModel : ReactiveObject
+public sealed partial class HfShellModel : ReactiveObject
 {
     private readonly MainWindowViewModel _main;
     private readonly ISkinService? _skins;
@@ -42,21 +42,21 @@ public sealed class HfShellModel : ReactiveObject
         OpenLinkCommand = ReactiveCommand.Create<string>(HfSession.OpenLink);
     }
 
-    [Reactive] public HfSection Section { get; private set; }
+    [Reactive] public partial HfSection Section { get; private set; }
 
-    [Reactive] public bool IsShown { get; private set; }
+    [Reactive] public partial bool IsShown { get; private set; }
 
-    [Reactive] public bool IsPlay { get; private set; }
+    [Reactive] public partial bool IsPlay { get; private set; }
 
-    [Reactive] public bool IsNews { get; private set; }
+    [Reactive] public partial bool IsNews { get; private set; }
 
-    [Reactive] public bool IsSettings { get; private set; }
+    [Reactive] public partial bool IsSettings { get; private set; }
 
-    [Reactive] public bool IsProfile { get; private set; }
+    [Reactive] public partial bool IsProfile { get; private set; }
 
-    [Reactive] public string Nick { get; private set; } = string.Empty;
+    [Reactive] public partial string Nick { get; private set; } = string.Empty;
 
-    [Reactive] public Bitmap? Face { get; private set; }
+    [Reactive] public partial Bitmap? Face { get; private set; }
 
     public ReactiveCommand<Unit, Unit> GoPlayCommand { get; }
 

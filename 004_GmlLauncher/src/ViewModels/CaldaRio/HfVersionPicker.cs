@@ -19,7 +19,7 @@ using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
@@ -29,7 +29,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio;
 /// rendered as a card with its info, the recommended one marked, and a
 /// one-click change. Switching re-binds the existing profile picker.
 /// </summary>
-public sealed class HfVersionPicker : ReactiveObject
+public sealed partial class HfVersionPicker : ReactiveObject
 {
     /// <summary>
     /// Overview page whose ListViewModel holds the profiles and whose IsProcessing flag blocks
@@ -69,42 +69,42 @@ public sealed class HfVersionPicker : ReactiveObject
 
     /// <summary>What the launcher advises for this hardware.</summary>
     [Reactive]
-    public HfAdvice Advice { get; private set; }
+    public partial HfAdvice Advice { get; private set; }
 
     /// <summary>What the launcher can see of this machine.</summary>
     [Reactive]
-    public HfHardware Hardware { get; private set; } = HfHardware.Unknown;
+    public partial HfHardware Hardware { get; private set; } = HfHardware.Unknown;
 
     /// <summary>
     /// True only with two or more cards, i.e. something to switch to.
     /// </summary>
     [Reactive]
-    public bool HasVersions { get; private set; }
+    public partial bool HasVersions { get; private set; }
 
     /// <summary>The selected version, for the toggle button.</summary>
     [Reactive]
-    public string CurrentTitle { get; private set; } = string.Empty;
+    public partial string CurrentTitle { get; private set; } = string.Empty;
 
     [Reactive]
-    public bool HasCurrent { get; private set; }
+    public partial bool HasCurrent { get; private set; }
 
     /// <summary>Tip line of the selected version.</summary>
     [Reactive]
-    public string Hint { get; private set; } = string.Empty;
+    public partial string Hint { get; private set; } = string.Empty;
 
     [Reactive]
-    public bool HasHint { get; private set; }
+    public partial bool HasHint { get; private set; }
 
     /// <summary>Whether the selected version is the launcher's pick.</summary>
     [Reactive]
-    public bool CurrentIsAdvised { get; private set; }
+    public partial bool CurrentIsAdvised { get; private set; }
 
     /// <summary>Whether switching is possible right now: no download going.</summary>
     [Reactive]
-    public bool CanSwitch { get; private set; }
+    public partial bool CanSwitch { get; private set; }
 
     [Reactive]
-    public bool IsOpen { get; private set; }
+    public partial bool IsOpen { get; private set; }
 
     public ReactiveCommand<HfProfileCard, Unit> SelectCommand { get; }
 

@@ -23,7 +23,7 @@ using Avalonia.Platform;
 using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
@@ -32,7 +32,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio;
 /// One version of the comparison: its preview picture, name, hardware floor
 /// and plain-words line.
 /// </summary>
-public sealed class HfWelcomeColumn(HfProfileCard card, int index) : ReactiveObject
+public sealed partial class HfWelcomeColumn(HfProfileCard card, int index) : ReactiveObject
 {
     /// <summary>One decoded file per preview and process – the screens reopen often.</summary>
     private static readonly Dictionary<string, Bitmap?> Loaded = new();
@@ -63,7 +63,7 @@ public sealed class HfWelcomeColumn(HfProfileCard card, int index) : ReactiveObj
 
     /// <summary>Which one the next launch uses.</summary>
     [Reactive]
-    public bool IsChosen { get; set; }
+    public partial bool IsChosen { get; set; }
 
     /// <summary>
     /// Looks the URI up in the cache, otherwise decodes the asset; a failed decode is stored as
@@ -98,7 +98,7 @@ public sealed class HfWelcomeColumn(HfProfileCard card, int index) : ReactiveObj
 /// The launcher's side to the welcome screen: the home page asks for it and
 /// the shell, which owns the window, answers.
 /// </summary>
-public static class HfWelcomeRequest
+public static partial class HfWelcomeRequest
 {
     /// <summary>
     /// A Subject does not replay, so an Ask with no subscriber yet is lost from the stream; the
@@ -132,7 +132,7 @@ public static class HfWelcomeRequest
 /// each other with its name, what it can run on and the launcher's
 /// advice, and which one will launch.
 /// </summary>
-public sealed class HfWelcomeModel : ReactiveObject
+public sealed partial class HfWelcomeModel : ReactiveObject
 {
     /// <summary>
     /// Holds "1" once the user has confirmed a version on the welcome screen.
@@ -162,14 +162,14 @@ public sealed class HfWelcomeModel : ReactiveObject
     public ObservableCollection<HfWelcomeColumn> Columns { get; }
 
     [Reactive]
-    public bool IsOpen { get; private set; }
+    public partial bool IsOpen { get; private set; }
 
     /// <summary>Where this PC stands on its own, shown at the bottom.</summary>
     [Reactive]
-    public string PcLine { get; private set; } = string.Empty;
+    public partial string PcLine { get; private set; } = string.Empty;
 
     [Reactive]
-    public bool HasPcLine { get; private set; }
+    public partial bool HasPcLine { get; private set; }
 
     public ReactiveCommand<HfWelcomeColumn, Unit> ChooseCommand { get; }
 

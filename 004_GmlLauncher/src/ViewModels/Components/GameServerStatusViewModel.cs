@@ -3,7 +3,7 @@ using System.Threading;
 using Avalonia.Threading;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace Gml.Launcher.ViewModels.Components;
 
@@ -11,7 +11,7 @@ namespace Gml.Launcher.ViewModels.Components;
 /// Polls the configured game server every 30 seconds. An endpoint change triggers an immediate
 /// query and discards results that belong to the previous endpoint.
 /// </summary>
-public sealed class GameServerStatusViewModel : ReactiveObject, IDisposable
+public sealed partial class GameServerStatusViewModel : ReactiveObject, IDisposable
 {
     private readonly DispatcherTimer _timer;
     private readonly CancellationTokenSource _lifetime;
@@ -21,11 +21,11 @@ public sealed class GameServerStatusViewModel : ReactiveObject, IDisposable
     private int _querying;
     private bool _disposed;
 
-    [Reactive] public string OnlineText { get; private set; }
-    [Reactive] public string PingText { get; private set; }
-    [Reactive] public string StatusText { get; private set; }
-    [Reactive] public string StatusColor { get; private set; }
-    [Reactive] public string Details { get; private set; }
+    [Reactive] public partial string OnlineText { get; private set; }
+    [Reactive] public partial string PingText { get; private set; }
+    [Reactive] public partial string StatusText { get; private set; }
+    [Reactive] public partial string StatusColor { get; private set; }
+    [Reactive] public partial string Details { get; private set; }
 
     public GameServerStatusViewModel()
     {

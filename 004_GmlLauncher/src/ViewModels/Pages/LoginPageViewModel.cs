@@ -5,7 +5,7 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models.ObvoTia;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Splat;
 using System;
 using System.Collections.ObjectModel;
@@ -23,7 +23,7 @@ namespace Gml.Launcher.ViewModels.Pages
     /// Login page: restores a saved session, verifies an access key against the server tied to this
     /// motherboard id, and watches device-binding status until the page closes or navigates away.
     /// </summary>
-    public class LoginPageViewModel : PageViewModelBase
+    public partial class LoginPageViewModel : PageViewModelBase
     {
         private readonly IObservable<bool> _onClosed;
         private readonly MainWindowViewModel _screen;
@@ -39,14 +39,14 @@ namespace Gml.Launcher.ViewModels.Pages
         /// </summary>
         private readonly CancellationTokenSource _lifetime = new();
 
-        [Reactive] public string DeviceBindingMessage { get; set; } = "Устройство не проверено";
-        [Reactive] public bool IsBindingBusy { get; set; }
-        [Reactive] public string AccessKey { get; set; } = string.Empty;
-        [Reactive] public string ServerStatusLabel { get; set; } = "Загрузка...";
-        [Reactive] public string ServerIp { get; set; } = "play.server.example";
-        [Reactive] public string ServerOnline { get; set; } = "—";
-        [Reactive] public bool IsServerOnline { get; set; }
-        [Reactive] public IBrush ServerStatusBrush { get; set; } = Brushes.Gray;
+        [Reactive] public partial string DeviceBindingMessage { get; set; } = "Устройство не проверено";
+        [Reactive] public partial bool IsBindingBusy { get; set; }
+        [Reactive] public partial string AccessKey { get; set; } = string.Empty;
+        [Reactive] public partial string ServerStatusLabel { get; set; } = "Загрузка...";
+        [Reactive] public partial string ServerIp { get; set; } = "play.server.example";
+        [Reactive] public partial string ServerOnline { get; set; } = "—";
+        [Reactive] public partial bool IsServerOnline { get; set; }
+        [Reactive] public partial IBrush ServerStatusBrush { get; set; } = Brushes.Gray;
 
         public bool IsProcessing
         {

@@ -19,14 +19,14 @@ using Gml.Launcher.Models;
 using Gml.Launcher.Models.ObvoTia;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Sentry;
 using Splat;
 using Gml.Client.Interfaces;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
-public class ObvoTiaLauncherPageViewModel : PageViewModelBase
+public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
 {
     private readonly IObvoTiaApiService _api;
     private readonly IMinecraftLaunchService _launchService;
@@ -126,61 +126,61 @@ public class ObvoTiaLauncherPageViewModel : PageViewModelBase
 
     public ObvoTiaSession Session { get; }
 
-    [Reactive] public string DeviceBindingMessage { get; set; }
+    [Reactive] public partial string DeviceBindingMessage { get; set; }
 
-    [Reactive] public string Username { get; set; }
+    [Reactive] public partial string Username { get; set; }
 
-    [Reactive] public string DonateTierLabel { get; set; }
+    [Reactive] public partial string DonateTierLabel { get; set; }
 
-    [Reactive] public string SubscriptionLabel { get; set; }
+    [Reactive] public partial string SubscriptionLabel { get; set; }
 
-    [Reactive] public string SubscriptionWarning { get; set; }
+    [Reactive] public partial string SubscriptionWarning { get; set; }
 
-    [Reactive] public bool ShowSubscriptionWarning { get; set; }
+    [Reactive] public partial bool ShowSubscriptionWarning { get; set; }
 
-    [Reactive] public bool ShowDonateCta { get; set; }
+    [Reactive] public partial bool ShowDonateCta { get; set; }
 
-    [Reactive] public string SkinUrl { get; set; }
+    [Reactive] public partial string SkinUrl { get; set; }
 
-    [Reactive] public string ServerStatusLabel { get; set; }
+    [Reactive] public partial string ServerStatusLabel { get; set; }
 
-    [Reactive] public string ServerIp { get; set; }
+    [Reactive] public partial string ServerIp { get; set; }
 
-    [Reactive] public string ServerOnline { get; set; }
+    [Reactive] public partial string ServerOnline { get; set; }
 
-    [Reactive] public string SeasonName { get; set; }
+    [Reactive] public partial string SeasonName { get; set; }
 
-    [Reactive] public bool HasSeason { get; set; }
+    [Reactive] public partial bool HasSeason { get; set; }
 
-    [Reactive] public string CurrentEvents { get; set; }
+    [Reactive] public partial string CurrentEvents { get; set; }
 
-    [Reactive] public bool HasEvents { get; set; }
+    [Reactive] public partial bool HasEvents { get; set; }
 
-    [Reactive] public string ModpackName { get; set; }
+    [Reactive] public partial string ModpackName { get; set; }
 
-    [Reactive] public string ModpackDescription { get; set; }
+    [Reactive] public partial string ModpackDescription { get; set; }
 
-    [Reactive] public string ModpackVersion { get; set; }
+    [Reactive] public partial string ModpackVersion { get; set; }
 
-    [Reactive] public string LoaderVersion { get; set; }
+    [Reactive] public partial string LoaderVersion { get; set; }
 
-    [Reactive] public string AllocatedRamLabel { get; set; }
+    [Reactive] public partial string AllocatedRamLabel { get; set; }
 
-    [Reactive] public bool IsServerOnline { get; set; }
+    [Reactive] public partial bool IsServerOnline { get; set; }
 
-    [Reactive] public IBrush ServerStatusBrush { get; set; }
+    [Reactive] public partial IBrush ServerStatusBrush { get; set; }
 
-    [Reactive] public string LaunchHeadline { get; set; }
+    [Reactive] public partial string LaunchHeadline { get; set; }
 
-    [Reactive] public string LaunchDescription { get; set; }
+    [Reactive] public partial string LaunchDescription { get; set; }
 
-    [Reactive] public int? LaunchPercentage { get; set; }
+    [Reactive] public partial int? LaunchPercentage { get; set; }
 
-    [Reactive] public bool IsLaunchIndeterminate { get; set; }
+    [Reactive] public partial bool IsLaunchIndeterminate { get; set; }
 
-    [Reactive] public ObservableCollection<ObvoTiaNewsItem> News { get; set; }
+    [Reactive] public partial ObservableCollection<ObvoTiaNewsItem> News { get; set; }
 
-    [Reactive] public bool HasNews { get; set; }
+    [Reactive] public partial bool HasNews { get; set; }
 
     /// <summary>
     /// The setter also raises CanLaunch, because that property is computed from this value.
