@@ -1,0 +1,8 @@
+namespace Gml.Web.Api.Domains.System;
+
+public enum OsType
+{
+    Windows,
+    Linux,
+    OsX
+}
