@@ -1,0 +1,25 @@
+using Avalonia;
+using Avalonia.Markup.Xaml;
+using Gml.Launcher.Core.Services;
+using Splat;
+
+namespace Gml.Launcher;
+
+public partial class App : Application
+{
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        RegisterServices();
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The services the screens resolve from Splat's locator.</summary>
+    public static void RegisterServices()
+    {
+        var locator = Locator.CurrentMutable;
+        locator.RegisterConstant<IStorageService>(new MemoryStorageService());
+        locator.RegisterConstant<ISystemService>(new SystemService());
+    }
+}
