@@ -1,0 +1,17 @@
+using System.Reactive.Subjects;
+using Gml.Launcher.ViewModels.Base;
+using ReactiveUI;
+
+namespace Gml.Launcher.ViewModels;
+
+/// <summary>
+/// The main window: the screen the pages navigate on, and the game-running signal that hides the
+/// window while the game runs.
+/// </summary>
+public class MainWindowViewModel : WindowViewModelBase, IScreen
+{
+    internal readonly Subject<bool> _gameLaunched = new();
+
+    public RoutingState Router { get; } = new();
+    public IObservable<bool> GameLaunched => _gameLaunched;
+}
