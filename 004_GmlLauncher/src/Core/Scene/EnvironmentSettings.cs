@@ -28,7 +28,7 @@ public sealed record EnvironmentSettings
 
     /// <summary>
     /// Returns a copy with out-of-range values replaced, and leaves this record unchanged.
-    /// Undefined enum numbers fall back to Auto, Off or Clouds.
+    /// Undefined enum numbers fall back to System, Manual or Clouds.
     /// </summary>
     public EnvironmentSettings Validate()
     {
@@ -37,8 +37,8 @@ public sealed record EnvironmentSettings
         return this with
         {
             Quality = Enum.IsDefined(Quality) ? Quality : SceneQuality.Auto,
-            Time = Enum.IsDefined(Time) ? Time : SceneTime.Auto,
-            WeatherMode = Enum.IsDefined(WeatherMode) ? WeatherMode : WeatherMode.Off,
+            Time = Enum.IsDefined(Time) ? Time : SceneTime.System,
+            WeatherMode = Enum.IsDefined(WeatherMode) ? WeatherMode : WeatherMode.Manual,
             Weather = Enum.IsDefined(Weather) ? Weather : SceneWeather.Clouds,
             City = Math.Clamp(City, 0, WeatherService.Cities.Length - 1),
             Fps = Math.Clamp(Fps, 15, 60),
