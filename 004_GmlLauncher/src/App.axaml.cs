@@ -16,7 +16,7 @@ public partial class App : Application
     }
 
     /// <summary>The services the screens resolve from Splat's locator.</summary>
-    public static void RegisterServices()
+    private static void RegisterServices()
     {
         var locator = Locator.CurrentMutable;
         locator.RegisterConstant<IStorageService>(new MemoryStorageService());

@@ -98,7 +98,7 @@ public sealed partial class HfWelcomeColumn(HfProfileCard card, int index) : Rea
 /// The launcher's side to the welcome screen: the home page asks for it and
 /// the shell, which owns the window, answers.
 /// </summary>
-public static partial class HfWelcomeRequest
+public static class HfWelcomeRequest
 {
     /// <summary>
     /// A Subject does not replay, so an Ask with no subscriber yet is lost from the stream; the
