@@ -14,4 +14,7 @@ public class MainWindowViewModel : WindowViewModelBase, IScreen
 
     public RoutingState Router { get; } = new();
     public IObservable<bool> GameLaunched => _gameLaunched;
+
+    /// <summary>Fires when the window closes; pages stop their background work on it.</summary>
+    public Subject<bool> OnClosed { get; } = new();
 }
