@@ -21,5 +21,6 @@ public partial class App : Application
         var locator = Locator.CurrentMutable;
         locator.RegisterConstant<IStorageService>(new MemoryStorageService());
         locator.RegisterConstant<ISystemService>(new SystemService());
+        locator.RegisterConstant<ILocalizationService>(new ResourceLocalizationService());
     }
 }

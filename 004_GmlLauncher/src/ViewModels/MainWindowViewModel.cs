@@ -1,4 +1,5 @@
 using System.Reactive.Subjects;
+using GamerVII.Notification.Avalonia;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
 
@@ -13,6 +14,9 @@ public class MainWindowViewModel : WindowViewModelBase, IScreen
     internal readonly Subject<bool> _gameLaunched = new();
 
     public RoutingState Router { get; } = new();
+
+    /// <summary>The toasts shown by the window's notification container.</summary>
+    public INotificationMessageManager Manager { get; } = new NotificationMessageManager();
     public IObservable<bool> GameLaunched => _gameLaunched;
 
     /// <summary>Fires when the window closes; pages stop their background work on it.</summary>

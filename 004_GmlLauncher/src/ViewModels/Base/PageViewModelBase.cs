@@ -15,4 +15,12 @@ public abstract class PageViewModelBase(IScreen screen, ILocalizationService? lo
     public string UrlPathSegment => GetType().Name;
     public ILocalizationService? LocalizationService { get; } =
         localizationService ?? Locator.Current.GetService<ILocalizationService>();
+
+    /// <summary>A toast on the main window; the title is a resource key such as "Error".</summary>
+    protected void ShowError(string title, string message) =>
+        (HostScreen as MainWindowViewModel)?.Manager
+        .CreateMessage(true, "#D03E3E", LocalizationService?.GetString(title) ?? title, message)
+        .Dismiss()
+        .WithDelay(TimeSpan.FromSeconds(3))
+        .Queue();
 }
