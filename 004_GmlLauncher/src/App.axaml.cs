@@ -22,5 +22,7 @@ public partial class App : Application
         locator.RegisterConstant<IStorageService>(new MemoryStorageService());
         locator.RegisterConstant<ISystemService>(new SystemService());
         locator.RegisterConstant<ILocalizationService>(new ResourceLocalizationService());
+        locator.RegisterConstant<ISettingsService>(new SettingsService(
+            Locator.Current.GetService<IStorageService>()!, Locator.Current.GetService<ISystemService>()!));
     }
 }

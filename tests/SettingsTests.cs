@@ -1,0 +1,52 @@
+using Gml.Launcher.Core.Services;
+using Gml.Launcher.Models;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.Pages;
+using Xunit;
+
+namespace Gml.Launcher.Tests;
+
+public class SettingsTests
+{
+    private static (MainWindowViewModel Main, SettingsService Settings, SettingsPageViewModel Page) Open()
+    {
+        var system = new SystemService();
+        var storage = new MemoryStorageService();
+        var settings = new SettingsService(storage, system);
+        var main = new MainWindowViewModel();
+        var page = new SettingsPageViewModel(main, null, settings, null!, system, storage);
+        main.Router.Navigate.Execute(page).Subscribe();
+        return (main, settings, page);
+    }
+
+    [Fact]
+    public void MovingTheRamSliderSavesItAndTheLaunchGetsThatMemory()
+    {
+        var (main, settings, page) = Open();
+        SettingsInfo? changed = null;
+        settings.SettingsChanged += s => changed = s;
+
+        page.DynamicRamValue = false;
+        page.RamValue = 2048;
+        page.GoBackCommand.Execute(null);
+
+        Assert.Equal(2048, changed!.RamValue);
+        Assert.False(changed.IsDynamicRam);
+        Assert.Empty(main.Router.NavigationStack);
+        Assert.Equal(2048, JvmPresets.Resolve(changed, 0, 16384).MaximumRamMb);
+    }
+
+    [Fact]
+    public void RamStaysInBoundsAndAnUnusableFolderIsRefused()
+    {
+        var (_, settings, page) = Open();
+        page.RamValue = page.MaxRamValue + 100_000;
+        Assert.Equal(page.MaxRamValue, settings.GetSettings().Result.RamValue);
+        page.RamValue = 1;
+        Assert.Equal(page.MinRamValue, settings.GetSettings().Result.RamValue);
+
+        var file = Path.GetTempFileName();
+        page.InstallationFolder = file;
+        Assert.ThrowsAny<IOException>(page.ChangeFolder);
+    }
+}
