@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Markup.Xaml;
+using Gml.Client.Interfaces;
+using Gml.Launcher.Core;
 using Gml.Launcher.Core.Services;
 using Splat;
 
@@ -24,5 +26,11 @@ public partial class App : Application
         locator.RegisterConstant<ILocalizationService>(new ResourceLocalizationService());
         locator.RegisterConstant<ISettingsService>(new SettingsService(
             Locator.Current.GetService<IStorageService>()!, Locator.Current.GetService<ISystemService>()!));
+        var backend = new Uri(LauncherConfiguration.IsConfigured ? LauncherConfiguration.Current.BackendUrl : "http://localhost/");
+        var api = new ObvoTiaApiService(backend);
+        locator.RegisterConstant<IObvoTiaApiService>(api);
+        locator.RegisterConstant<IBackendChecker>(new BackendChecker(api));
+        locator.RegisterConstant<IGmlClientManager>(new GmlClientManager(backend));
+        locator.RegisterConstant<IDiscordPresenceService>(new DiscordPresenceService(LauncherConfiguration.Current.DiscordApplicationId));
     }
 }

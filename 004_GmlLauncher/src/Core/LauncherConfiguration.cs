@@ -24,5 +24,6 @@ public sealed partial class LauncherConfiguration
     public string GameServerHost { get; set; } = "";
     public int GameServerPort { get; set; } = 25565;
     public string LocalBackendStartScript { get; set; } = "";
+    public string DiscordApplicationId { get; set; } = "";
     public static LauncherConfiguration Current { get; } = Load();
 }

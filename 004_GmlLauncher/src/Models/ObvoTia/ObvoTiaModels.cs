@@ -213,3 +213,14 @@ public sealed class DeviceBindingStatus
 
     public int HttpStatus { get; set; }
 }
+
+public sealed class ObvoTiaNewsItem
+{
+    public string Title { get; set; } = "";
+
+    public string Content { get; set; } = "";
+
+    public DateTime Date { get; set; }
+
+    public string? Url { get; set; }
+}
