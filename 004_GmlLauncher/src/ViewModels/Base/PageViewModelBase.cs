@@ -17,10 +17,17 @@ public abstract class PageViewModelBase(IScreen screen, ILocalizationService? lo
         localizationService ?? Locator.Current.GetService<ILocalizationService>();
 
     /// <summary>A toast on the main window; the title is a resource key such as "Error".</summary>
-    protected void ShowError(string title, string message) =>
+    protected void ShowError(string title, string message) => Show("#D03E3E", title, message);
+
+    protected void ShowSuccess(string title, string message) => Show("#2E9E5B", title, message);
+
+    private void Show(string color, string title, string message) =>
         (HostScreen as MainWindowViewModel)?.Manager
-        .CreateMessage(true, "#D03E3E", LocalizationService?.GetString(title) ?? title, message)
+        .CreateMessage(true, color, LocalizationService?.GetString(title) ?? title, message)
         .Dismiss()
         .WithDelay(TimeSpan.FromSeconds(3))
         .Queue();
+
+    /// <summary>Runs the work on a pool thread and waits for it.</summary>
+    protected Task ExecuteFromNewThread(Func<Task> action) => Task.Run(action);
 }

@@ -171,7 +171,6 @@ namespace Gml.Launcher.ViewModels.Pages
                     stored.SavedAccessKey!,
                     currentMotherboardId,
                     _lifetime.Token,
-                    preferredAuthToken: null,
                     migration: migration);
                 // A failure without a code is treated as transient, so the stored session is kept
                 // untouched.
