@@ -1,0 +1,76 @@
+using Backend.Stub;
+using Microsoft.AspNetCore.Builder;
+using Gml.Launcher.Core.Services;
+using Xunit;
+
+namespace Gml.Launcher.Tests;
+
+public class SignInTests : IAsyncLifetime
+{
+    private WebApplication _backend = null!;
+    private Uri _uri = null!;
+
+    public async Task InitializeAsync()
+    {
+        _backend = StubHost.Build(["--urls", "http://127.0.0.1:0"],
+            Path.Combine(AppContext.BaseDirectory, "data.json"));
+        await _backend.StartAsync();
+        _uri = new Uri(_backend.Urls.First());
+    }
+
+    public Task DisposeAsync() => _backend.DisposeAsync().AsTask();
+
+    [Fact]
+    public async Task AKeySignsInOnceAndRestoresOnlyOnItsBoard()
+    {
+        var api = new ObvoTiaApiService(_uri);
+        var first = await api.VerifyKeyAsync(" blz-test-0001-aaaa ", "BOARD-1");
+        Assert.True(first.Success);
+        Assert.Equal("Steve", first.Username);
+
+        var again = await api.VerifyKeyAsync("BLZ-TEST-0001-AAAA", "BOARD-1");
+        Assert.Equal(("KEY_USED", "BOARD-1", null), (again.Code, again.MotherboardId, again.Error));
+        var other = await api.VerifyKeyAsync("BLZ-TEST-0001-AAAA", "BOARD-2");
+        Assert.Equal("KEY_USED", other.Code);
+        Assert.NotNull(other.Error);
+    }
+
+    [Fact]
+    public async Task UnknownExpiredAndBlockedKeysAreRefusedWithTheirCodes()
+    {
+        var api = new ObvoTiaApiService(_uri);
+        Assert.Equal("KEY_NOT_FOUND", (await api.VerifyKeyAsync("BLZ-NOPE", "B")).Code);
+        Assert.Equal("SUBSCRIPTION_EXPIRED", (await api.VerifyKeyAsync("BLZ-TEST-0004-DDDD", "B")).Code);
+        var blocked = await api.VerifyKeyAsync("BLZ-TEST-0003-CCCC", "B");
+        Assert.True(blocked.Blocked);
+        Assert.Equal("Нарушение правил", blocked.Error);
+        Assert.True(await new BackendChecker(api).BackendIsActive());
+        Assert.False(await new BackendChecker(new ObvoTiaApiService(new Uri("http://127.0.0.1:1/"))).BackendIsActive());
+    }
+
+    [Fact]
+    public async Task DeviceBindingIsConfirmedOnItsPageWithTheAccountKey()
+    {
+        var api = new ObvoTiaApiService(_uri);
+        var session = await api.StartDeviceBindingAsync("BOARD-9", "PC");
+        Assert.Equal("pending", (await api.GetDeviceBindingStatusAsync(session)).State);
+
+        using var http = new HttpClient();
+        var confirm = await http.PostAsync(new Uri(_uri, session.VerificationPath),
+            new FormUrlEncodedContent([new("key", "BLZ-TEST-0002-BBBB")]));
+        confirm.EnsureSuccessStatusCode();
+        var status = await api.GetDeviceBindingStatusAsync(session);
+        Assert.Equal(("bound", "Alex"), (status.State, status.Username));
+    }
+
+    [Fact]
+    public async Task PasswordSignInAsksForTheSecondFactor()
+    {
+        var manager = new GmlClientManager(_uri);
+        Assert.True((await manager.Auth("steve", "steve-pass", "hw")).User.IsAuth);
+        Assert.NotEmpty((await manager.Auth("steve", "wrong", "hw")).ErrorMessage);
+        Assert.True((await manager.Auth("alex", "alex-pass", "hw")).User.Has2Fa);
+        Assert.False((await manager.AuthWith2Fa("alex", "alex-pass", "hw", "000000")).User.IsAuth);
+        Assert.True((await manager.AuthWith2Fa("alex", "alex-pass", "hw", "123456")).User.IsAuth);
+    }
+}
