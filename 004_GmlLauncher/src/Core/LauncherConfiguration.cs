@@ -23,6 +23,8 @@ public sealed partial class LauncherConfiguration
     public string ProfileName { get; set; } = "TelrivanModded1211";
     public string GameServerHost { get; set; } = "";
     public int GameServerPort { get; set; } = 25565;
+    /// <summary>The city weather forecast address (Open-Meteo; asked with latitude, longitude and current=weather_code).</summary>
+    public string WeatherUrl { get; set; } = "https://api.open-meteo.com/v1/forecast";
     public string LocalBackendStartScript { get; set; } = "";
     public static LauncherConfiguration Current { get; } = Load();
 }

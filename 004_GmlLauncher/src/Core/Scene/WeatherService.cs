@@ -1,4 +1,4 @@
-using System.Net.Http; using System.Text.Json; using System.Globalization;
+using System.Net.Http; using System.Text.Json; using System.Globalization; using Gml.Launcher.Core;
 namespace Gml.Launcher.Core.Scene;
 public sealed class WeatherService:IDisposable{
  public sealed record City(string Name,double Latitude,double Longitude);
@@ -21,7 +21,7 @@ public sealed class WeatherService:IDisposable{
  /// own token is swallowed silently; a timeout from HttpClient surfaces as
  /// OperationCanceledException without that token set and falls through to the failure branch.
  /// </summary>
- async Task Fetch(int city,CancellationToken cancellation){_busy=true;Status="Получаем погоду…";try{var selection=Cities[city];var url=string.Create(CultureInfo.InvariantCulture,$"https://api.open-meteo.com/v1/forecast?latitude={selection.Latitude}&longitude={selection.Longitude}&current=weather_code");using var response=await _client.GetAsync(url,cancellation);response.EnsureSuccessStatusCode();using var document=JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));cancellation.ThrowIfCancellationRequested();var code=document.RootElement.GetProperty("current").GetProperty("weather_code").GetInt32();Current=FromCode(code);Status=$"{selection.Name} · Open-Meteo · {DateTime.Now:HH:mm}";_next=DateTimeOffset.UtcNow.AddMinutes(15);}catch(OperationCanceledException)when(cancellation.IsCancellationRequested){}catch(Exception ex)when(ex is HttpRequestException or OperationCanceledException or JsonException or InvalidOperationException or KeyNotFoundException){Status="Погода недоступна · используем ручной выбор";Current=null;_next=DateTimeOffset.UtcNow.AddMinutes(2);}finally{_busy=false;}}
+ async Task Fetch(int city,CancellationToken cancellation){_busy=true;Status="Получаем погоду…";try{var selection=Cities[city];var url=string.Create(CultureInfo.InvariantCulture,$"{LauncherConfiguration.Current.WeatherUrl}?latitude={selection.Latitude}&longitude={selection.Longitude}&current=weather_code");using var response=await _client.GetAsync(url,cancellation);response.EnsureSuccessStatusCode();using var document=JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));cancellation.ThrowIfCancellationRequested();var code=document.RootElement.GetProperty("current").GetProperty("weather_code").GetInt32();Current=FromCode(code);Status=$"{selection.Name} · Open-Meteo · {DateTime.Now:HH:mm}";_next=DateTimeOffset.UtcNow.AddMinutes(15);}catch(OperationCanceledException)when(cancellation.IsCancellationRequested){}catch(Exception ex)when(ex is HttpRequestException or OperationCanceledException or JsonException or InvalidOperationException or KeyNotFoundException){Status="Погода недоступна · используем ручной выбор";Current=null;_next=DateTimeOffset.UtcNow.AddMinutes(2);}finally{_busy=false;}}
  /// <summary>
  /// WMO weather codes; any code not listed, including negatives or future values, falls back to
  /// Clouds.

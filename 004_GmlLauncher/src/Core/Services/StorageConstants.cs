@@ -10,6 +10,7 @@ public static class StorageConstants
     public const string User = "UserInfo";
     public const string ObvoTiaSession = "ObvoTiaSession";
     public const string Settings = "Settings";
+    public const string Environment = "EnvironmentSettings";
     public const string LastSelectedProfileName = "LastSelectedProfile";
     /// <summary>
     /// Changing any of these values makes data stored under the old key unreachable.

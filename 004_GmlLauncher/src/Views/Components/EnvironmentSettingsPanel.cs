@@ -18,6 +18,9 @@ public sealed class EnvironmentSettingsPanel : UserControl
         Toggle(panel, "Размытие стекла и оптические блики", s => s.GlassEffects, (s, v) => s with { GlassEffects = v });
         Choice(panel, "Освещение", new[] { "Исходный фон", "Рассвет", "День", "Закат", "Ночь" }, s => (int)s.Time, (s, v) => s with { Time = (SceneTime)v });
         Choice(panel, "Погода", new[] { "Ясно", "Облачно", "Пасмурно", "Дождь", "Ливень", "Гроза", "Туман", "Снег" }, s => (int)s.Weather, (s, v) => s with { Weather = (SceneWeather)v });
+        Choice(panel, "Источник погоды", new[] { "Вручную", "Демонстрация", "Погода города" }, s => (int)s.WeatherMode, (s, v) => s with { WeatherMode = (WeatherMode)v });
+        Choice(panel, "Город", Array.ConvertAll(WeatherService.Cities, c => c.Name), s => s.City, (s, v) => s with { City = v });
+        Toggle(panel, "Разрешаю запрос погоды города у погодного сервиса", s => s.WeatherConsent, (s, v) => s with { WeatherConsent = v });
         Toggle(panel, "Движение самолётов, облаков и персонажа", s => s.Enabled, (s, v) => s with { Enabled = v });
         Toggle(panel, "Снег и частицы в воздухе", s => s.Particles, (s, v) => s with { Particles = v });
         Toggle(panel, "Уменьшить движение · неподвижный фон", s => s.ReducedMotion, (s, v) => s with { ReducedMotion = v });
