@@ -25,7 +25,8 @@ public enum HfSection
     Play,
     News,
     Settings,
-    Profile
+    Profile,
+    Hidden
 }
 
 /// <summary>

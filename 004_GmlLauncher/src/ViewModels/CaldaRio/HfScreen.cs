@@ -1,18 +1,9 @@
 /*
- * Defines screen sections and a screen model whose Start returns an IDisposable.
+ * Defines a screen model whose Start returns an IDisposable (the sections are in HfNav.cs).
  */
 using System;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
-
-public enum HfSection
-{
-    None,
-    Play,
-    News,
-    Settings,
-    Profile,
-}
 
 public interface IHfScreenModel
 {

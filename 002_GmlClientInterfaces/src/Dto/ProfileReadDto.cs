@@ -1,0 +1,9 @@
+namespace Gml.Dto.Profile;
+
+/// <summary>A game profile (build) as the backend lists it.</summary>
+public class ProfileReadDto
+{
+    public string Name { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string GameVersion { get; set; } = string.Empty;
+}
