@@ -31,6 +31,8 @@ public partial class App : Application
         locator.RegisterConstant<IObvoTiaApiService>(api);
         locator.RegisterConstant<IBackendChecker>(new BackendChecker(api));
         locator.RegisterConstant<IGmlClientManager>(new GmlClientManager(backend));
+        locator.RegisterConstant<IMinecraftLaunchService>(new MinecraftLaunchService(
+            Locator.Current.GetService<ISystemService>()!, Locator.Current.GetService<ISettingsService>()!));
         locator.RegisterConstant<IDiscordPresenceService>(new DiscordPresenceService(LauncherConfiguration.Current.DiscordApplicationId));
     }
 }

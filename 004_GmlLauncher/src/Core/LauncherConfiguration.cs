@@ -19,12 +19,14 @@ public sealed partial class LauncherConfiguration
     public string BackendUrl { get; set; } = "";
     public string WebsiteUrl { get; set; } = "http://localhost/azuriom";
     public string DataDirectory { get; set; } = "";
-    public string LegacyDataDirectory { get; private set; } = "";
+    public string LegacyDataDirectory { get; set; } = "";
     public string ProfileName { get; set; } = "TelrivanModded1211";
     public string GameServerHost { get; set; } = "";
     public int GameServerPort { get; set; } = 25565;
     /// <summary>The city weather forecast address (Open-Meteo; asked with latitude, longitude and current=weather_code).</summary>
     public string WeatherUrl { get; set; } = "https://api.open-meteo.com/v1/forecast";
+    /// <summary>The NeoForge mirror the launch takes the NeoForge package (and rewritten Maven files) from.</summary>
+    public string NeoForgeMirrorUrl { get; set; } = "https://obvotia.online";
     public string LocalBackendStartScript { get; set; } = "";
     public string DiscordApplicationId { get; set; } = "";
     public static LauncherConfiguration Current { get; } = Load();

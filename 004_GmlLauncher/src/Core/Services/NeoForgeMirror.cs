@@ -12,7 +12,7 @@ namespace Gml.Launcher.Core.Services;
 /// </summary>
 public static class NeoForgeMirror
 {
-    public const string SiteOrigin = "https://obvotia.online";
+    public static string SiteOrigin => LauncherConfiguration.Current.NeoForgeMirrorUrl.TrimEnd('/');
     /// <summary>
     /// Cap on the summed uncompressed entry sizes of one package: 2_147_483_648 bytes is exactly 2
     /// GiB.

@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Alletix.Dto.Profile;
-using Alletix.Web.Api.Domains.System;
+using Gml.Web.Api.Domains.System;
 
 namespace Alletix.Client.Helpers;
 
