@@ -1,4 +1,5 @@
-// Stand-in backend: sign-in, device binding, status, news, policy and modpack manifest routes,
+// Stand-in backend: sign-in, device binding, status, news, policy and modpack routes (the manifest
+// is in FilesRoutes),
 // answered from data.json ("accounts", "status", "news", "policy", "modpack"). Keys are only
 // checked against the accounts, never issued.
 using System.Collections.Concurrent;
@@ -48,7 +49,6 @@ public static class LauncherRoutes
         app.MapGet("/api/launcher/policy", () => data.Root["policy"]);
         app.MapGet("/api/launcher/news", () => data.Root["news"] ?? new JsonArray());
         app.MapGet("/api/launcher/modpack", () => data.Root["modpack"]);
-        app.MapGet("/api/launcher/modpack/manifest", () => data.Root["modpack"]);
 
         app.MapPost("/api/launcher/verify-key", (JsonObject body) =>
         {
