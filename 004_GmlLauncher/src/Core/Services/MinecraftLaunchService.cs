@@ -56,7 +56,8 @@ public sealed class MinecraftLaunchService(ISystemService systemService, ISettin
 
             stage = "launch";
             Report(progress, "Запуск", "Подготовка запуска Minecraft...");
-            var process = new Process { StartInfo = await BuildStartInfoAsync(username, modpack, game, version, cancellationToken) };
+            var versions = await ReadVersionsAsync(game, version, cancellationToken);
+            var process = new Process { StartInfo = await BuildStartInfoAsync(username, modpack, game, version, versions) };
             NeoForgeMirror.PrepareNeoForgeClasspath(process.StartInfo, game, modpack.MinecraftVersion, modpack.LoaderVersion);
             MinecraftServerList.EnsureTelrivan(game);
             VisualCompatibilityPreferences.Apply(game);
@@ -65,7 +66,8 @@ public sealed class MinecraftLaunchService(ISystemService systemService, ISettin
             if (!CompactGameRuntime.Apply(process))
             {
                 stage = "java";
-                process.StartInfo.FileName = FindJava(root, await JavaMajorAsync(game, version, modpack, cancellationToken));
+                process.StartInfo.FileName = FindJava(root, versions.Select(json => (int?)json["javaVersion"]?["majorVersion"]).FirstOrDefault(major => major is not null)
+                    ?? JavaRuntimeService.DetectRequiredJavaVersion(new ProfileReadInfoDto { MinecraftVersion = modpack.MinecraftVersion }));
             }
             process.Start();
             GameWindowBranding.Start(process);
@@ -89,13 +91,8 @@ public sealed class MinecraftLaunchService(ISystemService systemService, ISettin
         return chain;
     }
 
-    private static async Task<int> JavaMajorAsync(string game, string version, ModpackLaunchConfig modpack, CancellationToken cancellationToken) =>
-        (await ReadVersionsAsync(game, version, cancellationToken)).Select(json => (int?)json["javaVersion"]?["majorVersion"]).FirstOrDefault(major => major is not null)
-        ?? JavaRuntimeService.DetectRequiredJavaVersion(new ProfileReadInfoDto { MinecraftVersion = modpack.MinecraftVersion });
-
-    private async Task<ProcessStartInfo> BuildStartInfoAsync(string username, ModpackLaunchConfig modpack, string game, string version, CancellationToken cancellationToken)
+    private async Task<ProcessStartInfo> BuildStartInfoAsync(string username, ModpackLaunchConfig modpack, string game, string version, List<JsonObject> chain)
     {
-        var chain = await ReadVersionsAsync(game, version, cancellationToken);
         string? First(string name) => chain.Select(json => (string?)json[name]).FirstOrDefault(value => value is not null);
         var jar = First("jar") ?? (string)chain[^1]["id"]!;
         var classpath = chain.SelectMany(json => json["libraries"]?.AsArray() ?? [])
