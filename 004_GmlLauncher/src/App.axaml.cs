@@ -1,8 +1,12 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core;
 using Gml.Launcher.Core.Services;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.Pages;
+using Gml.Launcher.Views;
 using Splat;
 
 namespace Gml.Launcher;
@@ -14,7 +18,17 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         RegisterServices();
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = CreateMainWindow();
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The main window on its view model, opened on the login page.</summary>
+    public static MainWindow CreateMainWindow()
+    {
+        var screen = new MainWindowViewModel();
+        screen.Router.Navigate.Execute(new LoginPageViewModel(screen, screen.OnClosed));
+        return new MainWindow { DataContext = screen };
     }
 
     /// <summary>The services the screens resolve from Splat's locator.</summary>

@@ -16,11 +16,7 @@ public class AppViewLocator : IViewLocator, IEnableLogger
     /// </summary>
     public IViewFor ResolveView<T>(T viewModel, string? contract = null) => viewModel switch
     {
-        ModsPageViewModel => new ModsPageView { DataContext = viewModel },
-        OverviewPageViewModel => new OverviewPageView { DataContext = viewModel },
         ObvoTiaLauncherPageViewModel => new ObvoTiaLauncherPageView { DataContext = viewModel },
-        ProfilePageViewModel => new ProfilePageView { DataContext = viewModel },
-        SettingsPageViewModel => new SettingsPageView { DataContext = viewModel },
         LoginPageViewModel => new LoginPageView { DataContext = viewModel },
         _ => throw new ArgumentOutOfRangeException(nameof(viewModel))
     };
