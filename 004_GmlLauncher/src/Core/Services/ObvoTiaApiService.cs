@@ -57,6 +57,8 @@ public class ObvoTiaApiService(Uri baseUri, HttpClient? http = null) : IObvoTiaA
 
     public async Task SyncSkinAsync(string key, string motherboardId, string skinPath, CancellationToken cancellationToken = default)
     {
+        // No custom skin chosen: nothing to send.
+        if (string.IsNullOrEmpty(skinPath)) return;
         using var form = new MultipartFormDataContent
         {
             { new StringContent(key), "key" },
