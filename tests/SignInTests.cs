@@ -1,6 +1,11 @@
 using Backend.Stub;
 using Microsoft.AspNetCore.Builder;
 using Gml.Launcher.Core.Services;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.Pages;
+using ReactiveUI;
 using Xunit;
 
 namespace Gml.Launcher.Tests;
@@ -19,6 +24,36 @@ public class SignInTests : IAsyncLifetime
     }
 
     public Task DisposeAsync() => _backend.DisposeAsync().AsTask();
+
+    [AvaloniaFact]
+    public async Task TheLoginPageSignsInWithAKeyAndLogoutReturnsToIt()
+    {
+        var api = new ObvoTiaApiService(_uri);
+        var main = new MainWindowViewModel();
+        var storage = new MemoryStorageService();
+        main.Router.Navigate.Execute(new LoginPageViewModel(main, main.OnClosed, api, storage, new SystemService(),
+            new BackendChecker(api))).Subscribe();
+        var login = (LoginPageViewModel)main.Router.GetCurrentViewModel()!;
+
+        login.AccessKey = "BLZ-TEST-0001-AAAA";
+        login.LoginCommand.Execute(null);
+        var page = await Until(() => main.Router.GetCurrentViewModel() as ObvoTiaLauncherPageViewModel);
+        Assert.Equal("Steve", page.Session.Username);
+
+        page.LogoutCommand.Execute(null);
+        await Until(() => main.Router.GetCurrentViewModel() as LoginPageViewModel);
+    }
+
+    private static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found) return found;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException(typeof(T).Name);
+    }
 
     [Fact]
     public async Task AKeySignsInOnceAndRestoresOnlyOnItsBoard()
