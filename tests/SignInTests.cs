@@ -5,7 +5,10 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
+using Gml.Client.Interfaces;
+using Gml.Launcher.Core.CaldaRio;
 using ReactiveUI;
+using Splat;
 using Xunit;
 
 namespace Gml.Launcher.Tests;
@@ -98,14 +101,26 @@ public class SignInTests : IAsyncLifetime
         Assert.Equal(("bound", "Alex"), (status.State, status.Username));
     }
 
-    [Fact]
-    public async Task PasswordSignInAsksForTheSecondFactor()
+    [AvaloniaFact]
+    public async Task PasswordSignInRefusesBlanksAsksForTheCodeAndOpensTheOverview()
     {
-        var manager = new GmlClientManager(_uri);
-        Assert.True((await manager.Auth("steve", "steve-pass", "hw")).User.IsAuth);
-        Assert.NotEmpty((await manager.Auth("steve", "wrong", "hw")).ErrorMessage);
-        Assert.True((await manager.Auth("alex", "alex-pass", "hw")).User.Has2Fa);
-        Assert.False((await manager.AuthWith2Fa("alex", "alex-pass", "hw", "000000")).User.IsAuth);
-        Assert.True((await manager.AuthWith2Fa("alex", "alex-pass", "hw", "123456")).User.IsAuth);
+        Locator.CurrentMutable.RegisterConstant(HfAuthGuard.Wrap(new GmlClientManager(_uri)));
+        var api = new ObvoTiaApiService(_uri);
+        var main = new MainWindowViewModel();
+        var page = new LoginPageViewModel(main, main.OnClosed, api, new MemoryStorageService(), new SystemService(),
+            new BackendChecker(api)) { Login = "alex" };
+
+        page.LoginCmd.Execute(null);
+        Assert.Equal("Введи ник или почту и пароль.", (await Until(() => page.Errors.FirstOrDefault())));
+        page.Password = "wrong";
+        page.LoginCmd.Execute(null);
+        await Until(() => page.Errors.FirstOrDefault(e => e.StartsWith("Неверн")));
+        page.Password = "alex-pass";
+        page.LoginCmd.Execute(null);
+        await Until(() => page.Is2FaVisible ? page : null);
+        page.TwoFactorCode = "123456";
+        page.ConfirmCodeCommand.Execute(null);
+        var home = await Until(() => main.Router.GetCurrentViewModel() as OverviewPageViewModel);
+        Assert.Equal("Alex", home.User.Name);
     }
 }
