@@ -6,21 +6,13 @@ namespace Alletix.Launcher.Views
     /// <summary>
     /// Class Alletix.Launcher.Views.BrowserMainView.
     /// </summary>
-    public class BrowserMainView : global::Avalonia.ReactiveUI.ReactiveUserControl<global::Alletix.Launcher.ViewModels.MainWindowViewModel>
+    public partial class BrowserMainView : global::Avalonia.ReactiveUI.ReactiveUserControl<global::Gml.Launcher.ViewModels.MainWindowViewModel>
     {
 
         public BrowserMainView()
         {
             // Loads the markup paired by x:Class; without it the view stays empty.
             InitializeComponent(true);
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

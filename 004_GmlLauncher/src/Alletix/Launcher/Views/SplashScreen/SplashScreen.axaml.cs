@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.ReactiveUI;
-using Alletix.Launcher.ViewModels;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.Views;
 
 namespace Alletix.Launcher.Views.SplashScreen;
 
