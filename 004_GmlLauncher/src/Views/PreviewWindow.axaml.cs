@@ -21,7 +21,7 @@ using ReactiveUI;
 
 namespace Gml.Launcher.Views;
 
-public class PreviewWindow : Window
+public partial class PreviewWindow : Window
 {
     public PreviewWindow()
     {
@@ -46,8 +46,7 @@ public class PreviewWindow : Window
             SelectedProfile = profile
         };
         var login = this.FindControl<LoginPageView>("LoginPanel");
-        login.FindControl<TextBox>("LoginInput").IsReadOnly = true;
-        login.FindControl<TextBox>("PasswordInput").IsReadOnly = true;
+        login.FindControl<TextBox>("AccessKeyBox").IsReadOnly = true;
         var signIn = login.FindControl<Button>("SignInButton");
         // Clearing first drops whatever value or binding the view set, so in the preview the
         // sign-in button stays enabled and runs no command.
@@ -124,19 +123,9 @@ public class PreviewWindow : Window
             signIn.IsEnabled = true;
             await Task.Delay(140);
             await Export(Path.Combine(output, "login.png"));
-            login.FindControl<TextBox>("LoginInput").Focus();
+            login.FindControl<TextBox>("AccessKeyBox").Focus();
             await Task.Delay(100);
             await Export(Path.Combine(output, "login-focus.png"));
-            var twoFactor = login.FindControl<Border>("TwoFactorScrim");
-            twoFactor.IsVisible = true;
-            await Task.Delay(100);
-            // The 2FA scrim must match the login view's size exactly, or the run fails.
-            if (twoFactor.Bounds.Size != login.Bounds.Size)
-            {
-                throw new InvalidOperationException("The 2FA overlay must cover the full login view.");
-            }
-            await Export(Path.Combine(output, "two-factor.png"));
-            twoFactor.IsVisible = false;
 
             // Shrinks to 1100×720 to capture both views at minimum size.
             Width = MinWidth;
@@ -148,7 +137,7 @@ public class PreviewWindow : Window
             await Export(Path.Combine(output, "overview-minimum.png"));
             // Written only once every check and export has passed.
             File.WriteAllText(Path.Combine(output, "verification.txt"),
-                "Dashboard, login, 2FA and minimum-size views rendered.");
+                "Dashboard, login and minimum-size views rendered.");
         }
         catch (Exception exception)
         {

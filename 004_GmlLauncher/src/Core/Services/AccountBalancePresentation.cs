@@ -47,7 +47,7 @@ public sealed partial class AccountBalancePresentation : ReactiveObject, IDispos
         _refreshing = true;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, AuthenticationService.BuildUri("api/launcher/balance"));
+            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(LauncherConfiguration.Current.BackendUrl), "api/launcher/balance"));
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _user.AccessToken);
             using var response = await _http.SendAsync(request, _stop.Token).ConfigureAwait(false);
             // A non-success status gives a null balance, which resets Display to "—" and Amount to

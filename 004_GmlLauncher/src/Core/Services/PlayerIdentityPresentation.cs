@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Gml.Launcher.Core.Constants;
 using ReactiveUI.SourceGenerators;
 using ReactiveUI;
 

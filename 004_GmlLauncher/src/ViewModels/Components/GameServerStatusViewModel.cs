@@ -1,6 +1,8 @@
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Avalonia.Threading;
+using Gml.Launcher.Core;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
@@ -39,6 +41,7 @@ public sealed partial class GameServerStatusViewModel : ReactiveObject, IDisposa
         Details = "Адрес игрового сервера не задан. Онлайн и пинг появятся после его подключения.";
         _timer.Tick += async (_, _) => await RefreshAsync();
         _timer.Start();
+        SetEndpoint(LauncherConfiguration.Current.GameServerHost, LauncherConfiguration.Current.GameServerPort);
     }
 
     public void SetEndpoint(string host, int port)
@@ -67,7 +70,18 @@ public sealed partial class GameServerStatusViewModel : ReactiveObject, IDisposa
         var revision = _revision;
         try
         {
-            var result = await MinecraftStatusClient.QueryAsync(_host, _port, _lifetime.Token);
+            MinecraftStatusResult result;
+            try
+            {
+                result = _host.Length == 0 ? new(MinecraftStatusKind.NotConfigured)
+                    : await MinecraftStatusClient.QueryAsync(_host, _port, _lifetime.Token, TimeSpan.FromSeconds(5));
+            }
+            // A server that refuses, stays silent or answers outside the protocol is unavailable.
+            catch (Exception e) when (e is SocketException or IOException or InvalidDataException or System.Text.Json.JsonException
+                                      || (e is OperationCanceledException && !_lifetime.IsCancellationRequested))
+            {
+                result = new(MinecraftStatusKind.Unavailable);
+            }
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 if (_disposed || revision != _revision)
