@@ -1,6 +1,6 @@
 // Stand-in for the launcher's backend (a server these machines lack): a small ASP.NET Core
 // minimal API that answers the routes the launcher calls from the data in data.json beside it.
-// Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
+// Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080 [--GamePort 25571]
 using Backend.Stub;
 
 var app = StubHost.Build(args);
@@ -19,6 +19,8 @@ namespace Backend.Stub
             app.MapLauncherRoutes(data);
             app.MapFileRoutes(data);
             app.MapWeatherRoutes(data);
+            if (int.TryParse(builder.Configuration["GamePort"], out var gamePort))
+                app.Lifetime.ApplicationStarted.Register(() => GameStatusListener.Start(data, gamePort, app.Lifetime.ApplicationStopping));
             return app;
         }
     }

@@ -33,7 +33,10 @@ public static class MinecraftStatusClient
 
         var response = await ReadPacketAsync(stream, token);
         if (response[0] != 0) throw new InvalidDataException("Unexpected status response.");
-        using var document = JsonDocument.Parse(Encoding.UTF8.GetString(response, 1, response.Length - 1));
+        // The JSON comes as a protocol string: its UTF-8 length as a VarInt first.
+        var start = 1;
+        while (start < response.Length && (response[start++] & 0x80) != 0) { }
+        using var document = JsonDocument.Parse(Encoding.UTF8.GetString(response, start, response.Length - start));
         int online = 0, capacity = 0;
         if (document.RootElement.TryGetProperty("players", out var players))
         {
