@@ -43,4 +43,19 @@ public class SceneRuleTests
         Assert.Equal(SceneWeather.Thunder, WeatherService.FromCode(95));
         Assert.Equal(SceneWeather.Clouds, WeatherService.FromCode(-1));
     }
+
+    [Fact]
+    public void TheAtmosphereEasesBetweenItsKeysAndThePresetsFixTheHour()
+    {
+        var morning = SceneAtmosphere.At(new DateTime(2026, 1, 1, 7, 30, 0), SceneTime.System);
+        Assert.Equal(7.5f, morning.Hour);
+        // Smoothstep: a quarter of the way from the 7 to the 9 key eases to .15625.
+        Assert.Equal(.58f + .42f * .15625f, morning.Daylight, 4);
+
+        var noon = new DateTime(2026, 1, 1, 12, 0, 0);
+        var (day, night) = (SceneAtmosphere.At(noon, SceneTime.Day), SceneAtmosphere.At(noon, SceneTime.Night));
+        Assert.Equal((13f, 1f, .1f), (day.Hour, day.Daylight, day.Warmth));
+        Assert.Equal((0f, .1f), (night.Hour, night.Daylight));
+        Assert.Equal(1f, SceneAtmosphere.At(noon, SceneTime.Dawn).Warmth);
+    }
 }
