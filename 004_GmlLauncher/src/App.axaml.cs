@@ -19,7 +19,7 @@ public partial class App : Application
     {
         RegisterServices();
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            desktop.MainWindow = CreateMainWindow();
+            desktop.MainWindow = LauncherConfiguration.PreviewRequested ? new PreviewWindow() : CreateMainWindow();
         base.OnFrameworkInitializationCompleted();
     }
 
