@@ -26,7 +26,7 @@ public sealed record HfNewsItem(
 /// <summary>
 /// Ответ новостного пути: список записей или признак сбоя загрузки.
 /// </summary>
-public sealed record HfNewsResult(IReadOnlyList<HfNewsItem> Items, bool Failed)
+public sealed record HfNewsResult(IReadOnlyList<HfNewsItem> Items, bool Stale = false, bool Failed = false)
 {
     /// <summary>
     /// This single shared instance is what HfNewsCard.Message recognises, through Failed, to show

@@ -6,8 +6,9 @@ using Gml.Launcher.Core.Services;
 using ReactiveUI;
 using System;
 using System.Diagnostics;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
-using GmlCore.Interfaces.User;
+using Gml.Client.Interfaces;
 using Sentry;
 
 namespace Gml.Launcher.ViewModels.CaldaRio
@@ -23,7 +24,7 @@ namespace Gml.Launcher.ViewModels.CaldaRio
         {
             // Writing null under the UserInfo key removes the saved sign-in, and this finishes
             // before navigation starts.
-            await storage.SetAsync<IUser>("UserInfo", null);
+            await storage.SetAsync<ILauncherUser>("UserInfo", null);
             // NavigateAndReset clears the navigation stack, so Back cannot return to the signed-in
             // screens.
             await router.NavigateAndReset.Execute(login());

@@ -322,6 +322,24 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
         }
     }
 
+    /// <summary>
+    /// A null manifest falls back to the defaults below for every field. Size falls back to 0, and
+    /// the archive url prefers ModsArchiveUrl over ArchiveUrl.
+    /// </summary>
+    internal static ModpackLaunchConfig ToLaunchConfig(ModpackResponse? modpackData) => new()
+    {
+        MinecraftVersion = modpackData?.MinecraftVersion ?? "1.21.1",
+        LoaderVersion = modpackData?.LoaderVersion ?? "21.1.265",
+        Version = modpackData?.Version,
+        Size = modpackData?.Size ?? 0,
+        Sha256 = modpackData?.Sha256,
+        ModsArchiveUrl = modpackData?.ModsArchiveUrl ?? modpackData?.ArchiveUrl,
+        MirrorUrl = modpackData?.MirrorUrl,
+        ServerIp = modpackData?.ServerIp ?? "server.example",
+        ServerPort = modpackData?.ServerPort ?? 25571,
+        RecommendedRamMb = modpackData?.RecommendedRamMb ?? 6144
+    };
+
     private async Task LaunchInternal(bool forceReinstall)
     {
         if (string.IsNullOrWhiteSpace(Session.Username))
@@ -410,22 +428,7 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
             {
             }
 
-            // A null manifest falls back to the defaults below for every field. Size falls back to
-            // 0, and the archive url prefers ModsArchiveUrl over ArchiveUrl.
-            var modpackData = await _api.GetModpackManifestAsync();
-            var modpack = new ModpackLaunchConfig
-            {
-                MinecraftVersion = modpackData?.MinecraftVersion ?? "1.21.1",
-                LoaderVersion = modpackData?.LoaderVersion ?? "21.1.265",
-                Version = modpackData?.Version,
-                Size = modpackData?.Size ?? 0,
-                Sha256 = modpackData?.Sha256,
-                ModsArchiveUrl = modpackData?.ModsArchiveUrl ?? modpackData?.ArchiveUrl,
-                MirrorUrl = modpackData?.MirrorUrl,
-                ServerIp = modpackData?.ServerIp ?? "server.example",
-                ServerPort = modpackData?.ServerPort ?? 25571,
-                RecommendedRamMb = modpackData?.RecommendedRamMb ?? 6144
-            };
+            var modpack = ToLaunchConfig(await _api.GetModpackManifestAsync());
 
             var progress = new Progress<LaunchProgress>(UpdateLaunchProgress);
 

@@ -35,12 +35,12 @@ namespace Gml.Launcher.Views.CaldaRio {
         private static Control BuildOptionButton() {
             var button = new HfButton();
             button.Classes.Add("option");
-            // Adds the "selected" style class while IsSelected is true and removes it when it
+            // Adds the "selected" style class while Selected is true and removes it when it
             // becomes false.
-            button.BindClass("selected", new Binding("IsSelected"), null);
+            button.BindClass("selected", new Binding("Selected"), null);
             // A button's data context is its option, not the page, so the binding climbs to the
-            // nearest ItemsControl and reads the command from its DataContext.ViewModel.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.ViewModel.SelectOptionCommand") {
+            // nearest ItemsControl and reads the command from its DataContext.Picker.
+            button.Bind(Button.CommandProperty, new Binding("DataContext.Picker.SelectCommand") {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) {
                     AncestorType = typeof(ItemsControl)
                 }
@@ -74,7 +74,7 @@ namespace Gml.Launcher.Views.CaldaRio {
                 VerticalAlignment = VerticalAlignment.Center,
                 Content = "ДЛЯ ТВОЕГО ПК"
             };
-            badge.Bind(Visual.IsVisibleProperty, new Binding("IsRecommended"));
+            badge.Bind(Visual.IsVisibleProperty, new Binding("Recommended"));
             header.Children.Add(badge);
 
             var description = new TextBlock {
@@ -82,13 +82,13 @@ namespace Gml.Launcher.Views.CaldaRio {
                 LineHeight = 16d,
                 TextWrapping = TextWrapping.Wrap
             };
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Hint"));
             // Binding to the resource observable rather than reading the brush once keeps the
             // foreground updated if the resource is replaced.
             description.Bind(TextBlock.ForegroundProperty, description.GetResourceObservable("HfMutedBrush"));
             // A hidden text block takes no layout space, so options without a description don't
             // keep an empty line.
-            description.Bind(Visual.IsVisibleProperty, new Binding("HasDescription"));
+            description.Bind(Visual.IsVisibleProperty, new Binding("HasHint"));
             content.Children.Add(description);
 
             return button;

@@ -18,6 +18,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
@@ -40,16 +41,6 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
     private const string NewsUrl = "https://www.harbor-news.example/novosti/";
 
     /// <summary>
-    /// Handles presses on the transparent layer behind the open version menu; the press is
-    /// forwarded to the view model and marked handled so it goes no further up the tree.
-    /// </summary>
-    private void OnDismiss(object? sender, PointerPressedEventArgs e)
-    {
-        ViewModel.DismissLastPlayed();
-        e.Handled = true;
-    }
-
-    /// <summary>
     /// Order matters here: the three brushes must be in Resources before AddStyles and
     /// BuildBottomBar, because both read them with the indexer at build time and would throw on a
     /// missing key. Children added later are drawn on top, so the two overlays come last and the
@@ -58,11 +49,13 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
     /// </summary>
     private void InitializeComponent()
     {
+        // HfOverviewView.axaml holds the welcome column template in Resources.
+        AvaloniaXamlLoader.Load(this);
         var nameScope = new NameScope();
 
-        Resources.Add("HfBarBrush", CreateBarBrush());
-        Resources.Add("HfGlassBrush", CreateGlassBrush());
-        Resources.Add("HfGlassHoverBrush", CreateGlassHoverBrush());
+        Resources.Add("HfBarBrush", CreateNightBrush());
+        Resources.Add("HfGlassBrush", CreateVoidSoftBrush());
+        Resources.Add("HfGlassHoverBrush", CreateVoidBrush());
 
         AddStyles();
 
@@ -311,7 +304,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
 
     /// <summary>
     /// The news list and the empty-state ticket share one fixed 116 px cell. Which one shows is
-    /// driven only by Home.HasNews and Home.NewsEmpty from the view model; this method does not
+    /// driven only by Info.HasNews and Info.HasNewsMessage from the view model; this method does not
     /// keep them mutually exclusive. The finished section goes into grid row 1.
     /// </summary>
     private Control BuildNews(INameScope nameScope)
@@ -339,7 +332,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Content = CreateLinkContent("Все новости", "hf-status")
         };
         Grid.SetColumn(allNews, 1);
-        allNews.Bind(Button.CommandProperty, new Binding("OpenNewsCommand"));
+        allNews.Bind(Button.CommandProperty, new Binding("GoNewsCommand"));
         header.Children.Add(allNews);
 
         // The -8 side margins let the card row extend 8 px past the section on each side. The item
@@ -349,12 +342,12 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         {
             Name = "NewsRow",
             Margin = new Thickness(-8, 0, -8, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(CreateNewsPanel),
-            ItemTemplate = new FuncDataTemplate<HfNewsCard>((card, _) => CreateNewsCard(card))
+            ItemsPanel = CardsPanelTemplate,
+            ItemTemplate = CardTemplate
         };
         nameScope.Register("NewsRow", newsRow);
-        newsRow.Bind(ItemsControl.ItemsSourceProperty, new Binding("Home.News"));
-        newsRow.Bind(Visual.IsVisibleProperty, new Binding("Home.HasNews"));
+        newsRow.Bind(ItemsControl.ItemsSourceProperty, new Binding("Info.News"));
+        newsRow.Bind(Visual.IsVisibleProperty, new Binding("Info.HasNews"));
 
         var emptyText = new TextBlock
         {
@@ -363,8 +356,8 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             TextAlignment = TextAlignment.Center
         };
         // The message text comes from the view model, so the same ticket can show whatever text
-        // Home.NewsMessage holds.
-        emptyText.Bind(TextBlock.TextProperty, new Binding("Home.NewsMessage"));
+        // Info.NewsMessage holds.
+        emptyText.Bind(TextBlock.TextProperty, new Binding("Info.NewsMessage"));
 
         var openSite = new HfButton
         {
@@ -374,7 +367,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             CommandParameter = NewsUrl,
             Content = CreateLinkContent("Открыть на сайте", null)
         };
-        openSite.Bind(Button.CommandProperty, new Binding("Commands.OpenUrlCommand"));
+        openSite.Bind(Button.CommandProperty, new Binding("Page.OpenUrlCommand"));
 
         // At 112 px high and top-aligned inside the 116 px area, the ticket leaves 4 px free below
         // it.
@@ -391,7 +384,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
                 Children = { emptyText, openSite }
             }
         };
-        emptyTicket.Bind(Visual.IsVisibleProperty, new Binding("Home.NewsEmpty"));
+        emptyTicket.Bind(Visual.IsVisibleProperty, new Binding("Info.HasNewsMessage"));
         BindResource(emptyTicket, Border.BackgroundProperty, "HfTicketBrush");
         BindResource(emptyTicket, Border.BorderBrushProperty, "HfLineBrush");
 
@@ -473,14 +466,14 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
     {
         var recommended = new TextBlock { Text = "Подобрано для твоего ПК", FontSize = 11 };
         BindResource(recommended, TextBlock.ForegroundProperty, "HfBrassBrush");
-        recommended.Bind(Visual.IsVisibleProperty, new Binding("VersionPicker.IsRecommended"));
+        recommended.Bind(Visual.IsVisibleProperty, new Binding("Picker.CurrentIsAdvised"));
 
         var caption = new TextBlock { Text = "Версия игры", FontSize = 11 };
         BindResource(caption, TextBlock.ForegroundProperty, "HfMutedBrush");
-        caption.Bind(Visual.IsVisibleProperty, new Binding("!VersionPicker.IsRecommended"));
+        caption.Bind(Visual.IsVisibleProperty, new Binding("!Picker.CurrentIsAdvised"));
 
         var selected = new TextBlock { FontSize = 15, FontWeight = FontWeight.SemiBold };
-        selected.Bind(TextBlock.TextProperty, new Binding("VersionPicker.SelectedName"));
+        selected.Bind(TextBlock.TextProperty, new Binding("Picker.CurrentTitle"));
         BindResource(selected, TextBlock.ForegroundProperty, "HfTextBrush");
 
         // Both icons share grid column 1 and overlap; IsOpen decides which one is drawn.
@@ -491,7 +484,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(lessIcon, 1);
-        lessIcon.Bind(Visual.IsVisibleProperty, new Binding("!VersionPicker.IsOpen"));
+        lessIcon.Bind(Visual.IsVisibleProperty, new Binding("!Picker.IsOpen"));
 
         var moreIcon = new PixelIcon
         {
@@ -500,7 +493,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(moreIcon, 1);
-        moreIcon.Bind(Visual.IsVisibleProperty, new Binding("VersionPicker.IsOpen"));
+        moreIcon.Bind(Visual.IsVisibleProperty, new Binding("Picker.IsOpen"));
 
         var button = new HfButton
         {
@@ -523,10 +516,10 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         nameScope.Register("VersionButton", button);
         // Adds or removes the "open" style class as IsOpen changes, so styles can restyle the
         // button while the menu built in BuildVersionMenu is showing.
-        button.BindClass("open", new Binding("VersionPicker.IsOpen"), null);
-        button.Bind(Button.CommandProperty, new Binding("VersionPicker.ToggleCommand"));
-        button.Bind(Visual.IsVisibleProperty, new Binding("VersionPicker.IsAvailable"));
-        button.Bind(ToolTip.TipProperty, new Binding("VersionPicker.ToolTip"));
+        button.BindClass("open", new Binding("Picker.IsOpen"), null);
+        button.Bind(Button.CommandProperty, new Binding("Picker.ToggleCommand"));
+        button.Bind(Visual.IsVisibleProperty, new Binding("Picker.HasVersions"));
+        button.Bind(ToolTip.TipProperty, new Binding("Picker.Hint"));
         return button;
     }
 
@@ -545,7 +538,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Content = "ИГРАТЬ"
         };
         nameScope.Register("PlayButton", play);
-        play.Bind(Button.CommandProperty, new Binding("Commands.PlayCommand"));
+        play.Bind(Button.CommandProperty, new Binding("Page.PlayCommand"));
         play.Bind(InputElement.IsEnabledProperty, new Binding("CanPlay"));
         play.Bind(Visual.IsVisibleProperty, new Binding("IsIdle"));
 
@@ -563,8 +556,8 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
                 }
             }
         };
-        meter.Bind(HfSignMeter.ValueProperty, new Binding("Progress"));
-        meter.Bind(HfSignMeter.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+        meter.Bind(HfSignMeter.ValueProperty, new Binding("MeterValue"));
+        meter.Bind(HfSignMeter.IsIndeterminateProperty, new Binding("MeterIndeterminate"));
 
         var progressText = new TextBlock
         {
@@ -575,7 +568,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Margin = new Thickness(0, 0, 0, 4),
             Effect = CreateTextShadow()
         };
-        progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+        progressText.Bind(TextBlock.TextProperty, new Binding("SignLabel"));
 
         var progress = new Panel { Children = { meter, progressText } };
         progress.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
@@ -600,7 +593,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         };
         // NoWrap keeps long status text on a single line so it cannot overflow the fixed 18 px
         // row.
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("StepLine"));
         status.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
 
         // Top-aligned with a -40 top margin, the area's top edge sits 40 px above the bar, so the
@@ -621,20 +614,20 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
     }
 
     /// <summary>
-    /// Right-hand column for server information. The dot-and-text line and the player count are
-    /// shown or hidden on their own, by Home.HasServerStatus and Home.HasPlayers.
+    /// Right-hand column for server information: the dot-and-text status line, always shown, and
+    /// the pelena line, shown by Info.HasPelena.
     /// </summary>
     private static Control BuildServerStatus()
     {
         var dot = new HfStatusDot { VerticalAlignment = VerticalAlignment.Center };
-        dot.Bind(HfStatusDot.StateProperty, new Binding("Home.ServerState"));
+        dot.Bind(HfStatusDot.StateProperty, new Binding("Info.Dot"));
 
         var serverText = new TextBlock
         {
             Classes = { "hf-status" },
             VerticalAlignment = VerticalAlignment.Center
         };
-        serverText.Bind(TextBlock.TextProperty, new Binding("Home.ServerStatusText"));
+        serverText.Bind(TextBlock.TextProperty, new Binding("Info.StatusLine"));
 
         var serverLine = new StackPanel
         {
@@ -643,16 +636,15 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             HorizontalAlignment = HorizontalAlignment.Right,
             Children = { dot, serverText }
         };
-        serverLine.Bind(Visual.IsVisibleProperty, new Binding("Home.HasServerStatus"));
 
         var players = new TextBlock
         {
             FontSize = 12,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        players.Bind(TextBlock.TextProperty, new Binding("Home.PlayersText"));
+        players.Bind(TextBlock.TextProperty, new Binding("Info.PelenaShort"));
         BindResource(players, TextBlock.ForegroundProperty, "HfMutedBrush");
-        players.Bind(Visual.IsVisibleProperty, new Binding("Home.HasPlayers"));
+        players.Bind(Visual.IsVisibleProperty, new Binding("Info.HasPelena"));
 
         var column = new StackPanel
         {
@@ -666,7 +658,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
     }
 
     /// <summary>
-    /// Full-page overlay spanning all three grid rows, shown only while VersionPicker.IsOpen is
+    /// Full-page overlay spanning all three grid rows, shown only while Picker.IsOpen is
     /// true. Presses anywhere outside the menu land on the dismiss layer.
     /// </summary>
     private Control BuildVersionMenu(INameScope nameScope)
@@ -698,14 +690,14 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Margin = new Thickness(12, 8, 12, 6)
         };
 
-        // Options come from VersionPicker.Options, each typed as HfProfileCard and built by
-        // CreateProfileCard inside the panel from CreateProfilePanel.
+        // Options come from Picker.Versions, each an HfProfileCard built by OptionTemplate
+        // inside the panel from TagsPanelTemplate.
         var options = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateProfilePanel),
-            ItemTemplate = new FuncDataTemplate<HfProfileCard>((profile, _) => CreateProfileCard(profile))
+            ItemsPanel = TagsPanelTemplate,
+            ItemTemplate = OptionTemplate
         };
-        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("VersionPicker.Options"));
+        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Picker.Versions"));
 
         var frame = new Border
         {
@@ -734,12 +726,12 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         var overlay = new Panel { Children = { dismiss, menu } };
         Grid.SetRow(overlay, 0);
         Grid.SetRowSpan(overlay, 3);
-        overlay.Bind(Visual.IsVisibleProperty, new Binding("VersionPicker.IsOpen"));
+        overlay.Bind(Visual.IsVisibleProperty, new Binding("Picker.IsOpen"));
         return overlay;
     }
 
     /// <summary>
-    /// First-run overlay over the whole page, shown while Welcome.IsVisible is true. A backdrop
+    /// First-run overlay over the whole page, shown while Welcome.IsOpen is true. A backdrop
     /// sits under a scroll viewer holding the heading block, the option columns and the confirm
     /// footer; their style classes start the staged animations defined in AddStyles.
     /// </summary>
@@ -778,9 +770,9 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             FontSize = 13,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        hint.Bind(TextBlock.TextProperty, new Binding("Welcome.Hint"));
+        hint.Bind(TextBlock.TextProperty, new Binding("Welcome.PcLine"));
         BindResource(hint, TextBlock.ForegroundProperty, "HfBrassBrush");
-        hint.Bind(Visual.IsVisibleProperty, new Binding("Welcome.HasHint"));
+        hint.Bind(Visual.IsVisibleProperty, new Binding("Welcome.HasPcLine"));
 
         // The TranslateTransform set here is the object the hf-welcome-head animation moves by its
         // Y value.
@@ -793,12 +785,12 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Children = { heading, intro, hint }
         };
 
-        // Option columns come from Welcome.Columns, each typed as HfWelcomeColumn and built by
-        // CreateWelcomeColumn.
+        // Option columns come from Welcome.Columns, each an HfWelcomeColumn built by the
+        // HfWelcomeColumn template of HfOverviewView.axaml.
         var columns = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateWelcomePanel),
-            ItemTemplate = new FuncDataTemplate<HfWelcomeColumn>((column, _) => CreateWelcomeColumn(column))
+            ItemsPanel = OptionsPanelTemplate,
+            ItemTemplate = (IDataTemplate)Resources["HfWelcomeColumn"]!
         };
         columns.Bind(ItemsControl.ItemsSourceProperty, new Binding("Welcome.Columns"));
 
@@ -811,7 +803,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             Content = "ПОЕХАЛИ"
         };
         nameScope.Register("WelcomeGo", go);
-        go.Bind(Button.CommandProperty, new Binding("Welcome.ConfirmCommand"));
+        go.Bind(Button.CommandProperty, new Binding("Welcome.GoCommand"));
 
         var note = new TextBlock
         {
@@ -851,7 +843,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         var overlay = new Panel { Children = { scrim, scroll } };
         Grid.SetRow(overlay, 0);
         Grid.SetRowSpan(overlay, 3);
-        overlay.Bind(Visual.IsVisibleProperty, new Binding("Welcome.IsVisible"));
+        overlay.Bind(Visual.IsVisibleProperty, new Binding("Welcome.IsOpen"));
         return overlay;
     }
 

@@ -1,7 +1,7 @@
 /*
  * Builds the overview page's cards in code, not markup. Static templates create a one-row,
  * three-column grid, a tag stack and one card per item. Each card is an HfButton bound to the
- * item's Index, Tag, Title and Description. Clicking a card passes the item to OpenCardCommand,
+ * news card's Source, Date, Title and Text. Clicking a card passes the item to Info.OpenNewsCommand,
  * which it finds on the enclosing ItemsControl's view model. The tint helpers bind a brush's
  * colour to a theme resource looked up from this view, so a theme change recolours the brush while
  * its opacity stays fixed.
@@ -92,7 +92,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         card.Classes.Add("glass");
         // The card's DataContext is the item, so the binding climbs to the nearest ItemsControl
         // and reads the command from that control's DataContext.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.ViewModel.OpenCardCommand")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.Info.OpenNewsCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -112,7 +112,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
 
         var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         label.Classes.Add("hf-px16");
-        label.Bind(TextBlock.TextProperty, new Binding("Index"));
+        label.Bind(TextBlock.TextProperty, new Binding("Source"));
         label.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("HfOrangeBrush"));
         header.Children.Add(label);
 
@@ -123,7 +123,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(tag, 1);
-        tag.Bind(TextBlock.TextProperty, new Binding("Tag"));
+        tag.Bind(TextBlock.TextProperty, new Binding("Date"));
         tag.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("HfMutedBrush"));
         header.Children.Add(tag);
 
@@ -148,7 +148,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
             MaxLines = 2,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Text"));
         description.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("HfMutedBrush"));
         content.Children.Add(description);
 
