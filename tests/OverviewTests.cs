@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Backend.Stub;
+using Gml.Client.Models;
+using Gml.Launcher.Core.CaldaRio;
+using Gml.Launcher.Core.Services;
+using Gml.Launcher.ViewModels.Pages;
+using Gml.Launcher.Views.CaldaRio;
+using Microsoft.AspNetCore.Builder;
+using ReactiveUI;
+using Splat;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Gml.Launcher.Tests.OverviewTests))]
+
+namespace Gml.Launcher.Tests;
+
+public class OverviewTests
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>().UseHeadless(new());
+
+    private sealed class Screen : IScreen { public RoutingState Router { get; } = new(); }
+
+    private sealed class Launch : IMinecraftLaunchService
+    {
+        public readonly TaskCompletionSource<(string, ModpackLaunchConfig, bool)> Called = new();
+        public Task<Process?> LaunchAsync(string username, ModpackLaunchConfig modpack, IProgress<LaunchProgress>? progress = null,
+            CancellationToken cancellationToken = default, bool forceReinstall = false)
+        {
+            Called.TrySetResult((username, modpack, forceReinstall));
+            return Task.FromResult<Process?>(null);
+        }
+        public string GetGameLogsDirectory() => string.Empty;
+        public string GetDiagnosticsText() => string.Empty;
+    }
+
+    [AvaloniaFact]
+    public async Task ReinstallOnTheOverviewLaunchesTheManifestModpackAfresh()
+    {
+        await using var backend = StubHost.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(AppContext.BaseDirectory, "data.json"));
+        await backend.StartAsync();
+        var launch = new Launch();
+        Locator.CurrentMutable.RegisterConstant<IObvoTiaApiService>(new ObvoTiaApiService(new Uri(backend.Urls.First())));
+        Locator.CurrentMutable.RegisterConstant<IMinecraftLaunchService>(launch);
+
+        var view = new HfOverviewView { DataContext = new OverviewPageViewModel(new Screen(), new AuthLauncherUser { Name = "Steve" }) };
+        view.Model!.Page.ReinstallCommand.Execute(null);
+
+        var (user, modpack, fresh) = await launch.Called.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("Steve", "127.0.0.1", 2048, true), (user, modpack.ServerIp, modpack.RecommendedRamMb, fresh));
+    }
+
+    [Fact]
+    public void StatusFeedReadsOnlineCountsAndPelenaElseNoData()
+    {
+        Assert.Equal(new HfStatusSnapshot(HfStatusKind.Online, 12, 100, new HfPelena(10, 20)),
+            HfStatusParser.Parse("""{"status":"online","online":12,"maxPlayers":100,"pelena":{"y":10,"target":20}}"""));
+        Assert.Equal(HfStatusKind.Offline, HfStatusParser.Parse("""{"status":"OFFLINE","online":3}""").Kind);
+        Assert.All(new[] { "", "[]", "{", """{"status":"MAINTENANCE"}""", """{"online":1}""" },
+            json => Assert.Same(HfStatusSnapshot.NoData, HfStatusParser.Parse(json)));
+    }
+}
