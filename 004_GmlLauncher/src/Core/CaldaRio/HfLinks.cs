@@ -1,6 +1,6 @@
 /*
  * Holds the launcher's fixed site, download and channel addresses as constants. It also builds the
- * few addresses that depend on the running operating system, a result limit or an account
+ * addresses that depend on the backend setting, the running operating system, a result limit or an account
  * identifier.
  */
 namespace Gml.Launcher.Core.CaldaRio;
@@ -10,8 +10,8 @@ namespace Gml.Launcher.Core.CaldaRio;
 /// </summary>
 public static class HfLinks
 {
-    /// <summary>Точка этого лаунчера на сайте.</summary>
-    public const string ApiBase = "https://www.caldario.example";
+    /// <summary>Точка этого лаунчера: адрес бэкенда из настроек лаунчера.</summary>
+    public static string ApiBase => (LauncherConfiguration.IsConfigured ? LauncherConfiguration.Current.BackendUrl : "http://localhost/").TrimEnd('/');
 
     public const string Site = "https://www.caldario.example/";
     public const string Register = "https://www.caldario.example/register/";
@@ -30,9 +30,9 @@ public static class HfLinks
     public const string Telegram = "https://t.me/caldario_example";
 
     /// <summary>
-    /// This is a constant built from ApiBase, so changing ApiBase also moves the status endpoint.
+    /// Built from ApiBase, so changing ApiBase also moves the status endpoint.
     /// </summary>
-    public const string StatusApi = ApiBase + "/api/launcher/status";
+    public static string StatusApi => ApiBase + "/api/launcher/status";
 
     /// <summary>Страница установки под текущую ОС.</summary>
     public static string Install => InstallFor(OperatingSystem.IsWindows(), OperatingSystem.IsMacOS());

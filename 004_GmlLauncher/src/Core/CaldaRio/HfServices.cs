@@ -261,7 +261,7 @@ public sealed class StatusService : IStatusService
     public StatusService(HttpClient http, string url = null, TimeSpan? timeout = null, Func<DateTimeOffset> clock = null)
     {
         _http = http;
-        _url = url ?? "https://www.status-host.example/api/launcher/status";
+        _url = url ?? HfLinks.StatusApi;
         _timeout = timeout ?? DefaultTimeout;
         // The stale window is measured with this clock, so a supplied clock fully controls when a
         // cached state expires.

@@ -1,7 +1,7 @@
 /*
  * Fetches the news feed over HTTP with a per-call timeout and keeps the last good result for one
- * minute per limit. Every exception turns into HfNewsResult.Error, except when the caller
- * cancelled. Only the cache tuple is read and written under the lock; the request runs outside it.
+ * minute per limit. Every failure, exceptions included unless the caller cancelled, turns into the
+ * last good list marked stale, or HfNewsResult.Error when there is none. Only the cache tuple is read and written under the lock; the request runs outside it.
  * Failures are never cached, so the next call tries the network again.
  */
 namespace Gml.Launcher.Core.CaldaRio;
@@ -64,7 +64,7 @@ public sealed class NewsService : INewsService
 
             if (!response.IsSuccessStatusCode)
             {
-                return HfNewsResult.Error;
+                return Failed();
             }
 
             var body = await response.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
@@ -73,7 +73,7 @@ public sealed class NewsService : INewsService
             var items = HfNewsParser.Parse(body, limit);
             if (items is null)
             {
-                return HfNewsResult.Error;
+                return Failed();
             }
 
             var result = new HfNewsResult(items, Stale: false);
@@ -87,7 +87,16 @@ public sealed class NewsService : INewsService
         }
         catch (Exception) when (!cancellationToken.IsCancellationRequested)
         {
-            return HfNewsResult.Error;
+            return Failed();
+        }
+    }
+
+    /// <summary>The last good list marked stale; the error when nothing was loaded yet.</summary>
+    private HfNewsResult Failed()
+    {
+        lock (_gate)
+        {
+            return _cache is { } cached ? cached.Result with { Stale = true } : HfNewsResult.Error;
         }
     }
 }
