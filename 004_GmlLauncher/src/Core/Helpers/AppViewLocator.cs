@@ -2,6 +2,7 @@ using System;
 using ReactiveUI;
 using Splat;
 using Gml.Launcher.Views;
+using Gml.Launcher.Views.CaldaRio;
 using Gml.Launcher.Views.Pages;
 using Gml.Launcher.ViewModels.Pages;
 
@@ -16,7 +17,9 @@ public class AppViewLocator : IViewLocator, IEnableLogger
     /// </summary>
     public IViewFor ResolveView<T>(T viewModel, string? contract = null) => viewModel switch
     {
+        OverviewPageViewModel => new HfOverviewView { DataContext = viewModel },
         ObvoTiaLauncherPageViewModel => new ObvoTiaLauncherPageView { DataContext = viewModel },
+        ProfilePageViewModel => new ProfilePageView { DataContext = viewModel },
         LoginPageViewModel => new LoginPageView { DataContext = viewModel },
         _ => throw new ArgumentOutOfRangeException(nameof(viewModel))
     };
