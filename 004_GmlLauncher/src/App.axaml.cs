@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core;
+using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
@@ -48,5 +49,6 @@ public partial class App : Application
         locator.RegisterConstant<IMinecraftLaunchService>(new MinecraftLaunchService(
             Locator.Current.GetService<ISystemService>()!, Locator.Current.GetService<ISettingsService>()!));
         locator.RegisterConstant<IDiscordPresenceService>(new DiscordPresenceService(LauncherConfiguration.Current.DiscordApplicationId));
+        CaldaRioServices.Register(Locator.Current.GetService<IStorageService>()!);
     }
 }
