@@ -100,7 +100,8 @@ internal static class TelrivanLauncherUpdates
         if (file.Length != size || file.ReadByte() != 'M' || file.ReadByte() != 'Z') return false;
         // Rewind so that the two header bytes read above are included in the hash.
         file.Position = 0;
-        return CryptographicOperations.FixedTimeEquals(expected, await SHA256.HashDataAsync(file, token));
+        var hash = await SHA256.HashDataAsync(file, token);
+        return CryptographicOperations.FixedTimeEquals(expected, hash);
     }
 
     private static bool IsReleaseOrigin(Uri origin)

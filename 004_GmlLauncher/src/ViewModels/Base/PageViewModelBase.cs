@@ -28,6 +28,9 @@ public abstract class PageViewModelBase(IScreen screen, ILocalizationService? lo
         .WithDelay(TimeSpan.FromSeconds(3))
         .Queue();
 
+    /// <summary>Loads what the page shows once it is on screen; a page with nothing to load is ready.</summary>
+    public virtual Task PrepareAsync() => Task.CompletedTask;
+
     /// <summary>Runs the work on a pool thread and waits for it.</summary>
     protected Task ExecuteFromNewThread(Func<Task> action) => Task.Run(action);
 }

@@ -139,3 +139,12 @@ namespace Gml.Launcher.Views.Components
         }
     }
 }
+
+namespace Gml.Launcher.Views.Components
+{
+    /// <summary>Whether the launcher animates: off while the scene settings ask for reduced motion.</summary>
+    internal static class LauncherMotion
+    {
+        public static bool Enabled => !Gml.Launcher.Core.Scene.EnvironmentController.Current.Settings.ReducedMotion;
+    }
+}

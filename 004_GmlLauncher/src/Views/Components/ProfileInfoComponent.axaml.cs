@@ -12,7 +12,7 @@ public class ProfileInfoComponent : TemplatedControl
     /// new collection instead of adding to it.
     /// </summary>
     public static readonly StyledProperty<IEnumerable<ProfileInfoItem>> ProfileInfoItemsProperty =
-        AvaloniaProperty.Register<ProfileUserControl, IEnumerable<ProfileInfoItem>>(
+        AvaloniaProperty.Register<ProfileInfoComponent, IEnumerable<ProfileInfoItem>>(
             nameof(ProfileInfoItems),
             new List<ProfileInfoItem>()
         );
