@@ -1,5 +1,5 @@
-// Stand-in backend: sign-in, device binding, status, news, policy and modpack manifest routes,
-// answered from data.json ("accounts", "status", "news", "policy", "modpack"). Keys are only
+// Stand-in backend: sign-in, device binding, status, news, policy, modpack manifest and optional mod
+// routes, answered from data.json ("accounts", "status", "news", "policy", "modpack", "optionalMods"). Keys are only
 // checked against the accounts, never issued.
 using System.Collections.Concurrent;
 using System.Net;
@@ -49,6 +49,12 @@ public static class LauncherRoutes
         app.MapGet("/api/launcher/news", () => data.Root["news"] ?? new JsonArray());
         app.MapGet("/api/launcher/modpack", () => data.Root["modpack"]);
         app.MapGet("/api/launcher/modpack/manifest", () => data.Root["modpack"]);
+        app.MapGet("/api/launcher/mods/optional", () => data.Root["optionalMods"] ?? new JsonArray());
+        // A mod's file: a few bytes standing in for the jar of a listed mod.
+        app.MapGet("/api/launcher/mods/optional/{file}", (string file) =>
+            (data.Root["optionalMods"]?.AsArray() ?? []).Any(m => (string?)m?["name"] + ".jar" == file)
+                ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes("stand-in " + file), "application/java-archive")
+                : Results.NotFound());
 
         app.MapPost("/api/launcher/verify-key", (JsonObject body) =>
         {

@@ -9,4 +9,10 @@ public interface IGmlClientManager
     Task<(ILauncherUser User, string ErrorMessage, IEnumerable<string>? Errors)> Auth(string login, string password, string hwid);
 
     Task<(ILauncherUser User, string ErrorMessage, IEnumerable<string>? Errors)> AuthWith2Fa(string login, string password, string hwid, string twoFactorCode);
+
+    /// <summary>The optional mods the backend offers for the profile.</summary>
+    Task<IEnumerable<Gml.Dto.Mods.ExternalModReadDto>> GetOptionalMods(string profileName);
+
+    /// <summary>Saves the optional mod's file at <paramref name="path"/>.</summary>
+    Task DownloadOptionalMod(string profileName, string modName, string path);
 }

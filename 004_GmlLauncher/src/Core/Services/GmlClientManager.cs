@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Gml.Client.Interfaces;
 using Gml.Client.Models;
+using Gml.Dto.Mods;
 
 namespace Gml.Launcher.Core.Services;
 
@@ -19,6 +20,15 @@ public class GmlClientManager(Uri baseUri, HttpClient? http = null) : IGmlClient
 
     public Task<(ILauncherUser User, string ErrorMessage, IEnumerable<string>? Errors)> AuthWith2Fa(string login, string password,
         string hwid, string twoFactorCode) => SignIn(new { login, password, hwid, twoFactorCode });
+
+    public async Task<IEnumerable<ExternalModReadDto>> GetOptionalMods(string profileName) =>
+        await _http.GetFromJsonAsync<ExternalModReadDto[]>(ModsUri(profileName, string.Empty), Json) ?? [];
+
+    public async Task DownloadOptionalMod(string profileName, string modName, string path) =>
+        await File.WriteAllBytesAsync(path, await _http.GetByteArrayAsync(ModsUri(profileName, "/" + modName + ".jar")));
+
+    private Uri ModsUri(string profileName, string file) =>
+        new(baseUri, $"api/launcher/mods/optional{file}?profile={Uri.EscapeDataString(profileName)}");
 
     private async Task<(ILauncherUser User, string ErrorMessage, IEnumerable<string>? Errors)> SignIn(object body)
     {

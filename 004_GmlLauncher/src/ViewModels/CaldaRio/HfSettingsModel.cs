@@ -179,7 +179,7 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
                 ShowRam();
             }));
 
-        disposable.Add(Page.WhenAnyValue(p => p.FullScreen)
+        disposable.Add(Page.WhenAnyValue(p => p.IsFullScreen)
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(full => IsWindowed = !full));
 
@@ -211,12 +211,30 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
                     // The mods-button flag is discarded here; RebuildMods reads it directly from
                     // the game.
                     CanMods = !busy && game.BackendIsActive;
-                    CanReinstall = HfOverviewModel.CanReinstallWith(selected is not null, busy, game.BackendIsActive);
+                    // The overview's rule (HfOverviewModel.CanReinstallWith): a profile, no scenario, the backend up.
+                    CanReinstall = selected is not null && !busy && game.BackendIsActive;
                     RebuildMods();
                 }));
         }
 
         return disposable;
+    }
+
+    /// <summary>
+    /// Shows the page's memory: the slider value (unless it is the one being written), its text in
+    /// gigabytes and the mark's place on the slider.
+    /// </summary>
+    private void ShowRam()
+    {
+        if (!_applying && Math.Abs(Page.RamValue - _ram) >= 0.5)
+        {
+            _ram = Page.RamValue;
+            this.RaisePropertyChanged(nameof(Ram));
+        }
+        RamText = (_ram / 1024).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " ГБ";
+        var span = Page.MaxRamValue - Page.MinRamValue;
+        HasMark = MarkOnSlider is { } mark && mark >= Page.MinRamValue && span > 0;
+        MarkFraction = HasMark ? (MarkOnSlider!.Value - Page.MinRamValue) / span : 0;
     }
 
     private void RebuildMods()

@@ -47,7 +47,7 @@ public sealed partial class HfVersionPicker : ReactiveObject
         Versions = new ObservableCollection<HfProfileCard>();
         // Placeholder advice until LoadAdviceAsync replaces it; cards built before then rank
         // versions against it.
-        Advice = new HfAdvice(null, free: false);
+        Advice = new HfAdvice(null, ShadersOk: false);
 
         _game = game;
         _hardware = hardware;

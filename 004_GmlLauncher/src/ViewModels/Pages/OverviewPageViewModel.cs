@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
@@ -28,4 +29,6 @@ public partial class OverviewPageViewModel : PageViewModelBase
     [Reactive] public partial bool IsProcessing { get; set; }
     [Reactive] public partial bool BackendIsActive { get; set; }
     [Reactive] public partial bool IsModsButtonVisible { get; set; }
+
+    public ICommand ReinstallCommand { get; }
 }
