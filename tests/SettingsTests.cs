@@ -2,6 +2,11 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Gml.Launcher.ViewModels.CaldaRio;
+using Gml.Launcher.Views.CaldaRio;
 using Xunit;
 
 namespace Gml.Launcher.Tests;
@@ -48,5 +53,19 @@ public class SettingsTests
         var file = Path.GetTempFileName();
         page.InstallationFolder = file;
         Assert.ThrowsAny<IOException>(page.ChangeFolder);
+    }
+
+    [AvaloniaFact]
+    public void TheMainWindowShowsTheSettingsPageOnItsModel()
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        var screen = (MainWindowViewModel)window.DataContext!;
+        screen.Router.Navigate.Execute(new SettingsPageViewModel(screen, null, new SettingsService(new MemoryStorageService(),
+            new SystemService()), null!)).Subscribe();
+        Dispatcher.UIThread.RunJobs();
+
+        var view = Assert.Single(window.GetVisualDescendants().OfType<HfSettingsView>());
+        Assert.IsType<HfSettingsModel>(view.DataContext);
     }
 }
