@@ -4,8 +4,10 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Backend.Stub;
 using Gml.Client.Models;
+using Gml.Launcher.Core;
 using Gml.Launcher.Core.CaldaRio;
 using Gml.Launcher.Core.Services;
+using Gml.Launcher.ViewModels.CaldaRio;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Launcher.Views.CaldaRio;
 using Microsoft.AspNetCore.Builder;
@@ -50,6 +52,26 @@ public class OverviewTests
 
         var (user, modpack, fresh) = await launch.Called.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("Steve", "127.0.0.1", 2048, true), (user, modpack.ServerIp, modpack.RecommendedRamMb, fresh));
+    }
+
+    [Fact]
+    public async Task NewsPageListsTheFeedAndKeepsItAsStaleWhenTheStandInIsDown()
+    {
+        var backend = StubHost.Build(["--urls", "http://127.0.0.1:0"], Path.Combine(AppContext.BaseDirectory, "data.json"));
+        await backend.StartAsync();
+        LauncherConfiguration.Current.BackendUrl = backend.Urls.First();
+        var now = DateTimeOffset.UtcNow;
+        var service = new NewsService(new HttpClient(), clock: () => now);
+        var model = new HfNewsModel(new HfNewsPageViewModel(new Screen()), new HfServerInfoModel(null, service, newsLimit: HfNewsModel.Limit));
+
+        await model.Info.LoadNewsAsync();
+        Assert.Equal("Открытие сезона", Assert.Single(model.Info.News).Title);
+
+        await backend.DisposeAsync();
+        now += NewsService.CacheFor;
+        Assert.True((await service.LoadAsync(HfNewsModel.Limit)).Stale);
+        await model.Info.LoadNewsAsync();
+        Assert.Equal(("Открытие сезона", false), (Assert.Single(model.Info.News).Title, model.Info.HasNewsMessage));
     }
 
     [Fact]

@@ -3,6 +3,8 @@
  * and Start only starts that model and returns its disposable.
  */
 using System;
+using System.Reactive;
+using ReactiveUI;
 
 namespace Gml.Launcher.ViewModels.CaldaRio;
 
@@ -22,6 +24,9 @@ public sealed class HfNewsModel : IHfScreenModel
 
     public HfNewsPageViewModel Page { get; }
     public HfServerInfoModel Info { get; }
+
+    /// <summary>«Открыть на сайте».</summary>
+    public ReactiveCommand<string, Unit> OpenUrlCommand { get; } = ReactiveCommand.Create<string>(HfSession.OpenLink);
 
     public IDisposable Start() => Info.Start();
 }
