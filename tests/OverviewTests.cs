@@ -13,6 +13,7 @@ using Gml.Launcher.Views.CaldaRio;
 using Microsoft.AspNetCore.Builder;
 using ReactiveUI;
 using Splat;
+using System.Reactive.Linq;
 using Xunit;
 
 namespace Gml.Launcher.Tests;
@@ -78,5 +79,18 @@ public class OverviewTests
         Assert.Equal(HfStatusKind.Offline, HfStatusParser.Parse("""{"status":"OFFLINE","online":3}""").Kind);
         Assert.All(new[] { "", "[]", "{", """{"status":"MAINTENANCE"}""", """{"online":1}""" },
             json => Assert.Same(HfStatusSnapshot.NoData, HfStatusParser.Parse(json)));
+    }
+
+    [AvaloniaFact]
+    public async Task ProfileLogoutForgetsTheUserAndReturnsToTheLoginPage()
+    {
+        var main = new Gml.Launcher.ViewModels.MainWindowViewModel();
+        var user = new AuthLauncherUser { Name = "Alex", IsAuth = true };
+        main.Router.Navigate.Execute(new ProfilePageViewModel(main, user, null!, null)).Subscribe();
+        var model = new Gml.Launcher.ViewModels.CaldaRio.HfProfileModel((ProfilePageViewModel)main.Router.GetCurrentViewModel()!);
+        Assert.Equal("Alex", model.Nick);
+
+        await model.LogoutCommand.Execute();
+        Assert.IsType<LoginPageViewModel>(Assert.Single(main.Router.NavigationStack));
     }
 }
