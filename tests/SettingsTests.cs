@@ -1,6 +1,7 @@
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.CaldaRio;
 using Gml.Launcher.ViewModels.Pages;
 using Xunit;
 
@@ -48,5 +49,21 @@ public class SettingsTests
         var file = Path.GetTempFileName();
         page.InstallationFolder = file;
         Assert.ThrowsAny<IOException>(page.ChangeFolder);
+    }
+
+    [Fact]
+    public void TheSettingsScreenMovesRamThroughThePage()
+    {
+        var (_, settings, page) = Open();
+        var screen = new HfSettingsModel(page);
+        using var running = screen.Start();
+        SettingsInfo? changed = null;
+        settings.SettingsChanged += s => changed = s;
+
+        screen.Ram = 1536;
+
+        Assert.Equal(1536, page.RamValue);
+        Assert.Equal(1536, changed!.RamValue);
+        Assert.Equal("1.5 ГБ", screen.RamText);
     }
 }
