@@ -68,4 +68,20 @@ public class SettingsTests
         var view = Assert.Single(window.GetVisualDescendants().OfType<HfSettingsView>());
         Assert.IsType<HfSettingsModel>(view.DataContext);
     }
+
+    [Fact]
+    public void TheSettingsScreenMovesRamThroughThePage()
+    {
+        var (_, settings, page) = Open();
+        var screen = new HfSettingsModel(page);
+        using var running = screen.Start();
+        SettingsInfo? changed = null;
+        settings.SettingsChanged += s => changed = s;
+
+        screen.Ram = 1536;
+
+        Assert.Equal(1536, page.RamValue);
+        Assert.Equal(1536, changed!.RamValue);
+        Assert.Equal("1.5 ГБ", screen.RamText);
+    }
 }
