@@ -211,8 +211,7 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
                     // The mods-button flag is discarded here; RebuildMods reads it directly from
                     // the game.
                     CanMods = !busy && game.BackendIsActive;
-                    // The overview's rule (HfOverviewModel.CanReinstallWith): a profile, no scenario, the backend up.
-                    CanReinstall = selected is not null && !busy && game.BackendIsActive;
+                    CanReinstall = HfOverviewModel.CanReinstallWith(selected is not null, busy, game.BackendIsActive);
                     RebuildMods();
                 }));
         }

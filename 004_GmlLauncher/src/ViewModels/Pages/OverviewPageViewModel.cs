@@ -59,7 +59,7 @@ public partial class OverviewPageViewModel : PageViewModelBase
         try
         {
             var manifest = await Api.GetModpackManifestAsync();
-            ListViewModel.Profiles = [new ProfileReadDto { Name = manifest.Name, DisplayName = manifest.Name, GameVersion = manifest.MinecraftVersion }];
+            ListViewModel.Profiles = [new ProfileReadDto { Name = manifest.Name, DisplayName = manifest.Name, GameVersion = manifest.MinecraftVersion, RecommendedRamMb = manifest.RecommendedRamMb }];
         }
         catch (Exception e)
         {
