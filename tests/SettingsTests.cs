@@ -2,11 +2,17 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Gml.Launcher.ViewModels.CaldaRio;
 using Gml.Launcher.Views.CaldaRio;
+using Gml.Launcher.Views.CaldaRio.Controls;
+using Gml.Launcher.Models.ObvoTia;
+using ReactiveUI;
 using Xunit;
 
 namespace Gml.Launcher.Tests;
@@ -56,17 +62,30 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void TheMainWindowShowsTheSettingsPageOnItsModel()
+    public void SettingsOpenFromTheLauncherPageAndTheBackControlReturnsWithTheNewMemory()
     {
         var window = App.CreateMainWindow();
         window.Show();
         var screen = (MainWindowViewModel)window.DataContext!;
-        screen.Router.Navigate.Execute(new SettingsPageViewModel(screen, null, new SettingsService(new MemoryStorageService(),
-            new SystemService()), null!)).Subscribe();
+        var closed = new System.Reactive.Subjects.Subject<bool>();
+        var launcher = new ObvoTiaLauncherPageViewModel(screen, new ObvoTiaSession { Username = "Steve" }, closed,
+            settingsService: new SettingsService(new MemoryStorageService(), new SystemService()));
+        screen.Router.Navigate.Execute(launcher).Subscribe();
+        launcher.OpenSettingsCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
 
         var view = Assert.Single(window.GetVisualDescendants().OfType<HfSettingsView>());
-        Assert.IsType<HfSettingsModel>(view.DataContext);
+        var model = Assert.IsType<HfSettingsModel>(view.DataContext);
+        model.Ram = 3072;
+        var back = view.GetVisualDescendants().OfType<HfButton>().Single(b => b.Name == "Back");
+        var at = back.TranslatePoint(new Point(back.Bounds.Width / 2, back.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(launcher, screen.Router.GetCurrentViewModel());
+        Assert.Equal("3 GB RAM", launcher.AllocatedRamLabel);
+        closed.OnNext(true);
     }
 
     [Fact]
