@@ -79,8 +79,10 @@ public sealed class MinecraftLaunchService(ISystemService systemService, ISettin
         }
     }
 
-    private string GameDirectory(bool create) =>
-        systemService.GetGameFolder(Path.Combine("game data", LauncherConfiguration.Current.ProfileName), create);
+    /// <summary>The profile's game folder below the data folder, which the launch plays from.</summary>
+    public static string ProfileGameFolder => Path.Combine("game data", LauncherConfiguration.Current.ProfileName);
+
+    private string GameDirectory(bool create) => systemService.GetGameFolder(ProfileGameFolder, create);
 
     /// <summary>The version JSON and those it inherits from, the named version first.</summary>
     private static async Task<List<JsonObject>> ReadVersionsAsync(string game, string version, CancellationToken cancellationToken)

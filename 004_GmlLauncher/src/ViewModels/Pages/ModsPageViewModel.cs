@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Gml.Client.Interfaces;
 using Gml.Dto.Mods;
 using Gml.Dto.Profile;
-using Gml.Launcher.Core;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
@@ -29,8 +28,7 @@ public partial class ModsPageViewModel : PageViewModelBase
         _profile = profile;
         _gmlManager = gmlManager;
         // The mods folder of the game folder the launch plays from.
-        _modsDirectory = systemService.GetGameFolder(
-            Path.Combine("game data", LauncherConfiguration.Current.ProfileName, "mods"), false);
+        _modsDirectory = systemService.GetGameFolder(Path.Combine(MinecraftLaunchService.ProfileGameFolder, "mods"), false);
         ToggleModCommand = ReactiveCommand.CreateFromTask<ExternalModReadDto>(ToggleAsync);
         ToggleModCommand.ThrownExceptions.Subscribe(e => ShowError("Error", e.Message));
         GoBackCommand = ReactiveCommand.CreateFromObservable(() => screen.Router.NavigateBack.Execute());
