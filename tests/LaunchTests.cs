@@ -64,6 +64,9 @@ public class LaunchTests : IAsyncLifetime
         Assert.Contains("server=127.0.0.1:25571", written);
         Assert.True(File.Exists(Path.Combine(Game, "mods", "standin-mod-1.0.jar")));
         Assert.Contains("MODPACK_INSTALLED", _service.GetDiagnosticsText());
+        // The visual-compatibility state lies beside the game folder, written with a trailing separator or not.
+        var state = Path.Combine(Path.GetDirectoryName(Game)!, ".telrivan-performance", Path.GetFileName(Game) + "-visual-compat.json");
+        Assert.Equal((state, state), (VisualCompatibilityPreferences.StatePath(Game), VisualCompatibilityPreferences.StatePath(Game + Path.DirectorySeparatorChar)));
     }
 
     [Fact]

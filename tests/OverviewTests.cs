@@ -93,4 +93,42 @@ public class OverviewTests
         await model.LogoutCommand.Execute();
         Assert.IsType<LoginPageViewModel>(Assert.Single(main.Router.NavigationStack));
     }
+
+    [AvaloniaFact]
+    public async Task TheBalanceShowsADashWhileTheNetworkIsDown()
+    {
+        using var down = new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new HttpRequestException("down") });
+        LauncherConfiguration.Current.BackendUrl = "http://127.0.0.1:1/";
+        using var balance = new AccountBalancePresentation(new AuthLauncherUser { Name = "Steve" }, down, refresh: false);
+        await balance.RefreshAsync();
+        Assert.Equal("—", balance.Display);
+    }
+
+    [AvaloniaFact]
+    public async Task TheWelcomeAskedForAgainTicksTheVersionSelectedSince()
+    {
+        var page = new OverviewPageViewModel(new Screen(), new AuthLauncherUser { Name = "Steve" });
+        await Task.Delay(100);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        page.ListViewModel.Profiles = [new Gml.Dto.Profile.ProfileReadDto { Name = "A" }, new Gml.Dto.Profile.ProfileReadDto { Name = "B" }];
+        page.ListViewModel.SelectedProfile = page.ListViewModel.Profiles[0];
+        var picker = new HfVersionPicker(page, null, null);
+        var welcome = new HfWelcomeModel(picker, null);
+        using var pickerRunning = picker.Start();
+        using var welcomeRunning = welcome.Start();
+        string Ticked()
+        {
+            HfWelcomeRequest.Ask();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            return welcome.Columns.Single(c => c.IsChosen).Card.GmlName;
+        }
+
+        Assert.Equal("A", Ticked());
+        await welcome.ChooseCommand.Execute(welcome.Columns.Single(c => c.Card.GmlName == "B"));
+        await welcome.GoCommand.Execute();
+        Assert.Equal("B", page.ListViewModel.SelectedProfile.Name);
+        await picker.SelectCommand.Execute(picker.Versions.Single(c => c.GmlName == "A"));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("A", Ticked());
+    }
 }

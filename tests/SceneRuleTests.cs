@@ -58,4 +58,14 @@ public class SceneRuleTests
         Assert.Equal((0f, .1f), (night.Hour, night.Daylight));
         Assert.Equal(1f, SceneAtmosphere.At(noon, SceneTime.Dawn).Warmth);
     }
+
+    [Fact]
+    public void TheLandscapeLightsTopFacesFromAboveAndBottomFacesFromBelow()
+    {
+        // The first box is a ground column: 36 vertices of ten floats, position then normal.
+        var column = new VoxelLandscape().Build()[..360].Chunk(10).ToArray();
+        var top = column.Max(v => v[1]);
+        // Six vertices on top face up, six on the bottom face down; the sides have no Y normal.
+        Assert.Equal(12, column.Count(v => v[4] == (v[1] == top ? 1 : -1)));
+    }
 }

@@ -45,6 +45,8 @@ public class SettingsTests
         Assert.False(changed.IsDynamicRam);
         Assert.Empty(main.Router.NavigationStack);
         Assert.Equal(2048, JvmPresets.Resolve(changed, 0, 16384).MaximumRamMb);
+        // With the PC's memory unknown, a manual value under the floor launches with 512 MB.
+        Assert.Equal(512, JvmPresets.Resolve(new SettingsInfo { IsDynamicRam = false, RamValue = 300 }, 0, 0).MaximumRamMb);
     }
 
     [Fact]

@@ -3,6 +3,10 @@ using Microsoft.AspNetCore.Builder;
 using Gml.Launcher.Core.Services;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Client.Interfaces;
@@ -45,6 +49,22 @@ public class SignInTests : IAsyncLifetime
 
         page.LogoutCommand.Execute(null);
         await Until(() => main.Router.GetCurrentViewModel() as LoginPageViewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task PastingAKeyFillsTheKeyBoxWithItTrimmedOnce()
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var box = window.GetVisualDescendants().OfType<TextBox>().Single(b => b.Name == "AccessKeyBox");
+        await window.Clipboard!.SetTextAsync("  BLZ-TEST-0001-AAAA  ");
+        box.Focus();
+        window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+        await Until(() => box.Text is { Length: > 0 } ? box : null);
+        await Task.Delay(100);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("BLZ-TEST-0001-AAAA", box.Text);
     }
 
     private static async Task<T> Until<T>(Func<T?> probe) where T : class

@@ -63,7 +63,7 @@ public static class JvmPresets
             {
                 // Leaves 1 GB to the system but never goes below 512. With total RAM unknown, only
                 // the lower bound applies. 8192 MB total with 10000 requested gives 7168.
-                var manualCap = totalRamMb > 0 ? Math.Max(512, totalRamMb - 1024) : manual;
+                var manualCap = totalRamMb > 0 ? Math.Max(512, totalRamMb - 1024) : Math.Max(512, manual);
 
                 return Math.Clamp(manual, 512, manualCap);
             }

@@ -101,7 +101,7 @@ public class HfAuthGuard : DispatchProxy
             // instead.
             var errors = result.Errors?.Where(d => !string.IsNullOrWhiteSpace(d)).ToList() ?? new List<string>();
             if (errors.Count > 0)
-                return (result.User, result.ErrorMessage, errors);
+                return (result.User ?? new AuthLauncherUser { Name = login }, result.ErrorMessage, errors);
 
             var message = twoFactorStep ? "Код не подошёл. Попробуй ещё раз." : "Неверный ник, почта или пароль.";
 

@@ -219,7 +219,7 @@ public sealed class VoxelLandscape
             p += center;
             _vertices.AddRange([p.X, p.Y, p.Z, n.X, n.Y, n.Z, color.X, color.Y, color.Z, material]);
         }
-        Face(3, 2, 1, 0, Vector3.UnitY); Face(4, 5, 6, 7, -Vector3.UnitY);
+        Face(3, 2, 1, 0, -Vector3.UnitY); Face(4, 5, 6, 7, Vector3.UnitY);
         Face(0, 1, 5, 4, -Vector3.UnitZ); Face(2, 3, 7, 6, Vector3.UnitZ);
         Face(0, 4, 7, 3, -Vector3.UnitX); Face(1, 2, 6, 5, Vector3.UnitX);
     }

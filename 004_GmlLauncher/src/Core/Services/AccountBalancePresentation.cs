@@ -56,6 +56,8 @@ public sealed partial class AccountBalancePresentation : ReactiveObject, IDispos
             await UpdateAsync(balance);
         }
         catch (OperationCanceledException) { }
+        // An unreachable server or a malformed body counts like a non-success status.
+        catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException) { await UpdateAsync(null); }
         finally { _refreshing = false; }
     }
 

@@ -125,7 +125,8 @@ public sealed class SkinMesh
                 => _pixels[(face.V + row) * 64 + face.U + (mirror ? face.Width - column - 1 : column)];
 
             // FaceMap arguments are Right, Down, Normal. The order is front, back, -X side, +X
-            // side, top, bottom, laid out at the usual box-unwrap offsets from (u, v).
+            // side, top, bottom, laid out at the usual box-unwrap offsets from (u, v). A mirrored
+            // limb also swaps its two side textures, so the outer side stays outward.
             var maps = new[]
             {
                 new FaceMap(new V(1, 0, 0), new V(0, -1, 0), new V(0, 0, 1),
@@ -133,9 +134,9 @@ public sealed class SkinMesh
                 new FaceMap(new V(-1, 0, 0), new V(0, -1, 0), new V(0, 0, -1),
                     u + 2 * d + w, v + d, w, h),
                 new FaceMap(new V(0, 0, 1), new V(0, -1, 0), new V(-1, 0, 0),
-                    u, v + d, d, h),
+                    mirror ? u + d + w : u, v + d, d, h),
                 new FaceMap(new V(0, 0, -1), new V(0, -1, 0), new V(1, 0, 0),
-                    u + d + w, v + d, d, h),
+                    mirror ? u : u + d + w, v + d, d, h),
                 new FaceMap(new V(1, 0, 0), new V(0, 0, 1), new V(0, 1, 0),
                     u + d, v, w, d),
                 new FaceMap(new V(1, 0, 0), new V(0, 0, -1), new V(0, -1, 0),

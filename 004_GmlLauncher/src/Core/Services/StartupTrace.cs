@@ -23,7 +23,7 @@ public static class StartupTrace
             // One line per stage: seconds with three decimals, a tab, then the stage.
             File.AppendAllText(path, $"{Clock.Elapsed.TotalSeconds:F3}\t{stage}{Environment.NewLine}");
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // Tracing must never affect Avalonia startup.
         }

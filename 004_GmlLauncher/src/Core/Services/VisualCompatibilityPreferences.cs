@@ -16,9 +16,10 @@ public static class VisualCompatibilityPreferences
     /// <summary>
     /// State lives in a ".telrivan-performance" folder beside the install, not inside it.
     /// "/games/pack/" gives "/games/.telrivan-performance/pack-visual-compat.json". The trailing
-    /// separator is trimmed so that the file name is the folder name.
+    /// separator is trimmed so that the parent is the install's parent and the file name is the
+    /// folder name.
     /// </summary>
-    public static string StatePath(string directory) => Path.Combine(Directory.GetParent(Path.GetFullPath(directory))!.FullName,
+    public static string StatePath(string directory) => Path.Combine(Directory.GetParent(Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)))!.FullName,
         ".telrivan-performance", Path.GetFileName(Path.TrimEndingDirectorySeparator(directory)) + "-visual-compat.json");
 
     /// <summary>

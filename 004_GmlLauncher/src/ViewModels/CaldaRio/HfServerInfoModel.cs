@@ -258,10 +258,10 @@ namespace Gml.Launcher.ViewModels.CaldaRio
                 // The timer fires at once and then every NewsEvery. Each tick becomes a load that
                 // starts only on subscription, and Concat subscribes to the next only after the
                 // previous one completes, so ticks during a slow load wait instead of overlapping.
-                // A failed load ends the polling without rethrowing.
+                // A failed load is dropped and the next tick loads again.
                 tasks.Add(Observable
                     .Timer(TimeSpan.Zero, NewsEvery, RxApp.MainThreadScheduler!)
-                    .Select(_ => Observable.FromAsync(LoadNewsAsync))
+                    .Select(_ => Observable.FromAsync(LoadNewsAsync).Catch(Observable.Empty<Unit>()))
                     .Concat()
                     .Subscribe(static _ => { }, static _ => { }));
             }

@@ -202,9 +202,9 @@ public sealed partial class HfWelcomeModel : ReactiveObject
     /// <summary>Opens the welcome with everything known so far.</summary>
     public void Open()
     {
-        // Keeps the user's tick across a rebuild by version name; on the first open there are no
-        // columns and this is null.
-        var choice = Columns.FirstOrDefault(c => c.IsChosen)?.Card.GmlName;
+        // Keeps the user's tick across a rebuild by version name while the screen is open; a fresh
+        // open starts from the version selected now.
+        var choice = IsOpen ? Columns.FirstOrDefault(c => c.IsChosen)?.Card.GmlName : null;
 
         Columns.Clear();
         // Order sets the left-to-right order, and each column's Index is its position in it.

@@ -151,12 +151,12 @@ namespace Gml.Launcher.ViewModels.Pages
 
         private async void CheckAuth()
         {
-            var stored = await _storageService.GetAsync<ObvoTiaSession>("ObvoTiaSession");
-            if (stored is null || !stored.IsAuthenticated)
-                return;
-
             try
             {
+                var stored = await _storageService.GetAsync<ObvoTiaSession>("ObvoTiaSession");
+                if (stored is null || !stored.IsAuthenticated)
+                    return;
+
                 var currentMotherboardId = _systemService.GetMotherboardId();
                 var migration = await GetMigrationProofAsync(stored);
                 // A changed motherboard id is accepted only with a migration proof from the legacy
@@ -202,7 +202,8 @@ namespace Gml.Launcher.ViewModels.Pages
             }
             catch (Exception)
             {
-                // Server unreachable — keep the locally stored session.
+                // Server unreachable or the saved session unreadable — keep the login form and
+                // whatever is stored.
             }
         }
 

@@ -107,8 +107,10 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
         OpenNewsCommand = ReactiveCommand.Create<ObvoTiaNewsItem>(OpenNewsItem);
 
         _settingsService.SettingsChanged += UpdateRamLabel;
-        // On close, the settings handler is detached so the service no longer keeps this page
-        // alive, and the lifetime is cancelled to stop both watch loops.
+        // When the lifetime ends (close, logout or a rejected session) the settings handler is
+        // detached, so the service no longer keeps this page alive.
+        _lifetime.Token.Register(() => _settingsService.SettingsChanged -= UpdateRamLabel);
+        // On close, the handler is detached and the lifetime cancelled to stop both watch loops.
         _onClosed.Subscribe(_ =>
         {
             _settingsService.SettingsChanged -= UpdateRamLabel;

@@ -109,9 +109,9 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
             }
         });
 
-        // Fades the welcome backdrop from 0 to 1 opacity over 350 ms. FillMode.Both holds the
+        // Fades the welcome backdrop from 0 to its 0.9 opacity over 350 ms. FillMode.Both holds the
         // first keyframe before the start and the last after the end, so the scrim never shows at
-        // full strength early and stays at 1 when the animation ends.
+        // full strength early and stays translucent when the animation ends.
         Styles.Add(new Style(x => x.OfType<Border>().Class("hf-welcome-scrim"))
         {
             Animations =
@@ -124,7 +124,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
                     Children =
                     {
                         new KeyFrame { Cue = new Cue(0d), Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                        new KeyFrame { Cue = new Cue(1d), Setters = { new Setter(Visual.OpacityProperty, 1d) } }
+                        new KeyFrame { Cue = new Cue(1d), Setters = { new Setter(Visual.OpacityProperty, 0.9d) } }
                     }
                 }
             }

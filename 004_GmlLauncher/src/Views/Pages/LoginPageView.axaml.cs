@@ -4,6 +4,7 @@ using ReactiveUI;
 using System.Reactive.Disposables;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 
@@ -17,8 +18,10 @@ public partial class LoginPageView : ReactiveUserControl<LoginPageViewModel>
         {
         });
 
-        // Loading the XAML builds the key box that the KeyDown handler is wired to.
+        // Loading the XAML builds the key box that the KeyDown handler is wired to. It listens on
+        // the tunnel pass, so it sees Ctrl+V before the box's own paste does.
         AvaloniaXamlLoader.Load(this);
+        this.FindControl<TextBox>("AccessKeyBox")!.AddHandler(KeyDownEvent, AccessKeyBox_OnKeyDown, RoutingStrategies.Tunnel);
     }
 
     private async void AccessKeyBox_OnKeyDown(object? sender, KeyEventArgs e)
@@ -27,6 +30,8 @@ public partial class LoginPageView : ReactiveUserControl<LoginPageViewModel>
         // normal typing in the key box is unaffected.
         if (e.Key is not Key.V || (!e.KeyModifiers.HasFlag(KeyModifiers.Control) && !e.KeyModifiers.HasFlag(KeyModifiers.Meta))) return;
         if (DataContext is not LoginPageViewModel viewModel) return;
+        // Handled while the event is still routing, so the box's own paste does not run as well.
+        e.Handled = true;
 
         var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         var text = clipboard is null ? null : await clipboard.GetTextAsync();
@@ -35,6 +40,5 @@ public partial class LoginPageView : ReactiveUserControl<LoginPageViewModel>
         // The pasted text replaces the whole key rather than inserting at the caret, and is
         // trimmed so stray whitespace never reaches AccessKey.
         viewModel.AccessKey = text.Trim();
-        e.Handled = true;
     }
 }

@@ -378,18 +378,22 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
             // file is judged in its final state rather than partway through a copy.
             Thread.Sleep(4_000);
             var key = eventArgs.FullPath ?? eventArgs.Name ?? string.Empty;
-            // A path found unchanged within the last 20 seconds is skipped, so repeated Changed
-            // events for one unaltered file do not rehash it each time. Ticks are 100 ns units, so
-            // 20 s is 200,000,000 ticks.
+            // A Changed event for a path found unchanged within the last 20 seconds, and not
+            // written since that check, is skipped, so repeated Changed events for one unaltered
+            // file do not rehash it each time. Ticks are 100 ns units, so 20 s is 200,000,000
+            // ticks.
             if (!string.IsNullOrWhiteSpace(key)
+                && eventArgs.ChangeType == WatcherChangeTypes.Changed
                 && _sourceStamps.TryGetValue(key, out var accepted)
-                && new TimeSpan(DateTime.UtcNow.Ticks - accepted) < TimeSpan.FromSeconds(20))
+                && new TimeSpan(DateTime.UtcNow.Ticks - accepted) < TimeSpan.FromSeconds(20)
+                && File.GetLastWriteTimeUtc(key).Ticks < accepted)
             {
                 return;
             }
+            var checkedAt = DateTime.UtcNow.Ticks;
             if (!MaterialIntegrityChanged(eventArgs))
             {
-                if (!string.IsNullOrWhiteSpace(key)) _sourceStamps[key] = DateTime.UtcNow.Ticks;
+                if (!string.IsNullOrWhiteSpace(key)) _sourceStamps[key] = checkedAt;
                 return;
             }
             // Exchange lets only the first detection log, report and kill. Later detections return
@@ -441,9 +445,10 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
 
         var change = eventArgs.ChangeType;
         // Deletes and renames only matter for files listed in the manifest. For a rename, FullPath
-        // is the new name.
+        // is the new name and OldFullPath the old one; either being listed counts.
         if (change.HasFlag(WatcherChangeTypes.Deleted) || eventArgs is RenamedEventArgs)
-            return _expected.ContainsKey(relative);
+            return _expected.ContainsKey(relative) || (eventArgs is RenamedEventArgs renamed
+                && _expected.ContainsKey(NormalizeRelative(Path.GetRelativePath(_clientRoot, renamed.OldFullPath))));
 
         // A file already gone when checked is not counted here.
         if (!File.Exists(path)) return false;
@@ -476,7 +481,9 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
 
     private static void ValidateManifest(IntegrityManifest manifest)
     {
-        if (manifest.Schema != 1 || !string.Equals(manifest.Profile, Expnov.je(), StringComparison.Ordinal)
+        // Either profile passes here; Start then demands the one that matches the game profile.
+        if (manifest.Schema != 1 || (!string.Equals(manifest.Profile, Expnov.je(), StringComparison.Ordinal)
+                && !string.Equals(manifest.Profile, Expnov.jB(), StringComparison.Ordinal))
             || manifest.Files.Count == 0 || manifest.WatchRoots.Count == 0)
             throw new InvalidDataException(Expnov.jv());
 

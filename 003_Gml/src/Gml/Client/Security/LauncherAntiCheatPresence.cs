@@ -83,15 +83,15 @@ public static class LauncherAntiCheatPresence
     public static void NotifyGameSessionEnded()
     {
         // Only the last of nested sessions clears the flag. An unmatched end is reset from -1 to
-        // 0.
+        // 0; a session started meanwhile keeps its count and the flag.
         if (Interlocked.Decrement(ref _gameSessionDepth) > 0)
             return;
-        Interlocked.Exchange(ref _gameSessionDepth, 0);
+        Interlocked.CompareExchange(ref _gameSessionDepth, 0, -1);
 
         lock (Gate)
         {
             var m = _monitor;
-            if (m is null) return;
+            if (m is null || Volatile.Read(ref _gameSessionDepth) > 0) return;
             m.SetGameSession(false);
         }
     }

@@ -289,6 +289,12 @@ public static class JavaRuntimeService
                 throw;
             }
 
+            if (previousRuntimeDir is not null)
+            {
+                try { Directory.Delete(previousRuntimeDir, true); }
+                catch { /* ignored */ }
+            }
+
             StatusChanged?.Invoke("Готово", null);
             progress?.Report(100);
             return targetJavaExe;

@@ -103,6 +103,8 @@ kTMuP//TFLtKHMPMBey9z5HxvO5HuKTe5IHOn1IUwLDvAgMBAAE=
         {
             using var embedded = X509Certificate.CreateFromSignedFile(filePath);
             using var cert = new X509Certificate2(embedded);
+            if (!SignatureMatchesFile(filePath))
+                return Fail("authenticode_invalid");
             return MatchPinnedPublisher(cert, allowNameContains: true);
         }
         catch (CryptographicException)
@@ -124,6 +126,8 @@ kTMuP//TFLtKHMPMBey9z5HxvO5HuKTe5IHOn1IUwLDvAgMBAAE=
         {
             using var embedded = X509Certificate.CreateFromSignedFile(filePath);
             using var cert = new X509Certificate2(embedded);
+            if (!SignatureMatchesFile(filePath))
+                return Fail("authenticode_invalid");
             return MatchPinnedPublisher(cert, allowNameContains: false);
         }
         catch (Exception ex)
@@ -231,6 +235,70 @@ kTMuP//TFLtKHMPMBey9z5HxvO5HuKTe5IHOn1IUwLDvAgMBAAE=
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Checks the file's Authenticode signature against its contents with WinVerifyTrust, hash
+    /// only: the publisher is pinned by MatchPinnedPublisher, so chain trust is not asked here.
+    /// </summary>
+    private static bool SignatureMatchesFile(string filePath)
+    {
+        var file = new WinTrustFileInfo
+        {
+            Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(),
+            FilePath = filePath
+        };
+        var filePointer = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(file, filePointer, false);
+            var data = new WinTrustData
+            {
+                Size = (uint)Marshal.SizeOf<WinTrustData>(),
+                UiChoice = 2, // WTD_UI_NONE
+                UnionChoice = 1, // WTD_CHOICE_FILE
+                File = filePointer,
+                ProviderFlags = 0x200 // WTD_HASH_ONLY_FLAG
+            };
+            return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(filePointer);
+            Marshal.FreeHGlobal(filePointer);
+        }
+    }
+
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action,
+        ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint Size;
+        [MarshalAs(UnmanagedType.LPWStr)] public string FilePath;
+        public IntPtr FileHandle;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public uint UiChoice;
+        public uint RevocationChecks;
+        public uint UnionChoice;
+        public IntPtr File;
+        public uint StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public uint ProviderFlags;
+        public uint UiContext;
     }
 
     private static VerificationResult Fail(string reason) => new()

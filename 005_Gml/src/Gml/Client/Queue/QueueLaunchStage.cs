@@ -6,9 +6,12 @@ namespace Gml.Client.Queue;
 public enum QueueLaunchStage
 {
     InitialCheck,
+    PreparingProfiles,
+    CheckingServer,
     Waiting,
     FinalCheck,
     RepairingFiles,
+    ConfirmingAdmission,
     Launching,
     Retrying
 }

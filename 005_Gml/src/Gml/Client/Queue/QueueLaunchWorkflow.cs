@@ -220,6 +220,8 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
         }
         finally
         {
+            // The replacement callback is detached first, so it cannot cancel a disposed source.
+            presence.Dispose();
             attempt.Dispose();
         }
     }
