@@ -110,12 +110,9 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
         // When the lifetime ends (close, logout or a rejected session) the settings handler is
         // detached, so the service no longer keeps this page alive.
         _lifetime.Token.Register(() => _settingsService.SettingsChanged -= UpdateRamLabel);
-        // On close, the handler is detached and the lifetime cancelled to stop both watch loops.
-        _onClosed.Subscribe(_ =>
-        {
-            _settingsService.SettingsChanged -= UpdateRamLabel;
-            _lifetime.Cancel();
-        });
+        // On close, the lifetime is cancelled, which detaches the handler and stops both watch
+        // loops.
+        _onClosed.Subscribe(_ => _lifetime.Cancel());
 
         // These tasks are fire-and-forget. Each one catches its own exceptions, because nothing
         // observes them.
