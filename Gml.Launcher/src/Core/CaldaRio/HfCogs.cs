@@ -35,17 +35,17 @@ public static class HfCogs
 	{
 		// Offsets equal the sum of pitch radii, 15+10 = 25 and 15+7.5 = 22.5, so each small gear's
 		// pitch circle touches the big one.
-		var won = At(60, 25);
-		var buck = At(210, 22.5);
+		var eightTooth = At(60, 25);
+		var sixTooth = At(210, 22.5);
 		// Periods 6, 4 and 3 s match 12, 8 and 6 teeth, so every gear passes 2 teeth per second
 		// and the meshing holds; the followers turn in reverse.
 		return new HfCog[]
 		{
 			new(new(12, BigPitch, Hub: 5, Windows: 6), 0, 0, 0, 6, false,
 				"#B39BFF", "#9959F4", "#6A3FD1", "#E9E1F7", "#2E1B5E"),
-			new(new(8, 10, Hub: 4), won.X, won.Y, 37.5, 4, true,
+			new(new(8, 10, Hub: 4), eightTooth.X, eightTooth.Y, 37.5, 4, true,
 				"#FFC48A", "#FF9D45", "#D9701F", "#FFF1DF", "#7A3A0C"),
-			new(new(6, 7.5, Hub: 3), buck.X, buck.Y, 0, 3, true,
+			new(new(6, 7.5, Hub: 3), sixTooth.X, sixTooth.Y, 0, 3, true,
 				"#FFD27A", "#F0A33A", "#B8792A", "#FFF4D6", "#5C4418"),
 		};
 	}
