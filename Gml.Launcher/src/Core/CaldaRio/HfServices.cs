@@ -97,8 +97,8 @@ public static class HfSkinImages
     /// </summary>
     private static readonly byte[] PngSignature = [137, 80, 78, 71, 13, 10, 26, 10];
 
-    /// <summary>Front faces painted onto the silhouette: (x, y, width, height, overlay) in cells of the 64×64 model.</summary>
-    private static readonly (int X, int Y, int W, int H, bool Overlay)[] Fronts =
+    /// <summary>Faces painted onto the silhouette: (x, y, width, height, front; false for a top face) in cells of the 64×64 model.</summary>
+    private static readonly (int X, int Y, int W, int H, bool Front)[] Fronts =
     [
         (8, 0, 8, 8, false),
         (8, 8, 8, 8, true),
@@ -171,16 +171,16 @@ public static class HfSkinImages
         // The order of the three passes matters: body blocks first, then the listed rectangles
         // cleared, then the front faces painted over both.
         Rgba32 body = new(70, 48, 125, 255);
-        Rgba32 eye = new(95, 66, 133, 255);
-        Rgba32 mouth = new(121, 86, 183, 255);
+        Rgba32 front = new(95, 66, 133, 255);
+        Rgba32 top = new(121, 86, 183, 255);
         foreach ((int x, int y, int w, int h) in Blocks)
             Fill(image, x, y, w, h, body);
         // default(Rgba32) has zero alpha, so these rectangles become transparent holes in the body
         // blocks.
         foreach ((int x, int y, int w, int h) in (ReadOnlySpan<(int, int, int, int)>)[(0, 0, 8, 8), (24, 0, 8, 8), (0, 16, 4, 4), (12, 16, 8, 4), (36, 16, 8, 4), (52, 16, 4, 4), (16, 48, 4, 4), (28, 48, 8, 4), (44, 48, 4, 4)])
             Fill(image, x, y, w, h, default);
-        foreach ((int x, int y, int w, int h, bool overlay) in Fronts)
-            Fill(image, x, y, w, h, overlay ? eye : mouth);
+        foreach ((int x, int y, int w, int h, bool isFront) in Fronts)
+            Fill(image, x, y, w, h, isFront ? front : top);
         using MemoryStream stream = new();
         image.SaveAsPng(stream);
         return stream.ToArray();
