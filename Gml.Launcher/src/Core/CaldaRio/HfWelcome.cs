@@ -103,7 +103,7 @@ public static class HfWelcome
         // OrderBy is stable, so among equal ranks the first listed card wins, and a card whose
         // cleaned name is empty is passed over for the next one. If nothing matches, the result is
         // null.
-        var gpus = hardware.Gpus
+        var gpu = hardware.Gpus
             .Select(g => (g, HardwareAdvisor.Classify(g)))
             .Where(x => GpuRank(x.Item2) >= 0)
             .OrderBy(x => GpuRank(x.Item2))
@@ -120,7 +120,7 @@ public static class HfWelcome
 
         // Null parts are skipped, so the line is the card name, the memory text, both joined by a
         // middle dot, or empty.
-        return string.Join(" · ", new[] { gpus, ram }.OfType<string>());
+        return string.Join(" · ", new[] { gpu, ram }.OfType<string>());
     }
 
     private static int Rank(string gmlName)
