@@ -49,7 +49,7 @@ public static class PixelGear
 		// 36, centre 18.
 		int size = (int)(2 * Math.Ceiling(addendumRadius) + 2);
 		double center = size / 2.0;
-		double pitch = Tau / o.Teeth;
+		double toothAngle = Tau / o.Teeth;
 		var pixels = new GearTone[size, size];
 
 		for (int row = 0; row < size; row++)
@@ -81,13 +81,13 @@ public static class PixelGear
 						double span = Tau / o.Windows;
 						// Centre angle of the window sector containing this pixel; window centres
 						// sit half a sector off the teeth.
-						double center2 = (Math.Floor(angle / span) + 0.5) * span;
+						double windowAngle = (Math.Floor(angle / span) + 0.5) * span;
 						double windowRadius = (hubRadius + dedendumRadius) / 2;
 						// Window radius is capped by half the ring width minus a 1.5 px margin and
 						// by 30% of the sector arc; the big splash gear gets min(4-1.5, ≈2.83) =
 						// 2.5.
 						double opening = Math.Min((dedendumRadius - hubRadius) / 2 - 1.5, span * windowRadius * 0.3);
-						if (Hypot(dx - windowRadius * Math.Sin(center2), dy + windowRadius * Math.Cos(center2)) < opening)
+						if (Hypot(dx - windowRadius * Math.Sin(windowAngle), dy + windowRadius * Math.Cos(windowAngle)) < opening)
 							tone = GearTone.None;
 					}
 					// A rim about 1.25 px wide inside the root circle is drawn as Tip, except
@@ -100,10 +100,10 @@ public static class PixelGear
 					double t = (radius - dedendumRadius) / (addendumRadius - dedendumRadius);
 					// Tooth half-width as a fraction of the tooth period shrinks from 0.27 at the
 					// root (t = 0) to 0.17 at the tip (t = 1), so teeth taper.
-					double wedge = (0.27 - 0.1 * t) * pitch;
+					double wedge = (0.27 - 0.1 * t) * toothAngle;
 					// Angular distance to the nearest tooth centre; teeth are centred at multiples
-					// of pitch, so one tooth points straight up.
-					if (Math.Abs(((angle + pitch / 2) % pitch) - pitch / 2) <= wedge)
+					// of toothAngle, so one tooth points straight up.
+					if (Math.Abs(((angle + toothAngle / 2) % toothAngle) - toothAngle / 2) <= wedge)
 						tone = GearTone.Tip;
 				}
 				pixels[row, column] = tone;
