@@ -109,8 +109,8 @@ public sealed class VoxelLandscape
 
     public static float Height(float x, float z)
     {
-        var permitted = MathF.Sin(z * .13f) * 4f + 3f;
-        var edgeFalloff = MathF.Min(1f, MathF.Abs(x - permitted) / 5f);
+        var riverX = MathF.Sin(z * .13f) * 4f + 3f;
+        var edgeFalloff = MathF.Min(1f, MathF.Abs(x - riverX) / 5f);
         // Floor yields whole block heights. Height drops to zero on the curve x = sin(z*.13)*4+3
         // and is full at 5 units from it. Beyond z = -8 the ground rises with distance.
         return MathF.Floor((2.4f + MathF.Sin(x * .18f) * 1.7f + MathF.Cos(z * .22f) * 1.2f + MathF.Max(0, -z - 8f) * .21f) * edgeFalloff);
