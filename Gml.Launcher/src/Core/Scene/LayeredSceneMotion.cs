@@ -23,23 +23,23 @@ public static class LayeredSceneMotion
         double direction, double originX, double originY, double size,
         double altitude)
     {
-        var unit = direction * seconds * (2 * Math.PI / period) + phase;
-        var sin = Math.Sin(unit);
-        var cos = Math.Cos(unit);
+        var orbitAngle = direction * seconds * (2 * Math.PI / period) + phase;
+        var sin = Math.Sin(orbitAngle);
+        var cos = Math.Cos(orbitAngle);
         // Perspective factor, from 1/2.3 ≈ 0.43 when far (sin = 1) to 1 when near (sin = -1). It
         // widens x, lowers y and sets the size.
-        var denominator = 1 / (1 + .65 * (1 + sin));
-        var denominatorDerivative = -.65 * cos * denominator * denominator;
-        var x = 512 + 1150 * cos * denominator;
-        var y = 75 + 115 * denominator + altitude;
-        // Sign of d(x)/d(unit) times direction, so the sprite faces the way it moves.
-        var travelDirection = direction * (-sin * denominator + cos * denominatorDerivative);
+        var perspective = 1 / (1 + .65 * (1 + sin));
+        var perspectiveDerivative = -.65 * cos * perspective * perspective;
+        var x = 512 + 1150 * cos * perspective;
+        var y = 75 + 115 * perspective + altitude;
+        // Sign of d(x)/d(orbitAngle) times direction, so the sprite faces the way it moves.
+        var travelDirection = direction * (-sin * perspective + cos * perspectiveDerivative);
         var facing = travelDirection < 0 ? -1 : 1;
         var angle = .1 * cos * direction;
         // 0 at the farthest point and 1 at the nearest, giving opacity from .62 to 1.
-        var nearness = (denominator - 1 / (1 + .65 * 2)) / (1 - 1 / (1 + .65 * 2));
+        var nearness = (perspective - 1 / (1 + .65 * 2)) / (1 - 1 / (1 + .65 * 2));
         return new(x - originX, y - originY, angle, facing,
-            denominator * size, .62 + .38 * nearness);
+            perspective * size, .62 + .38 * nearness);
     }
 
     public static double Propeller(double seconds, bool red) =>
