@@ -70,11 +70,11 @@ public static class JvmPresets
         }
 
         // Without a server recommendation, 6144 MB is requested.
-        var sizeProfile = recommendedRamMb > 0 ? recommendedRamMb : 6144;
+        var requestedMb = recommendedRamMb > 0 ? recommendedRamMb : 6144;
 
         // LowEnd trims the request before the PC caps apply.
         if (preset == LowEnd)
-            sizeProfile = Math.Min(sizeProfile, 3072);
+            requestedMb = Math.Min(requestedMb, 3072);
 
         // Резерв под систему: 4 GB на ПК до 16 GB, иначе 3 GB.
         var headroomMb = totalRamMb > 0 && totalRamMb <= 16384 ? 4096 : 3072;
@@ -90,7 +90,7 @@ public static class JvmPresets
         // With total RAM unknown, the request is its own cap before the fixed ceilings.
         var totalCap = totalRamMb > 0
             ? Math.Max(presetXmxFloor, totalRamMb - headroomMb)
-            : sizeProfile;
+            : requestedMb;
 
         // Fixed ceilings: LowEnd 4096, PCs up to 16 GB 6144, larger or unknown 8192.
         if (preset == LowEnd)
@@ -107,7 +107,7 @@ public static class JvmPresets
 
         // Example: an 8 GB PC on Performance with 6144 recommended gets a cap of 4096, so the
         // result is 4096.
-        return Math.Clamp(sizeProfile, presetXmxFloor, Math.Max(presetXmxFloor, totalCap));
+        return Math.Clamp(requestedMb, presetXmxFloor, Math.Max(presetXmxFloor, totalCap));
     }
 
     /// <summary>
