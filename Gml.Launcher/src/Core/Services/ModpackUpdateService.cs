@@ -25,8 +25,8 @@ public sealed class ModpackUpdateService : IDisposable
 
     public ModpackUpdateService()
         : this(
-            new HttpClient((HttpMessageHandler)DirectHttp.CreateHandler()) { Timeout = TimeSpan.FromHours(2) },
-            new HttpClient((HttpMessageHandler)DirectHttp.CreateSystemProxyHandler()) { Timeout = TimeSpan.FromHours(2) })
+            new HttpClient(DirectHttp.CreateHandler()) { Timeout = TimeSpan.FromHours(2) },
+            new HttpClient(DirectHttp.CreateSystemProxyHandler()) { Timeout = TimeSpan.FromHours(2) })
     {
         _directClient.DefaultRequestHeaders.UserAgent.ParseAdd("ElviTra/1.0");
         _proxyClient.DefaultRequestHeaders.UserAgent.ParseAdd("ElviTra/1.0");
