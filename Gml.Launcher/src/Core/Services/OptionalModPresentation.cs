@@ -1,5 +1,3 @@
-using SystemCollectionsGeneric = System.Collections.Generic;
-
 namespace Gml.Launcher.Core.Services;
 
 public static class OptionalModPresentation
@@ -11,17 +9,17 @@ public static class OptionalModPresentation
     /// The catalogue is loaded once, on first use; a missing or malformed one makes every later
     /// access to this class fail.
     /// </summary>
-    private static readonly SystemCollectionsGeneric.Dictionary<string, Entry> Entries = Load();
-    private static readonly SystemCollectionsGeneric.Dictionary<string, Avalonia.Media.Imaging.Bitmap>
+    private static readonly Dictionary<string, Entry> Entries = Load();
+    private static readonly Dictionary<string, Avalonia.Media.Imaging.Bitmap>
         Images = new(StringComparer.OrdinalIgnoreCase);
 
-    private static SystemCollectionsGeneric.Dictionary<string, Entry> Load()
+    private static Dictionary<string, Entry> Load()
     {
         using var stream = Avalonia.Platform.AssetLoader.Open(
             new Uri("avares://Gml.Launcher/Assets/Mods/catalog.json"));
         var entries = System.Text.Json.JsonSerializer.Deserialize<Entry[]>(stream,
             new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [];
-        var result = new SystemCollectionsGeneric.Dictionary<string, Entry>(
+        var result = new Dictionary<string, Entry>(
             StringComparer.OrdinalIgnoreCase);
         // Keys compare ignoring case; with duplicate prefixes the last entry wins.
         foreach (var entry in entries) result[entry.Prefix] = entry;
