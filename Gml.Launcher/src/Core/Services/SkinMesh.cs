@@ -10,7 +10,7 @@ namespace Gml.Launcher.Core.Services;
 public sealed class SkinMesh
 {
     private readonly SKColor[] _pixels;
-    private readonly bool _legacyHat;
+    private readonly bool _drawHat;
 
     public bool Legacy { get; }
 
@@ -32,7 +32,7 @@ public sealed class SkinMesh
         IsSlim = !Legacy && Enumerable.Range(20, 12).All(y => Pixel(54, y).Alpha == 0 && Pixel(55, y).Alpha == 0);
         // Old skins often fill the hat region fully opaque. The hat is drawn only if some pixel
         // there has alpha below 255. Newer layouts always draw it.
-        _legacyHat = !Legacy || Enumerable.Range(0, 32).Any(x => Enumerable.Range(0, 16).Any(y => Pixel(x + 32, y).Alpha < 255));
+        _drawHat = !Legacy || Enumerable.Range(0, 32).Any(x => Enumerable.Range(0, 16).Any(y => Pixel(x + 32, y).Alpha < 255));
     }
 
     internal bool HasVisiblePixels => Array.Exists(_pixels, static pixel => pixel.Alpha > 0);
@@ -70,7 +70,7 @@ public sealed class SkinMesh
         var waist = new V(0, -12, 0);
         var bodyPosition = new V(pose.Torso.X, pose.Torso.Y, pose.Torso.Z);
 
-        V Scale(V p)
+        V ToView(V p)
         {
             var x = p.X * cosYaw + p.Z * sinYaw;
             var z = -p.X * sinYaw + p.Z * cosYaw;
@@ -119,7 +119,7 @@ public sealed class SkinMesh
                 // The limb turns about its joint pivot first, then the whole body turns about the
                 // waist. Swapping this order would detach limbs from the torso.
                 var bodyPoint = pivot + translation + rotation.Apply(point + bodyCenter - pivot);
-                return Scale(waist + bodyPosition + bodyRotation.Apply(bodyPoint - waist));
+                return ToView(waist + bodyPosition + bodyRotation.Apply(bodyPoint - waist));
             }
             SKColor Pixel(FaceMap face, int column, int row)
                 => _pixels[(face.V + row) * 64 + face.U + (mirror ? face.Width - column - 1 : column)];
@@ -163,11 +163,11 @@ public sealed class SkinMesh
 
             foreach (var map in maps)
             {
-                var d2 = Scale(bodyRotation.Apply(rotation.Apply(map.Normal)));
+                var viewNormal = ToView(bodyRotation.Apply(rotation.Apply(map.Normal)));
                 // Flat, unbent faces pointing away from the camera are skipped. Inflated layers
                 // stay, because their side walls can face the viewer. Bent faces are culled per
                 // quad in AddQuad.
-                if (inflate == 0 && !bending && d2.Z <= 0)
+                if (inflate == 0 && !bending && viewNormal.Z <= 0)
                     continue;
 
                 // The vertex grid has one more point than texels in each direction. The largest
@@ -217,10 +217,10 @@ public sealed class SkinMesh
                         {
                             AddQuad(outerVertices[a], outerVertices[b], outerVertices[z], outerVertices[c], pixel);
                         }
-                        else if (d2.Z > 0)
+                        else if (viewNormal.Z > 0)
                         {
                             AddProjectedQuad(outerVertices[a], outerVertices[b], outerVertices[z], outerVertices[c],
-                                d2, pixel);
+                                viewNormal, pixel);
                         }
                     }
 
@@ -260,7 +260,7 @@ public sealed class SkinMesh
         }
 
         Add(0, 4, 0, 8, 8, 8, 0, 0, 0, pose.Head);
-        if (_legacyHat)
+        if (_drawHat)
             Add(0, 4, 0, 8, 8, 8, 32, 0, 0.6, pose.Head);
         Add(0, -6, 0, 8, 12, 4, 16, 16);
         Add(-4 - (slim ? 3 : 4) / 2.0, -6, 0, slim ? 3 : 4, 12, 4, 40, 16,
