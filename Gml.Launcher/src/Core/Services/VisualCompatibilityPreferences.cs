@@ -50,8 +50,8 @@ public static class VisualCompatibilityPreferences
             Set("config/betterclouds-v1.json", "enabled", JsonValue.Create(true));
             try
             {
-                var b = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(directory, "config/betterclouds-v1.json"))) as JsonObject;
-                var presets = b?["presets"]?.DeepClone() as JsonArray ?? new JsonArray();
+                var cloudConfig = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(directory, "config/betterclouds-v1.json"))) as JsonObject;
+                var presets = cloudConfig?["presets"]?.DeepClone() as JsonArray ?? new JsonArray();
                 var index = -1;
                 for (var i = 0; i < presets.Count; i++)
                     if (presets[i]?["key"]?.GetValue<string>() == "telrivan_translucent") index = i;
@@ -76,7 +76,7 @@ public static class VisualCompatibilityPreferences
                 Set("config/betterclouds-v1.json", "presets", presets);
                 Set("config/betterclouds-v1.json", "selected_preset", JsonValue.Create(index));
                 // This only lowers the distance: 5 becomes 2, and 1.5 stays 1.5.
-                if (b?["distance"] is JsonValue v && v.TryGetValue<double>(out var d)) Set("config/betterclouds-v1.json", "distance", JsonValue.Create(Math.Min(d, 2)));
+                if (cloudConfig?["distance"] is JsonValue v && v.TryGetValue<double>(out var d)) Set("config/betterclouds-v1.json", "distance", JsonValue.Create(Math.Min(d, 2)));
             }
             catch (JsonException) { }
         }
@@ -187,33 +187,33 @@ public static class VisualCompatibilityPreferences
                 if (node[p] is not JsonObject) node[p] = new JsonObject();
                 node = (JsonObject)node[p]!;
             }
-            var name2 = parts[^1];
-            var after = node[name2]?.ToJsonString(); // null → ABSENT (различимо с "false")
+            var property = parts[^1];
+            var after = node[property]?.ToJsonString(); // null → ABSENT (различимо с "false")
             if (want is null)
             {
                 if (after == previous[id].Applied)
                 {
                     // A null Original means the key was absent, so restoring removes it.
-                    if (previous[id].Original is null) node.Remove(name2);
-                    else node[name2] = JsonNode.Parse(previous[id].Original!);
+                    if (previous[id].Original is null) node.Remove(property);
+                    else node[property] = JsonNode.Parse(previous[id].Original!);
                     dirty.Add(saved.File);
                 }
                 previous.Remove(id);
                 continue;
             }
-            if (previous.TryGetValue(id, out var h) && after != h.Applied) continue; // пользователь выбрал сам
-            previous[id] = want with { Original = h is null ? after : h.Original };
+            if (previous.TryGetValue(id, out var earlier) && after != earlier.Applied) continue; // пользователь выбрал сам
+            previous[id] = want with { Original = earlier is null ? after : earlier.Original };
             if (after == want.Applied) continue; // идемпотентно: уже целевое
-            node[name2] = JsonNode.Parse(want.Applied);
+            node[property] = JsonNode.Parse(want.Applied);
             dirty.Add(saved.File);
         }
-        foreach (var r in dirty)
+        foreach (var relative in dirty)
         {
-            var path = Path.Combine(directory, r);
+            var path = Path.Combine(directory, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var tmp = path + ".telrivan.tmp";
-            // documents always holds r, because only loaded files are marked dirty.
-            File.WriteAllText(tmp, documents[r].ToJsonString(new() { WriteIndented = true }));
+            // documents always holds this file, because only loaded files are marked dirty.
+            File.WriteAllText(tmp, documents[relative].ToJsonString(new() { WriteIndented = true }));
             File.Move(tmp, path, true);
         }
         // With no entries left there is nothing to restore, so the state file is removed.
@@ -230,7 +230,7 @@ public static class VisualCompatibilityPreferences
         static bool Has(string mods, string prefix) => Directory.EnumerateFiles(mods, prefix + "*.jar").Any();
         // The id is "file|key", and a later Set with the same id replaces the earlier value.
         // Applied is the value's JSON text, so true gives "true" and 16.0 gives "16".
-        void Set(string file, string key, JsonNode value) { var id2 = file + "|" + key; desired[id2] = new Saved(file, key, null, value.ToJsonString()); }
+        void Set(string file, string key, JsonNode value) { var id = file + "|" + key; desired[id] = new Saved(file, key, null, value.ToJsonString()); }
         void SetVfx(string key, string value) { if (vfx) Set("polytone_options.json", "davidparticles:" + key, JsonValue.Create(value)); }
         JsonObject? Load(string file)
         {
