@@ -228,20 +228,20 @@ public static class NeoForgeMirror
         if (!versionRoot.TryGetProperty("arguments", out var arguments) || !arguments.TryGetProperty("game", out var game)
             || game.ValueKind != JsonValueKind.Array)
             throw new InvalidDataException("В конфигурации NeoForge отсутствует версия NeoForm.");
-        string? consumed = null;
+        string? neoFormVersion = null;
         var values = game.EnumerateArray().ToArray();
         for (var index = 0; index + 1 < values.Length; index++)
         {
             if (values[index].ValueKind != JsonValueKind.String || values[index].GetString() != "--fml.neoFormVersion"
                 || values[index + 1].ValueKind != JsonValueKind.String) continue;
-            consumed = values[index + 1].GetString();
+            neoFormVersion = values[index + 1].GetString();
             break;
         }
-        // A missing flag leaves consumed null, which IsSafeVersion rejects, so the non-null
+        // A missing flag leaves neoFormVersion null, which IsSafeVersion rejects, so the non-null
         // assertion after it cannot hand back null.
-        if (!IsSafeVersion(consumed!))
+        if (!IsSafeVersion(neoFormVersion!))
             throw new InvalidDataException("В конфигурации NeoForge указана некорректная версия NeoForm.");
-        return consumed!;
+        return neoFormVersion!;
     }
 
     private static string RemappedClientJarPath(string gameDirectory, string minecraftVersion, string neoFormVersion) =>
@@ -291,7 +291,7 @@ public static class NeoForgeMirror
     /// </summary>
     private static void EnsureNeoForgeIgnoreList(System.Diagnostics.ProcessStartInfo startInfo, string minecraftVersion, string loaderVersion)
     {
-        var expectedAlias = "neoforge-" + loaderVersion + "-universal.jar";
+        var expectedUniversal = "neoforge-" + loaderVersion + "-universal.jar";
         var expectedVanilla = minecraftVersion + ".jar";
         for (var index = 0; index < startInfo.ArgumentList.Count; index++)
         {
@@ -301,7 +301,7 @@ public static class NeoForgeMirror
             var entries = option["-DignoreList=".Length..].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Where(entry => !entry.Equals("neoforge-", StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            if (!entries.Contains(expectedAlias, StringComparer.OrdinalIgnoreCase)) entries.Add(expectedAlias);
+            if (!entries.Contains(expectedUniversal, StringComparer.OrdinalIgnoreCase)) entries.Add(expectedUniversal);
             if (!entries.Contains(expectedVanilla, StringComparer.OrdinalIgnoreCase)) entries.Add(expectedVanilla);
             startInfo.ArgumentList[index] = "-DignoreList=" + string.Join(',', entries);
             return;
@@ -311,7 +311,7 @@ public static class NeoForgeMirror
         // class.
         if (startInfo.ArgumentList.Count > 0)
         {
-            startInfo.ArgumentList.Insert(0, "-DignoreList=" + expectedAlias + "," + expectedVanilla);
+            startInfo.ArgumentList.Insert(0, "-DignoreList=" + expectedUniversal + "," + expectedVanilla);
             return;
         }
 
@@ -319,7 +319,7 @@ public static class NeoForgeMirror
         var optionIndex = arguments.IndexOf("-DignoreList=", StringComparison.Ordinal);
         if (optionIndex < 0)
         {
-            startInfo.Arguments = $"{"-DignoreList="}{expectedAlias},{expectedVanilla} {arguments}".TrimEnd();
+            startInfo.Arguments = $"{"-DignoreList="}{expectedUniversal},{expectedVanilla} {arguments}".TrimEnd();
             return;
         }
         var valueStart = optionIndex + "-DignoreList=".Length;
@@ -329,7 +329,7 @@ public static class NeoForgeMirror
         if (valueEnd < 0) valueEnd = arguments.Length;
         var rawEntries = arguments[valueStart..valueEnd].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var updatedEntries = rawEntries.Where(entry => !entry.Equals("neoforge-", StringComparison.OrdinalIgnoreCase)).ToList();
-        if (!updatedEntries.Contains(expectedAlias, StringComparer.OrdinalIgnoreCase)) updatedEntries.Add(expectedAlias);
+        if (!updatedEntries.Contains(expectedUniversal, StringComparer.OrdinalIgnoreCase)) updatedEntries.Add(expectedUniversal);
         if (!updatedEntries.Contains(expectedVanilla, StringComparer.OrdinalIgnoreCase)) updatedEntries.Add(expectedVanilla);
         startInfo.Arguments = arguments[..valueStart] + string.Join(',', updatedEntries) + arguments[valueEnd..];
     }
