@@ -32,7 +32,7 @@ public static class BotaniaClaimLaunchPreferences
             var open = existing.Value.IndexOf('{');
             var close = existing.Value.LastIndexOf('}');
             var body = existing.Value[(open + 1)..close];
-            var replacement = existing.Value[..(open + 1)] + PinBotaniaClaimModel(body) + existing.Value[close..];
+            var replacement = existing.Value[..(open + 1)] + AddClaimsOverride(body) + existing.Value[close..];
             text = text[..existing.Index] + replacement + text[(existing.Index + existing.Length)..];
         }
         else
@@ -48,7 +48,7 @@ public static class BotaniaClaimLaunchPreferences
                 var content = text[(section.Index + section.Length)..end];
                 var claim = Regex.Match(content, @"(?m)^\s*botania\s*=\s*\[[^\]]*\]");
                 if (claim.Success)
-                    content = content[..claim.Index] + PinBotaniaClaimModel(claim.Value) + content[(claim.Index + claim.Length)..];
+                    content = content[..claim.Index] + AddClaimsOverride(claim.Value) + content[(claim.Index + claim.Length)..];
                 else
                     content = content.TrimEnd() + "\nbotania = [\"-openpartiesandclaims\"]\n";
                 text = text[..(section.Index + section.Length)] + content + text[end..];
@@ -72,7 +72,7 @@ public static class BotaniaClaimLaunchPreferences
     /// already there. For example, `botania = ["a"]` becomes `botania = ["a",
     /// "-openpartiesandclaims"]`, and `botania = []` becomes `botania = ["-openpartiesandclaims"]`.
     /// </summary>
-    internal static string PinBotaniaClaimModel(string body)
+    internal static string AddClaimsOverride(string body)
     {
         // The key must follow a line start, comma or newline, so a key such as "xbotania" is not
         // matched.
