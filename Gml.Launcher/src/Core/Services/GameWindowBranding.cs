@@ -53,8 +53,7 @@ public static class GameWindowBranding
         if (!OperatingSystem.IsWindows())
             return;
 
-        // Both branches yield the same literal, so the title is always "IxmeRix".
-        var title = string.IsNullOrWhiteSpace("IxmeRix") ? "IxmeRix" : "IxmeRix";
+        var title = "IxmeRix";
 
         // Fire-and-forget: any exception, including from process.HasExited, ends the loop silently
         // and never reaches the caller.

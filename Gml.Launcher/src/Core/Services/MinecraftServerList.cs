@@ -13,14 +13,7 @@ public static partial class MinecraftServerList
     /// Offsets into the reader's buffer: Start is the type byte, Name the name's length prefix,
     /// Payload the value, End one past the tag's last byte.
     /// </summary>
-    private readonly record struct Tag(byte Type, int Start, int Name, int Payload, int End)
-    {
-        public byte Type { get; init; } = Type;
-        public int Start { get; init; } = Start;
-        public int Name { get; init; } = Name;
-        public int Payload { get; init; } = Payload;
-        public int End { get; init; } = End;
-    }
+    private readonly record struct Tag(byte Type, int Start, int Name, int Payload, int End);
 
     /// <summary>
     /// Reads NBT from a byte array by offset. Position advances only through Take, which throws
