@@ -39,7 +39,7 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
     private readonly IObservable<bool> _onClosed;
     private readonly CancellationTokenSource _lifetime = new();
 
-    private int _recommendedRamMb = 6144;
+    private int _recommendedRamMb = ObvoTiaModpackDefaults.RecommendedRamMb;
     private bool _isProcessing;
     private bool _requiresLauncherUpdate;
 
@@ -327,16 +327,16 @@ public partial class ObvoTiaLauncherPageViewModel : PageViewModelBase
     /// </summary>
     internal static ModpackLaunchConfig ToLaunchConfig(ModpackResponse? modpackData) => new()
     {
-        MinecraftVersion = modpackData?.MinecraftVersion ?? "1.21.1",
-        LoaderVersion = modpackData?.LoaderVersion ?? "21.1.265",
+        MinecraftVersion = modpackData?.MinecraftVersion ?? ObvoTiaModpackDefaults.MinecraftVersion,
+        LoaderVersion = modpackData?.LoaderVersion ?? ObvoTiaModpackDefaults.LoaderVersion,
         Version = modpackData?.Version,
         Size = modpackData?.Size ?? 0,
         Sha256 = modpackData?.Sha256,
         ModsArchiveUrl = modpackData?.ModsArchiveUrl ?? modpackData?.ArchiveUrl,
         MirrorUrl = modpackData?.MirrorUrl,
         ServerIp = modpackData?.ServerIp ?? "server.example",
-        ServerPort = modpackData?.ServerPort ?? 25571,
-        RecommendedRamMb = modpackData?.RecommendedRamMb ?? 6144
+        ServerPort = modpackData?.ServerPort ?? ObvoTiaModpackDefaults.ServerPort,
+        RecommendedRamMb = modpackData?.RecommendedRamMb ?? ObvoTiaModpackDefaults.RecommendedRamMb
     };
 
     private async Task LaunchInternal(bool forceReinstall)
