@@ -162,7 +162,7 @@ public sealed partial class HfSettingsModel : ReactiveObject, IHfScreenModel
     /// gives 6144, and no mark gives null.
     /// </summary>
     private int? MarkOnSlider =>
-        _markMb is { } mark ? (int)Math.Min((double)mark, Page.MaxRamValue) : null;
+        _markMb is { } mark ? (int)Math.Min(mark, Page.MaxRamValue) : null;
 
     public IDisposable Start()
     {
