@@ -241,14 +241,14 @@ namespace Gml.Launcher.ViewModels.CaldaRio
         {
             // Holds both subscriptions so a single Dispose stops status updates and news polling
             // together.
-            var tasks = new CompositeDisposable();
+            var subscriptions = new CompositeDisposable();
 
             if (_status is not null)
             {
                 // ObserveOn moves each snapshot onto the UI scheduler before Apply sets bound
                 // properties. The empty error handler stops an error from being rethrown, and the
                 // subscription ends after it.
-                tasks.Add(_status.Updates
+                subscriptions.Add(_status.Updates
                     .ObserveOn(RxApp.MainThreadScheduler!)
                     .Subscribe(Apply, static _ => { }));
             }
@@ -259,14 +259,14 @@ namespace Gml.Launcher.ViewModels.CaldaRio
                 // starts only on subscription, and Concat subscribes to the next only after the
                 // previous one completes, so ticks during a slow load wait instead of overlapping.
                 // A failed load is dropped and the next tick loads again.
-                tasks.Add(Observable
+                subscriptions.Add(Observable
                     .Timer(TimeSpan.Zero, NewsEvery, RxApp.MainThreadScheduler!)
                     .Select(_ => Observable.FromAsync(LoadNewsAsync).Catch(Observable.Empty<Unit>()))
                     .Concat()
                     .Subscribe(static _ => { }, static _ => { }));
             }
 
-            return tasks;
+            return subscriptions;
         }
 
         #endregion
