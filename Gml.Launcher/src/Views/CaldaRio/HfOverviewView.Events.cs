@@ -72,13 +72,13 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
 			return;
 		}
 
-		var model2 = Model;
-		if (model2?.Picker is not { IsOpen: true })
+		var overview = Model;
+		if (overview?.Picker is not { IsOpen: true })
 		{
 			return;
 		}
 
-		model2.Picker.CloseCommand.Execute().Subscribe();
+		overview.Picker.CloseCommand.Execute().Subscribe();
 		e.Handled = true;
 	}
 
