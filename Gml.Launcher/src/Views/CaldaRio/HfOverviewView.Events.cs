@@ -94,7 +94,7 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
 		var anim = new Animation
 		{
 			Duration = TimeSpan.FromMilliseconds(600.0),
-			Delay = TimeSpan.FromMilliseconds((double)(250 + 150 * column.Index)),
+			Delay = TimeSpan.FromMilliseconds(250 + 150 * column.Index),
 			Easing = new CubicEaseOut(),
 			FillMode = FillMode.Both
 		};
