@@ -342,8 +342,8 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         {
             Name = "NewsRow",
             Margin = new Thickness(-8, 0, -8, 0),
-            ItemsPanel = CardsPanelTemplate,
-            ItemTemplate = CardTemplate
+            ItemsPanel = NewsPanelTemplate,
+            ItemTemplate = NewsCardTemplate
         };
         nameScope.Register("NewsRow", newsRow);
         newsRow.Bind(ItemsControl.ItemsSourceProperty, new Binding("Info.News"));

@@ -23,16 +23,16 @@ namespace Gml.Launcher.Views.CaldaRio;
 public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.OverviewPageViewModel, HfOverviewModel>
 {
     /// <summary>
-    /// The template instance is shared by every use; each Build call runs CreateCardsPanel and so
+    /// The template instance is shared by every use; each Build call runs CreateNewsPanel and so
     /// returns a new panel.
     /// </summary>
-    private static readonly ITemplate<Panel?> CardsPanelTemplate = new FuncTemplate<Panel?>(CreateCardsPanel);
+    private static readonly ITemplate<Panel?> NewsPanelTemplate = new FuncTemplate<Panel?>(CreateNewsPanel);
 
     /// <summary>
     /// Both arguments, the item and the name scope, are ignored; the card's bindings resolve later
     /// against the item, which becomes its DataContext.
     /// </summary>
-    private static readonly IDataTemplate CardTemplate = new FuncDataTemplate<object>((_, _) => CreateCard());
+    private static readonly IDataTemplate NewsCardTemplate = new FuncDataTemplate<object>((_, _) => CreateNewsCard());
 
     private static readonly ITemplate<Panel?> TagsPanelTemplate = new FuncTemplate<Panel?>(CreateTagsPanel);
 
@@ -63,7 +63,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         return brush;
     }
 
-    private static Panel? CreateCardsPanel()
+    private static Panel? CreateNewsPanel()
     {
         var panel = new UniformGrid();
         // Template priority sits below a local value, so a value set directly on the panel still
@@ -80,7 +80,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         return panel;
     }
 
-    private static Control CreateCard()
+    private static Control CreateNewsCard()
     {
         var card = new HfButton
         {
