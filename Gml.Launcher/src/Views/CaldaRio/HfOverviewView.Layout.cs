@@ -691,10 +691,10 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         };
 
         // Options come from Picker.Versions, each an HfProfileCard built by OptionTemplate
-        // inside the panel from TagsPanelTemplate.
+        // inside the panel from VersionsPanelTemplate.
         var options = new ItemsControl
         {
-            ItemsPanel = TagsPanelTemplate,
+            ItemsPanel = VersionsPanelTemplate,
             ItemTemplate = OptionTemplate
         };
         options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Picker.Versions"));

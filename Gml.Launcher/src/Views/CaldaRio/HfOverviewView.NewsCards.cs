@@ -1,6 +1,6 @@
 /*
  * Builds the overview page's cards in code, not markup. Static templates create a one-row,
- * three-column grid, a tag stack and one card per item. Each card is an HfButton bound to the
+ * three-column grid, a version stack and one card per item. Each card is an HfButton bound to the
  * news card's Source, Date, Title and Text. Clicking a card passes the item to Info.OpenNewsCommand,
  * which it finds on the enclosing ItemsControl's view model. The tint helpers bind a brush's
  * colour to a theme resource looked up from this view, so a theme change recolours the brush while
@@ -34,7 +34,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
     /// </summary>
     private static readonly IDataTemplate NewsCardTemplate = new FuncDataTemplate<object>((_, _) => CreateNewsCard());
 
-    private static readonly ITemplate<Panel?> TagsPanelTemplate = new FuncTemplate<Panel?>(CreateTagsPanel);
+    private static readonly ITemplate<Panel?> VersionsPanelTemplate = new FuncTemplate<Panel?>(CreateVersionsPanel);
 
     private SolidColorBrush CreateVoidBrush()
     {
@@ -73,7 +73,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         return panel;
     }
 
-    private static Panel? CreateTagsPanel()
+    private static Panel? CreateVersionsPanel()
     {
         var panel = new StackPanel();
         panel.SetValue(StackPanel.SpacingProperty, 2d, BindingPriority.Template);
