@@ -66,9 +66,9 @@ public partial class MainWindow : ReactiveWindow<MainWindowViewModel>
             // Scale to fit the working area less a 32-DIP margin, keeping the 1000x600 aspect and
             // never enlarging past 1.2x. For example, a 1920x1040 work area at scaling 1.0 gives
             // min(1.888, 1.68) = 1.68, capped to 1.2, so the window is 1200x720.
-            var dpiCompensation = Math.Min(1.2, Math.Min((Math.Max(workWidth - 32, 1)) / DesignWidth, (Math.Max(workHeight - 32, 1)) / DesignHeight));
-            Width = DesignWidth * dpiCompensation;
-            Height = DesignHeight * dpiCompensation;
+            var fitScale = Math.Min(1.2, Math.Min((Math.Max(workWidth - 32, 1)) / DesignWidth, (Math.Max(workHeight - 32, 1)) / DesignHeight));
+            Width = DesignWidth * fitScale;
+            Height = DesignHeight * fitScale;
             // The minimum size cannot exceed the fitted size, or a small screen would force the
             // window beyond its working area.
             MinWidth = Math.Min(640, Width);
