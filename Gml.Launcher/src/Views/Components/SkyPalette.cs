@@ -182,13 +182,13 @@ internal sealed class SkyPalette
     /// The tuple is read by position as dawn, day, sunset, night. The weights must sum to 1 so each
     /// channel stays within 0–255 before the byte cast.
     /// </summary>
-    private static SkyPalette Blend((double w, double d, double s, double n) w)
+    private static SkyPalette Blend((double dawn, double day, double sunset, double night) w)
     {
-        Color Mix4(Color a, Color b, Color c, Color dd) =>
+        Color Mix4(Color a, Color b, Color c, Color d) =>
             Color.FromRgb(
-                (byte)((a.R * w.w) + (b.R * w.d) + (c.R * w.s) + (dd.R * w.n)),
-                (byte)((a.G * w.w) + (b.G * w.d) + (c.G * w.s) + (dd.G * w.n)),
-                (byte)((a.B * w.w) + (b.B * w.d) + (c.B * w.s) + (dd.B * w.n))
+                (byte)((a.R * w.dawn) + (b.R * w.day) + (c.R * w.sunset) + (d.R * w.night)),
+                (byte)((a.G * w.dawn) + (b.G * w.day) + (c.G * w.sunset) + (d.G * w.night)),
+                (byte)((a.B * w.dawn) + (b.B * w.day) + (c.B * w.sunset) + (d.B * w.night))
             );
 
         var dawn = CreateDawn();
@@ -205,25 +205,25 @@ internal sealed class SkyPalette
             SunGlow = Mix4(dawn.SunGlow, day.SunGlow, sunset.SunGlow, night.SunGlow),
             Ember = Mix4(dawn.Ember, day.Ember, sunset.Ember, night.Ember),
             WashOpacity =
-                (dawn.WashOpacity * w.w)
-                + (day.WashOpacity * w.d)
-                + (sunset.WashOpacity * w.s)
-                + (night.WashOpacity * w.n),
+                (dawn.WashOpacity * w.dawn)
+                + (day.WashOpacity * w.day)
+                + (sunset.WashOpacity * w.sunset)
+                + (night.WashOpacity * w.night),
             DimOpacity =
-                (dawn.DimOpacity * w.w)
-                + (day.DimOpacity * w.d)
-                + (sunset.DimOpacity * w.s)
-                + (night.DimOpacity * w.n),
+                (dawn.DimOpacity * w.dawn)
+                + (day.DimOpacity * w.day)
+                + (sunset.DimOpacity * w.sunset)
+                + (night.DimOpacity * w.night),
             StarOpacity =
-                (dawn.StarOpacity * w.w)
-                + (day.StarOpacity * w.d)
-                + (sunset.StarOpacity * w.s)
-                + (night.StarOpacity * w.n),
+                (dawn.StarOpacity * w.dawn)
+                + (day.StarOpacity * w.day)
+                + (sunset.StarOpacity * w.sunset)
+                + (night.StarOpacity * w.night),
             EmberOpacity =
-                (dawn.EmberOpacity * w.w)
-                + (day.EmberOpacity * w.d)
-                + (sunset.EmberOpacity * w.s)
-                + (night.EmberOpacity * w.n),
+                (dawn.EmberOpacity * w.dawn)
+                + (day.EmberOpacity * w.day)
+                + (sunset.EmberOpacity * w.sunset)
+                + (night.EmberOpacity * w.night),
         };
     }
 
