@@ -342,8 +342,8 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         {
             Name = "NewsRow",
             Margin = new Thickness(-8, 0, -8, 0),
-            ItemsPanel = CardsPanelTemplate,
-            ItemTemplate = CardTemplate
+            ItemsPanel = NewsPanelTemplate,
+            ItemTemplate = NewsCardTemplate
         };
         nameScope.Register("NewsRow", newsRow);
         newsRow.Bind(ItemsControl.ItemsSourceProperty, new Binding("Info.News"));
@@ -691,10 +691,10 @@ public partial class HfOverviewView : HfPageView<OverviewPageViewModel, HfOvervi
         };
 
         // Options come from Picker.Versions, each an HfProfileCard built by OptionTemplate
-        // inside the panel from TagsPanelTemplate.
+        // inside the panel from VersionsPanelTemplate.
         var options = new ItemsControl
         {
-            ItemsPanel = TagsPanelTemplate,
+            ItemsPanel = VersionsPanelTemplate,
             ItemTemplate = OptionTemplate
         };
         options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Picker.Versions"));

@@ -1,6 +1,6 @@
 /*
  * Builds the overview page's cards in code, not markup. Static templates create a one-row,
- * three-column grid, a tag stack and one card per item. Each card is an HfButton bound to the
+ * three-column grid, a version stack and one card per item. Each card is an HfButton bound to the
  * news card's Source, Date, Title and Text. Clicking a card passes the item to Info.OpenNewsCommand,
  * which it finds on the enclosing ItemsControl's view model. The tint helpers bind a brush's
  * colour to a theme resource looked up from this view, so a theme change recolours the brush while
@@ -23,18 +23,18 @@ namespace Gml.Launcher.Views.CaldaRio;
 public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.OverviewPageViewModel, HfOverviewModel>
 {
     /// <summary>
-    /// The template instance is shared by every use; each Build call runs CreateCardsPanel and so
+    /// The template instance is shared by every use; each Build call runs CreateNewsPanel and so
     /// returns a new panel.
     /// </summary>
-    private static readonly ITemplate<Panel?> CardsPanelTemplate = new FuncTemplate<Panel?>(CreateCardsPanel);
+    private static readonly ITemplate<Panel?> NewsPanelTemplate = new FuncTemplate<Panel?>(CreateNewsPanel);
 
     /// <summary>
     /// Both arguments, the item and the name scope, are ignored; the card's bindings resolve later
     /// against the item, which becomes its DataContext.
     /// </summary>
-    private static readonly IDataTemplate CardTemplate = new FuncDataTemplate<object>((_, _) => CreateCard());
+    private static readonly IDataTemplate NewsCardTemplate = new FuncDataTemplate<object>((_, _) => CreateNewsCard());
 
-    private static readonly ITemplate<Panel?> TagsPanelTemplate = new FuncTemplate<Panel?>(CreateTagsPanel);
+    private static readonly ITemplate<Panel?> VersionsPanelTemplate = new FuncTemplate<Panel?>(CreateVersionsPanel);
 
     private SolidColorBrush CreateVoidBrush()
     {
@@ -63,7 +63,7 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         return brush;
     }
 
-    private static Panel? CreateCardsPanel()
+    private static Panel? CreateNewsPanel()
     {
         var panel = new UniformGrid();
         // Template priority sits below a local value, so a value set directly on the panel still
@@ -73,14 +73,14 @@ public partial class HfOverviewView : HfPageView<Gml.Launcher.ViewModels.Pages.O
         return panel;
     }
 
-    private static Panel? CreateTagsPanel()
+    private static Panel? CreateVersionsPanel()
     {
         var panel = new StackPanel();
         panel.SetValue(StackPanel.SpacingProperty, 2d, BindingPriority.Template);
         return panel;
     }
 
-    private static Control CreateCard()
+    private static Control CreateNewsCard()
     {
         var card = new HfButton
         {
