@@ -283,8 +283,8 @@ public sealed class ProfileIntegritySession : IDisposable
 
         // The snapshot file name is a hash of the profile path, so each profile gets its own
         // snapshot without path characters in the name.
-        using var sha1 = SHA256.Create();
-        var profileKey = ProfileIntegrityHelper.Hex(sha1.ComputeHash(System.Text.Encoding.UTF8.GetBytes(_policy.ProfileRelativePath)));
+        using var sha256 = SHA256.Create();
+        var profileKey = ProfileIntegrityHelper.Hex(sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(_policy.ProfileRelativePath)));
         SnapshotPath = _policy.Resolve(".lorrino/integrity/" + profileKey + ".json");
         Tracker = new ProfileDirtyTracker(profile, root);
     }
