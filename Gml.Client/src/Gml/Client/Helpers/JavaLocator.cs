@@ -26,7 +26,7 @@ internal static class JavaLocator
             // Candidates must report a major version at least the required one and match the OS
             // architecture. An exact major match sorts first, then the lowest higher major, so a
             // delta path (21) prefers 21 over 22 over 25.
-            var candidates = (from home in GetCandidateHomes()
+            var bestChoice = (from home in GetCandidateHomes()
                               select (home, release: ReadRelease(home)))
                 .Where(c => c.release is { Major: var major } && major >= requiredMajor && IsMatchingArchitecture(c.release.Value.OsArch))
                 .Select(c => (c.home,
@@ -36,13 +36,13 @@ internal static class JavaLocator
                 .OrderBy(c => c.releaseMajor != requiredMajor ? 1 : 0).ThenBy(c => c.releaseMajor)
                 .FirstOrDefault();
 
-            if (candidates.executable != null)
+            if (bestChoice.executable != null)
             {
                 SentrySdk.AddBreadcrumb(
-                    $"Bundled Java missing at {expectedPath}, using {candidates.executable}");
+                    $"Bundled Java missing at {expectedPath}, using {bestChoice.executable}");
             }
 
-            return candidates.executable;
+            return bestChoice.executable;
         }
         catch (Exception e)
         {
