@@ -44,7 +44,7 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
             configuration = await queue.GetConfigurationAsync(attempt.Token);
 
             ResponseMessage<ProfileReadInfoDto?> info;
-            Guid? recoveryId = null;
+            Guid? preparedProfileId = null;
             // No current queue entry: join first and prepare while the grant is held. With an
             // entry, prepare first and join just before launch.
             if (snapshot.Current is null)
@@ -70,7 +70,7 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
                 info = Required(await getProfile(profileName, 0, attempt.Token));
                 // Remembered so later probes can detect that the granted profile is no longer the
                 // one prepared.
-                recoveryId = info.Data!.Id;
+                preparedProfileId = info.Data!.Id;
                 queue.AcknowledgeTerminalState();
 
                 StageChanged?.Invoke(QueueLaunchStage.CheckingServer);
@@ -95,7 +95,7 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
             {
                 queue.AcknowledgeTerminalState();
                 info = Required(await getProfile(null, 0, attempt.Token));
-                recoveryId = info.Data!.Id;
+                preparedProfileId = info.Data!.Id;
             }
 
             // Held for the rest of the run so the profile folder stays claimed until launch ends.
@@ -156,7 +156,7 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
                         // one prepared means the context is stale.
                         var probe = Required(await getProfile(currentGrant.ProfileId.ToString(), 0,
                             attempt.Token));
-                        if (probe.Data!.Id != recoveryId)
+                        if (probe.Data!.Id != preparedProfileId)
                             throw new QueueStaleContextException();
 
                         grant = currentGrant;
@@ -196,7 +196,7 @@ public sealed class QueueLaunchWorkflow(IQueueClient queue, IGameLoader gameLoad
 
                     Task RenewAsync(CancellationToken operationToken) => queue.RenewAsync(grant, operationToken);
                     var probeResponse = Required(await getProfile(grant.ProfileId.ToString(), 0, attempt.Token));
-                    if (probeResponse.Data!.Id != recoveryId)
+                    if (probeResponse.Data!.Id != preparedProfileId)
                         throw new QueueStaleContextException();
                     // Last file check right before dispatch, since files may have changed while
                     // waiting.
