@@ -73,9 +73,9 @@ public static class JavaRuntimeService
         }
 
         var versionMatch = Regex.Match(arguments, @"--version\s+([0-9]+\.[0-9]+(?:\.[0-9]+)?)");
-        if (versionMatch.Success && TryParseMcVersion(versionMatch.Groups[1].Value, out _, out var minor2, out var patch))
+        if (versionMatch.Success && TryParseMcVersion(versionMatch.Groups[1].Value, out _, out var versionMinor, out var patch))
         {
-            return GetJavaVersionForMc(minor2, patch);
+            return GetJavaVersionForMc(versionMinor, patch);
         }
 
         var neoMatch = Regex.Match(arguments, @"neoforge[-_](\d+)", RegexOptions.IgnoreCase);
