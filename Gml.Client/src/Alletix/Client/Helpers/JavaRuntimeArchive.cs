@@ -38,14 +38,14 @@ internal static class JavaRuntimeArchive
         }
 
         var javaFileName = windows ? "javaw.exe" : "java";
-        var javaExe = Directory.EnumerateFiles(destination, javaFileName, SearchOption.AllDirectories)
+        var javaExecutables = Directory.EnumerateFiles(destination, javaFileName, SearchOption.AllDirectories)
             .Where(path => Path.GetFileName(Path.GetDirectoryName(path)) == "bin")
             .ToArray();
-        if (javaExe.Length != 1)
+        if (javaExecutables.Length != 1)
             throw new InvalidDataException("Java archive must contain exactly one runtime bin directory.");
 
-        EnsureExecutable(javaExe[0]);
-        return Path.GetDirectoryName(Path.GetDirectoryName(javaExe[0]))!;
+        EnsureExecutable(javaExecutables[0]);
+        return Path.GetDirectoryName(Path.GetDirectoryName(javaExecutables[0]))!;
     }
 
 }
