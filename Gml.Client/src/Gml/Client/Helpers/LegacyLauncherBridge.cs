@@ -113,8 +113,8 @@ public static class LegacyLauncherBridge
         Directory.CreateDirectory(installationDirectory);
         // One lock per installed path, so two temporary copies never replace the same executable
         // at once.
-        using var update = AcquireInstance(installed);
-        if (update is null)
+        using var updateLock = AcquireInstance(installed);
+        if (updateLock is null)
         {
             // Another instance is updating; this copy simply exits.
             return true;
@@ -183,7 +183,7 @@ public static class LegacyLauncherBridge
             {
                 // Released in the inner finally so the lock is freed even if cleanup of the
                 // pending file throws.
-                update.ReleaseMutex();
+                updateLock.ReleaseMutex();
             }
         }
 
