@@ -6,7 +6,6 @@ using System.Threading;
 using Gml.Launcher.Core;
 using Gml.Launcher.Core.Services;
 using Sentry;
-using Console = System.Console;
 
 namespace Gml.Launcher.Desktop;
 internal class Program
