@@ -96,8 +96,7 @@ public static class AntiCheatHwidGate
         var t = token?.Trim() ?? string.Empty;
         if (!t.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             return t;
-        var rest = t["Bearer ".Length..];
-        return rest.Trim();
+        return t["Bearer ".Length..].Trim();
     }
 }
 

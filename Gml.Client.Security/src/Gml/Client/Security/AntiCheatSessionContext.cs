@@ -65,8 +65,7 @@ public static class AntiCheatSessionContext
         var t = token?.Trim() ?? string.Empty;
         if (!t.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             return t;
-        var rest = t["Bearer ".Length..];
-        return rest.Trim();
+        return t["Bearer ".Length..].Trim();
     }
 
     /// <summary>
@@ -78,17 +77,15 @@ public static class AntiCheatSessionContext
     {
         try
         {
-            var ordered = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (var (rawK, rawV) in fp)
+            var normalized = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var (k, v) in fp)
             {
-                var k = rawK;
-                var v = rawV;
                 if (string.IsNullOrWhiteSpace(k) || string.IsNullOrWhiteSpace(v)) continue;
                 if (k.Length > 32 || v.Length > 128) continue;
-                ordered[k.Trim()] = v.Trim().ToLowerInvariant();
+                normalized[k.Trim()] = v.Trim().ToLowerInvariant();
             }
 
-            return ordered.Count == 0 ? string.Empty : JsonSerializer.Serialize(ordered);
+            return normalized.Count == 0 ? string.Empty : JsonSerializer.Serialize(normalized);
         }
         catch
         {
