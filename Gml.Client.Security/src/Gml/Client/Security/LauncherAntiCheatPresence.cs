@@ -74,9 +74,7 @@ public static class LauncherAntiCheatPresence
         Interlocked.Increment(ref _gameSessionDepth);
         lock (Gate)
         {
-            var m = _monitor;
-            if (m is null) return;
-            m.SetGameSession(true);
+            _monitor?.SetGameSession(true);
         }
     }
 
@@ -90,9 +88,8 @@ public static class LauncherAntiCheatPresence
 
         lock (Gate)
         {
-            var m = _monitor;
-            if (m is null || Volatile.Read(ref _gameSessionDepth) > 0) return;
-            m.SetGameSession(false);
+            if (_monitor is null || Volatile.Read(ref _gameSessionDepth) > 0) return;
+            _monitor.SetGameSession(false);
         }
     }
 
