@@ -274,8 +274,8 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
 
     private async Task VerifyInstallation(CancellationToken cancellationToken)
     {
-        var missing = new List<string>();
-        var missingLock = new object();
+        var violations = new List<string>();
+        var violationsLock = new object();
         // At most four files are hashed at once. The lock guards the list only during this
         // parallel pass; the later additions run after WhenAll.
         using var scanLimit = new SemaphoreSlim(4);
@@ -286,7 +286,7 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
             {
                 if (!Matches(ResolveManagedPath(file.Path), file))
                 {
-                    lock (missingLock) missing.Add(file.Path);
+                    lock (violationsLock) violations.Add(file.Path);
                 }
             }
             finally
@@ -314,7 +314,7 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
                 if (known.Contains(relative) && protectedExtension)
                     continue;
 
-                missing.Add(relative);
+                violations.Add(relative);
             }
         }
 
@@ -324,15 +324,15 @@ internal sealed partial class MilitaryIntegrityGuard : IDisposable
             // Only findings of severity Expnov.Bc() block the start.
             if (d.Severity == Expnov.Bc())
             {
-                missing.Add(
+                violations.Add(
                     $"{Expnov.Bg()}{d.Category}{Expnov.Bh()}{Path.GetFileName(d.Path)}{Expnov.dg()}{d.Description}{Expnov.bJ()}");
             }
         }
 
-        if (missing.Count != 0)
+        if (violations.Count != 0)
         {
             // The message lists at most eight distinct entries.
-            var evidence = string.Join(Expnov.mx(), missing.Distinct(StringComparer.OrdinalIgnoreCase).Take(8));
+            var evidence = string.Join(Expnov.mx(), violations.Distinct(StringComparer.OrdinalIgnoreCase).Take(8));
             throw new InvalidDataException(Expnov.mY() + evidence + Expnov.my());
         }
     }
