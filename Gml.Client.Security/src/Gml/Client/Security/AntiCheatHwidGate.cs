@@ -91,7 +91,7 @@ public static class AntiCheatHwidGate
     /// <summary>
     /// "Bearer abc" becomes "abc", a bare token is only trimmed, and null becomes empty.
     /// </summary>
-    private static string StripBearerPrefix(string token)
+    internal static string StripBearerPrefix(string token)
     {
         var t = token?.Trim() ?? string.Empty;
         if (!t.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))

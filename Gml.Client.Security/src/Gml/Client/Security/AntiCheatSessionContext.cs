@@ -28,7 +28,7 @@ public static class AntiCheatSessionContext
     {
         lock (Gate)
         {
-            _accessToken = StripBearer(accessToken);
+            _accessToken = AntiCheatHwidGate.StripBearerPrefix(accessToken);
             _username = username?.Trim() ?? string.Empty;
             _profileName = profileName?.Trim() ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(deviceId))
@@ -58,14 +58,6 @@ public static class AntiCheatSessionContext
         // Built from the current Origin at each snapshot, so a changed Origin applies to the next
         // snapshot.
         return new Uri(TordezaSite.Origin + "/api/activity/roleplaytime/ingest");
-    }
-
-    private static string StripBearer(string token)
-    {
-        var t = token?.Trim() ?? string.Empty;
-        if (!t.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
-            return t;
-        return t["Bearer ".Length..].Trim();
     }
 
     /// <summary>
